@@ -1,0 +1,11 @@
+/*
+ * Declares a public sealed class that has no members or state.
+ */
+using UnityEngine;
+
+namespace Unity.BuildingBlocks.Gameplay
+{
+    public sealed class KinematicMover
+    {
+    }
+}
