@@ -11,7 +11,7 @@ namespace Unity.BuildingBlocks.Gameplay
     [RequireComponent(typeof(CapsuleCollider))]
     [RequireComponent(typeof(Rigidbody))]
     [DisallowMultipleComponent]
-    public sealed class KinematicMover : MonoBehaviour
+    public sealed partial class KinematicMover : MonoBehaviour
     {
         /// <summary>Tolerance to penetration, meters.</summary>
         const float k_DefaultSkinWidth = 0.02f;

@@ -14,7 +14,7 @@ namespace Unity.BuildingBlocks.Gameplay
     /// </summary>
     [AddComponentMenu("Building Blocks/Move Interpolator")]
     [RequireComponent(typeof(KinematicMover))]
-    public sealed class MoveInterpolator : MonoBehaviour
+    public sealed partial class MoveInterpolator : MonoBehaviour
     {
         [SerializeField]
         Transform m_VisualRoot;

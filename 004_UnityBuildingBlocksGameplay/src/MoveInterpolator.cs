@@ -5,7 +5,7 @@ using UnityEngine;
 
 namespace Unity.BuildingBlocks.Gameplay
 {
-    public sealed class MoveInterpolator
+    public sealed partial class MoveInterpolator
     {
     }
 }

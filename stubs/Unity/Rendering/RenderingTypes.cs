@@ -1,0 +1,82 @@
+// Stand-in for UnityEngine.Rendering's plain types (Unity engine rendering): BlendMode, CullMode, GraphicsDeviceType,
+// RenderQueue and ShadowCastingMode with Unity's numbers, and GraphicsSettings with the pipeline asset in use.
+using UnityEngine.Rendering.Universal;
+
+namespace UnityEngine.Rendering
+{
+    public enum BlendMode
+    {
+        Zero = 0,
+        One = 1,
+        DstColor = 2,
+        SrcColor = 3,
+        OneMinusDstColor = 4,
+        SrcAlpha = 5,
+        OneMinusSrcColor = 6,
+        DstAlpha = 7,
+        OneMinusDstAlpha = 8,
+        SrcAlphaSaturate = 9,
+        OneMinusSrcAlpha = 10
+    }
+
+    public enum CullMode
+    {
+        Off = 0,
+        Front = 1,
+        Back = 2
+    }
+
+    public enum GraphicsDeviceType
+    {
+        OpenGLCore = 17,
+        Null = 4
+    }
+
+    public enum RenderQueue
+    {
+        Background = 1000,
+        Geometry = 2000,
+        AlphaTest = 2450,
+        GeometryLast = 2500,
+        Transparent = 3000,
+        Overlay = 4000
+    }
+
+    public enum ShadowCastingMode
+    {
+        Off = 0,
+        On = 1,
+        TwoSided = 2,
+        ShadowsOnly = 3
+    }
+
+    public abstract class RenderPipelineAsset : ScriptableObject
+    {
+    }
+
+    public sealed class GraphicsSettings : Object
+    {
+        static RenderPipelineAsset s_CurrentRenderPipeline;
+
+        GraphicsSettings()
+        {
+        }
+
+        // The project renders with URP: one plain URP asset unless the host sets another.
+        public static RenderPipelineAsset currentRenderPipeline
+        {
+            get
+            {
+                if (s_CurrentRenderPipeline == null)
+                {
+                    var asset = ScriptableObject.CreateInstance<UniversalRenderPipelineAsset>();
+                    asset.name = "UniversalRenderPipelineAsset";
+                    s_CurrentRenderPipeline = asset;
+                }
+                return s_CurrentRenderPipeline;
+            }
+        }
+
+        internal static void SetRenderPipeline(RenderPipelineAsset asset) => s_CurrentRenderPipeline = asset;
+    }
+}
