@@ -37,7 +37,7 @@ namespace Unity.BuildingBlocks.Gameplay
             // point are notified.
             Changed = null;
 
-            s_Current = UsesARightLayout() ? InputDeviceKind.Switch
+            s_Current = UsesARightLayout() ? InputDeviceKind.ARightGamepad
                 : Application.isMobilePlatform && Touchscreen.current != null ? InputDeviceKind.Touch
                 : InputDeviceKind.KeyboardMouse;
 
@@ -66,7 +66,7 @@ namespace Unity.BuildingBlocks.Gameplay
                 // A gamepad event counts only when some control in it passes k_PressMagnitude
                 // (0.5), so an input at 0.3, for example, leaves the current kind unchanged.
                 case Gamepad when eventPtr.HasButtonPress(k_PressMagnitude, false):
-                    Set(UsesARightLayout() ? InputDeviceKind.Switch : InputDeviceKind.Gamepad);
+                    Set(UsesARightLayout() ? InputDeviceKind.ARightGamepad : InputDeviceKind.Gamepad);
                     break;
                 // With the default check, mouse movement without a button or key press does not
                 // switch to KeyboardMouse.

@@ -309,7 +309,7 @@ namespace Unity.BuildingBlocks.Gameplay
                 }
             }
 
-            head.AttachTo(m_PointOfView.transform, m_CameraForward, m_CameraUp, m_CopyFieldOfView, m_CameraBlendIn);
+            head.AttachTo(m_PointOfView.transform, CameraCorrection, m_CopyFieldOfView, m_CameraBlendIn);
             // m_Ridden is set only after AttachTo, so EndRide releases only an anchor that was
             // actually attached.
             m_Ridden = head;

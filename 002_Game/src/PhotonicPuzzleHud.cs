@@ -10,6 +10,7 @@
  */
 using UnityEngine;
 using UnityEngine.UI;
+using UnityEngine.InputSystem;
 using TMPro;
 
 namespace Game
@@ -634,9 +635,9 @@ namespace Game
         {
             switch (stage)
             {
-                case PhotonicPuzzleDirector.Stage.Sample: return TokenAmber;
-                case PhotonicPuzzleDirector.Stage.Graft:
-                case PhotonicPuzzleDirector.Stage.Release: return TokenCyan;
+                case PhotonicPuzzleDirector.Stage.OpenAmberBridge: return TokenAmber;
+                case PhotonicPuzzleDirector.Stage.ShiftToCyan:
+                case PhotonicPuzzleDirector.Stage.CrossCyanBridge: return TokenCyan;
                 case PhotonicPuzzleDirector.Stage.Complete: return TokenSuccess;
                 default: return TokenAmber;
             }

@@ -161,11 +161,11 @@ namespace Unity.BuildingBlocks.Gameplay
             Style(m_Label, style, style.FontSize);
 
             float t = k_FadeSpeed * Time.unscaledDeltaTime;
-            // The dot shows in every state but Idle, so in Aware it stays under the full row. Each
+            // The dot shows in every state but Hidden, so in Full it stays under the full row. Each
             // call moves an alpha by at most t: at 60 fps, t is about 0.167, so a fade takes six
             // calls.
-            m_DotGroup.alpha = Mathf.MoveTowards(m_DotGroup.alpha, state != InputPromptState.Idle ? 1f : 0f, t);
-            m_FullGroup.alpha = Mathf.MoveTowards(m_FullGroup.alpha, state == InputPromptState.Aware ? 1f : 0f, t);
+            m_DotGroup.alpha = Mathf.MoveTowards(m_DotGroup.alpha, state != InputPromptState.Hidden ? 1f : 0f, t);
+            m_FullGroup.alpha = Mathf.MoveTowards(m_FullGroup.alpha, state == InputPromptState.Full ? 1f : 0f, t);
         }
 
         /// <summary>

@@ -778,10 +778,10 @@ public class BoidsSwarm : MonoBehaviour
                     ? lookAhead.normalized * speed : Vector3.zero;
                 // The same capped-steer and speed-clamp scheme as the gate approach, using the
                 // glide speed.
-                Vector3 steer = wishVel - _velocities[i];
-                if (steer.magnitude > steerCap)
-                    steer = steer.normalized * steerCap;
-                _velocities[i] += steer * dt;
+                Vector3 glideSteer = wishVel - _velocities[i];
+                if (glideSteer.magnitude > steerCap)
+                    glideSteer = glideSteer.normalized * steerCap;
+                _velocities[i] += glideSteer * dt;
                 if (_velocities[i].magnitude > speed)
                     _velocities[i] = _velocities[i].normalized * speed;
 

@@ -491,7 +491,7 @@ public class PetCatStep : InteractionStep
         }
 
         // Take the player lock, but do not run when something else already holds the player.
-        if (!owner.TryLockPlayer(PlayerLockScope.Movement)
+        if (!owner.TryLockPlayer(PlayerLockScope.MovementAndLook)
             && m_Character != null && m_Character.IsLocked)
         {
             Debug.LogWarning("Pet Cat: something else already controls the player. Skipping.", owner);

@@ -7,6 +7,17 @@ using UnityEngine;
 namespace Unity.BuildingBlocks.TouchInput
 {
     /// <summary>
+    /// The stage of a pointer's contact that a sample reports.
+    /// </summary>
+    public enum PointerPhase
+    {
+        Began,
+        Moved,
+        Ended,
+        Canceled
+    }
+
+    /// <summary>
     /// One pointer event, handed to controls already rebased into the rig's own screen space.
     /// </summary>
     public readonly struct PointerSample

@@ -10,6 +10,16 @@ using UnityEngine;
 namespace Unity.BuildingBlocks.TouchInput
 {
     /// <summary>
+    /// Where a joystick's centre goes when a finger lands: fixed, under the finger, or under the finger and following it.
+    /// </summary>
+    public enum JoystickOriginMode
+    {
+        Fixed,
+        Floating,
+        FloatingWithLeash
+    }
+
+    /// <summary>
     /// Virtual joystick: senses a drag, runs it through the dead zone, saturation and floating leash, and reports a value in
     /// the unit disc. It presents no graphics, so the same control can drive movement, aiming or a camera look.
     /// </summary>

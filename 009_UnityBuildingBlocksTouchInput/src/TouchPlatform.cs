@@ -9,6 +9,21 @@ using RuntimePlatform = UnityEngine.RuntimePlatform;
 namespace Unity.BuildingBlocks.TouchInput
 {
     /// <summary>
+    /// The platforms a touch rig can be shown on, as flags so a rig can pick several.
+    /// </summary>
+    [System.Flags]
+    public enum TouchPlatforms
+    {
+        Editor = 1 << 0,
+        Desktop = 1 << 1,
+        WebDesktop = 1 << 2,
+        WebMobile = 1 << 3,
+        Android = 1 << 4,
+        IOS = 1 << 5,
+        Console = 1 << 6
+    }
+
+    /// <summary>
     /// Picks the runtime platform in the TouchPlatforms vocabulary. Web builds are split into desktop and mobile
     /// by isMobilePlatform.
     /// </summary>

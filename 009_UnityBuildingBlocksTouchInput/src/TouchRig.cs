@@ -12,6 +12,16 @@ using UnityEngine;
 namespace Unity.BuildingBlocks.TouchInput
 {
     /// <summary>
+    /// When a rig shows on a matching platform: always, with a touchscreen, or after the last input was a touch.
+    /// </summary>
+    public enum TouchShowWhen
+    {
+        Always,
+        TouchscreenPresent,
+        LastInputWasTouch
+    }
+
+    /// <summary>
     /// Root of a set of touch controls: holds every control registered beneath it in registration order and decides where
     /// and when they are shown.
     /// </summary>

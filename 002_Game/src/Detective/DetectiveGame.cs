@@ -1056,7 +1056,7 @@ namespace Game.Detective
 
             // Stop the meters; their last readings are the measurement.
             foreach (var m in m_Meters.Values) m.Stop();
-            m_Sun.SetHour(10.5f, snap: true);
+            m_Sun.SetHour(10.5f, instant: true);
             m_CaseReady = true;
         }
 
@@ -1415,7 +1415,7 @@ namespace Game.Detective
             if (m_Mode == Mode.Bet) { m_UI.HideChoice(); m_Mode = Mode.Explore; }
 
             // Sweeps the sun to the latest hour the orrery allows instead of snapping.
-            m_Sun.SetHour(m_Sun.MaxHour, snap: false);
+            m_Sun.SetHour(m_Sun.MaxHour, instant: false);
             m_Mode = Mode.Page;
             TakeControl(freeCursor: true);
             m_UI.ShowHud(false);
@@ -1871,7 +1871,7 @@ namespace Game.Detective
             // Case generation starts before the sun is set to 10.5 and before the title shows. The
             // rendered pass then runs as a coroutine behind the title.
             SetupFun();
-            m_Sun.SetHour(10.5f, snap: true);
+            m_Sun.SetHour(10.5f, instant: true);
             if (m_StartPoint != null && m_Player != null && m_Player.TryGetComponent(out KinematicMover mover))
             {
                 mover.Teleport(m_StartPoint.position, m_StartPoint.rotation);
@@ -2121,7 +2121,7 @@ namespace Game.Detective
             float before = m_Sun.TargetHour;
             // Rounds to the nearest half hour. 12.7 plus 0.5 is 13.2, and round(26.4) / 2 gives
             // 13.0.
-            m_Sun.SetHour((Mathf.Round((m_Sun.TargetHour + hours) * 2f) / 2f), snap: false);
+            m_Sun.SetHour((Mathf.Round((m_Sun.TargetHour + hours) * 2f) / 2f), instant: false);
             // The tick sounds only when the hour actually changed.
             if (!Mathf.Approximately(before, m_Sun.TargetHour))
             {

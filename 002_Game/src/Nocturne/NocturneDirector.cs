@@ -177,7 +177,7 @@ namespace Game.Nocturne
         {
             // Every TimeOfDay write in this class is guarded by HasSun, so the cycle is only
             // driven when a sun exists.
-            m_DayCycle = new QualavoDayCycle();
+            m_DayCycle = new QualavoDayCycle(null);
             m_BurstsLeft = m_SunBursts;
             if (m_FountainStatue != null) m_FountainStatue.SetActive(false);
             if (m_DayCycle.HasSun) m_DayCycle.TimeOfDay = m_DuskStartHour;
@@ -297,9 +297,9 @@ namespace Game.Nocturne
             switch (m_Phase)
             {
                 case Phase.Title:
-                    // Dusk starts only once the menu reports InGame and more than two frames have
+                    // Dusk starts only once the menu reports Playing and more than two frames have
                     // run, so it never begins on the opening frames.
-                    if (m_Menu != null && m_Menu.CurrentState == PhotonicSessionMenu.State.InGame && Time.frameCount > 2)
+                    if (m_Menu != null && m_Menu.CurrentState == PhotonicSessionMenu.SessionState.Playing && Time.frameCount > 2)
                         BeginDusk();
                     break;
                 case Phase.Dusk:

@@ -333,7 +333,7 @@ namespace DorbeBex
                 drift.position = new Vector3(0.4f, 1.55f, 3.2f);
                 m_Player.Lock();
                 m_Rig.LockCursor = false;
-                m_Rig.AttachTo(drift, Quaternion.identity, teleport: false, blendTime: 0f);
+                m_Rig.AttachTo(drift, Quaternion.identity, copyFieldOfView: false, blendSeconds: 0f);
                 yield return Menu.Run(drift);
                 yield return Hud.Fade(1f, 0.8f);
                 m_Rig.Release(0f);
@@ -443,7 +443,7 @@ namespace DorbeBex
             {
                 box = ItemFactory.Build(music);
                 box.transform.SetPositionAndRotation(new Vector3(0.5f, 1.02f, -3.62f), Quaternion.Euler(0, 165, 0));
-                tune = Sfx.Play(Sfx.MusicBox, box.transform.position, 0.9f, 1f, loop: true, seek: true);
+                tune = Sfx.Play(Sfx.MusicBox, box.transform.position, 0.9f, 1f, loop: true);
             }
 
             // the procession comes down the street to the door
@@ -870,7 +870,7 @@ namespace DorbeBex
             m_Player.Lock();
             m_Player.Mover.Teleport(ShopSet.KeeperSpot, Quaternion.Euler(0f, 180f, 0f));
             m_Rig.LockCursor = false;
-            m_Rig.AttachTo(Set.CameraAnchor, Quaternion.identity, teleport: false, blendTime: 0.7f);
+            m_Rig.AttachTo(Set.CameraAnchor, Quaternion.identity, copyFieldOfView: false, blendSeconds: 0.7f);
             Grade.Focus(true);
             // The cursor is freed and shown so the HUD buttons and items can be clicked.
             Cursor.lockState = CursorLockMode.None;
@@ -886,7 +886,7 @@ namespace DorbeBex
             // locked and hidden, and the player unlocked.
             if (!m_AtCounter) yield break;
             m_AtCounter = false;
-            m_Rig.Release(blendTime: 0.6f);
+            m_Rig.Release(blendSeconds: 0.6f);
             Grade.Focus(false);
             m_Rig.LockCursor = true;
             Cursor.lockState = CursorLockMode.Locked;

@@ -27,6 +27,10 @@ namespace DorbeBex
         Rosary
     }
 
+    /// <summary>
+    /// Update, UpdateRigged and LateUpdate all read these. Nod has no animator trigger, and Caught
+    /// shares the Recoil trigger.
+    /// </summary>
     public enum Reaction
     {
         Nod,

@@ -13,12 +13,6 @@ using UnityEngine;
 
 namespace DorbeBex
 {
-    /// <summary>
-    /// Update, UpdateRigged and LateUpdate all read these. Nod has no animator trigger, and Caught
-    /// shares the Recoil trigger.
-    /// </summary>
-    public enum Reaction { Nod, Recoil, Happy, Huff, Caught }
-
     // Primitive customer. Parametrized so the crowd never repeats. Walks when Walking is set.
     public class Figurine : MonoBehaviour
     {
@@ -161,10 +155,10 @@ namespace DorbeBex
             // use separate ring meshes and waist heights.
             MeshKit.Part(m_Body, "Sash", MeshKit.Lathe(k.Female ? "sashF" : "sashM",
                 k.Female ? new Vector2[] { new Vector2(0.178f, 0), new Vector2(0.168f, 0.05f) } : new Vector2[] { new Vector2(0.236f, 0), new Vector2(0.24f, 0.06f) }, 28),
-                trimM, new Vector3(0, k.Female ? 0.82f : 0.8f, 0));
+                trimM, new Vector3(0, k.Female ? 0.82f : 0.8f, 0), Vector3.one);
             // The collar ring sits at 1.36, just under the 1.37 to 1.38 top of both torso
             // profiles.
-            MeshKit.Part(m_Body, "Collar", MeshKit.Torus(0.085f, 0.025f), trimM, new Vector3(0, 1.36f, 0));
+            MeshKit.Part(m_Body, "Collar", MeshKit.Torus(0.085f, 0.025f), trimM, new Vector3(0, 1.36f, 0), Vector3.one);
 
             // Only male figures get a shirt front, cravat, buttons and shoes.
             if (!k.Female)
@@ -190,7 +184,7 @@ namespace DorbeBex
                 var mantonM = Mats.Cloth(Color.Lerp(k.Trim == Mats.Ink ? Mats.Oxblood : k.Trim, Mats.Cream, 0.15f), 0.35f);
                 MeshKit.Part(m_Body, "Manton", MeshKit.Lathe("manton", MeshKit.Smooth(new Vector2[]
                     { new Vector2(0.24f, 0.78f), new Vector2(0.225f, 0.95f), new Vector2(0.205f, 1.15f), new Vector2(0.17f, 1.3f), new Vector2(0.09f, 1.37f) }, 4), 28, 120f, 420f),
-                    mantonM, Vector3.zero);
+                    mantonM, Vector3.zero, Vector3.one);
                 // Seven flowers are spaced 40° apart starting at 130°, alternating cream and
                 // ochre, with heights cycling through 1.02, 1.09 and 1.16.
                 for (int i = 0; i < 7; i++)
@@ -329,8 +323,8 @@ namespace DorbeBex
                 // Coif and veil are both lathed shells; the veil's profile extends down to -0.34,
                 // below the head.
                 case Hat.Veil:
-                    MeshKit.Part(head, "Coif", MeshKit.Lathe("coif", MeshKit.Smooth(new Vector2[] { new Vector2(0.14f, -0.02f), new Vector2(0.145f, 0.12f), new Vector2(0.13f, 0.24f), new Vector2(0.07f, 0.30f), new Vector2(0, 0.31f) }, 5), 28, 115f, 425f), Mats.Cloth(Mats.Cream, 0.3f), new Vector3(0, 0.02f, -0.005f));
-                    MeshKit.Part(head, "Veil", MeshKit.Lathe("veil", MeshKit.Smooth(new Vector2[] { new Vector2(0.20f, -0.34f), new Vector2(0.18f, -0.10f), new Vector2(0.165f, 0.12f), new Vector2(0.15f, 0.26f), new Vector2(0.08f, 0.33f), new Vector2(0, 0.34f) }, 5), 28, 130f, 410f), Mats.Cloth(k.HatColor, 0.25f), new Vector3(0, 0.01f, -0.015f));
+                    MeshKit.Part(head, "Coif", MeshKit.Lathe("coif", MeshKit.Smooth(new Vector2[] { new Vector2(0.14f, -0.02f), new Vector2(0.145f, 0.12f), new Vector2(0.13f, 0.24f), new Vector2(0.07f, 0.30f), new Vector2(0, 0.31f) }, 5), 28, 115f, 425f), Mats.Cloth(Mats.Cream, 0.3f), new Vector3(0, 0.02f, -0.005f), Vector3.one);
+                    MeshKit.Part(head, "Veil", MeshKit.Lathe("veil", MeshKit.Smooth(new Vector2[] { new Vector2(0.20f, -0.34f), new Vector2(0.18f, -0.10f), new Vector2(0.165f, 0.12f), new Vector2(0.15f, 0.26f), new Vector2(0.08f, 0.33f), new Vector2(0, 0.34f) }, 5), 28, 130f, 410f), Mats.Cloth(k.HatColor, 0.25f), new Vector3(0, 0.01f, -0.015f), Vector3.one);
                     break;
 
                 case Hat.Mantilla:
@@ -341,7 +335,7 @@ namespace DorbeBex
                     }
                     // The comb is tipped back by 75° and placed behind the crown, above the bun.
                     MeshKit.Part(head, "Peineta", MeshKit.Lathe("peineta", new Vector2[] { new Vector2(0, 0), new Vector2(0.085f, 0), new Vector2(0.085f, 0.006f), new Vector2(0, 0.006f) }, 24, 0f, 180f), Mats.Cloth(Mats.Walnut * 0.45f, 0.8f), new Vector3(0, 0.27f, -0.08f), Vector3.one, new Vector3(-75, 0, 0));
-                    MeshKit.Part(head, "Lace", MeshKit.Lathe("mantilla", MeshKit.Smooth(new Vector2[] { new Vector2(0.23f, -0.42f), new Vector2(0.205f, -0.15f), new Vector2(0.18f, 0.05f), new Vector2(0.15f, 0.24f), new Vector2(0.09f, 0.33f), new Vector2(0, 0.355f) }, 5), 28, 150f, 390f), Mats.Cloth(k.HatColor, 0.2f), new Vector3(0, 0.02f, -0.05f));
+                    MeshKit.Part(head, "Lace", MeshKit.Lathe("mantilla", MeshKit.Smooth(new Vector2[] { new Vector2(0.23f, -0.42f), new Vector2(0.205f, -0.15f), new Vector2(0.18f, 0.05f), new Vector2(0.15f, 0.24f), new Vector2(0.09f, 0.33f), new Vector2(0, 0.355f) }, 5), 28, 150f, 390f), Mats.Cloth(k.HatColor, 0.2f), new Vector3(0, 0.02f, -0.05f), Vector3.one);
                     break;
             }
         }

@@ -55,9 +55,9 @@ namespace DorbeBex
                 if (ii.name.Contains("FirefliesTo"))
                 {
                     m_SkyMark = ii;
-                    // Set to Nothing so the sky effect waits for Run to call Play on it when
+                    // Set to Manual so the sky effect waits for Run to call Play on it when
                     // everything is sealed.
-                    ii.PlayOn = InteractablePlayOn.Nothing;
+                    ii.PlayOn = InteractablePlayOn.Manual;
                 }
             m_D = d;
             m_Player = Object.FindAnyObjectByType<Character>();
@@ -359,7 +359,7 @@ namespace DorbeBex
             plane.rotation = Quaternion.LookRotation(plane.position - m_Cam.transform.position, m_Cam.transform.up);
             // Each stroke lights up as you carve it, in order; a wrong one wipes the mark.
             var mat = Mats.Glow(Mats.MarkGold, 3f);
-            var strokes = DJMark.Draw(plane, mat, size: 0.24f, lineW: 0.022f);
+            var strokes = DJMark.Draw(plane, mat, height: 0.24f, width: 0.022f);
             foreach (var s in strokes) s.enabled = false;    // the carve, not the answer sheet
             int done = 0;
             bool wrong = false;

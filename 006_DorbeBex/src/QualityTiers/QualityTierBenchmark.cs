@@ -10,6 +10,7 @@ using System;
 using System.Diagnostics;
 using UnityEngine;
 using UnityEngine.Rendering;
+using Debug = UnityEngine.Debug;
 
 namespace QualityTiers
 {

@@ -143,6 +143,12 @@ namespace UnityEngine
             return list.ToArray();
         }
 
+        public void GetComponents<T>(List<T> results)
+        {
+            results.Clear();
+            CollectSelf(typeof(T), results);
+        }
+
         internal void CollectSelf<T>(Type type, List<T> into)
         {
             foreach (Component c in m_Components)

@@ -118,6 +118,9 @@ namespace UnityEngine
             return null;
         }
 
+        public static T[] FindObjectsByType<T>(FindObjectsInactive findObjectsInactive) where T : Object =>
+            EngineLoop.FindObjects<T>(findObjectsInactive == FindObjectsInactive.Include).ToArray();
+
         public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object =>
             EngineLoop.FindObjects<T>(false).ToArray();
 

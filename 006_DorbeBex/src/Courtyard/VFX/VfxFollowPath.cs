@@ -1034,9 +1034,9 @@ namespace Courtyard.VFX
             int count = m_Waypoints.Count;
             if (count == 0 && m_Destinations.Count == 0) return;
 
-            // At least one entry so PathDef can hold it with no waypoints; disposed by using at
-            // the end of the method.
-            using var worldWaypoints = new NativeArray<float3>(math.max(count, 1), Allocator.Temp);
+            // At least one entry so PathDef can hold it with no waypoints; disposed at the end of
+            // the method.
+            var worldWaypoints = new NativeArray<float3>(math.max(count, 1), Allocator.Temp);
             for (int j = 0; j < count; j++) worldWaypoints[j] = transform.TransformPoint(m_Waypoints[j]);
 
             Gizmos.color = Color.yellow;
@@ -1059,6 +1059,7 @@ namespace Courtyard.VFX
             foreach (var follower in m_Followers)
                 if (follower != null && follower.Target != null)
                     DrawPathsFrom(follower.Target.position, worldWaypoints, count);
+            worldWaypoints.Dispose();
         }
 
         /// <summary>
