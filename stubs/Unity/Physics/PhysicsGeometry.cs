@@ -175,6 +175,9 @@ namespace UnityEngine
         /// <summary>Overlap deeper than this counts as overlapping (metres); shallower is touching.</summary>
         internal const double k_Tolerance = 1e-5;
 
+        /// <summary>A sweep counts as touching once the gap is this small (lets thin and flat boxes be hit).</summary>
+        const double k_Contact = 1e-7;
+
         const double k_RootTolerance = 1e-7;
         const double k_GoldenRatio = 0.6180339887498949;
 
@@ -632,7 +635,7 @@ namespace UnityEngine
             double f0 = Gap(mover, PhysicsVec.Zero, target, out _, out _);
             if (isRay)
             {
-                if (f0 <= 1e-9)
+                if (f0 <= k_Contact)
                 {
                     return false;
                 }
@@ -645,7 +648,7 @@ namespace UnityEngine
                 hit.Normal = -direction;
                 return true;
             }
-            else if (f0 <= 0.0)
+            else if (f0 <= k_Contact)
             {
                 // Touching: a hit at distance 0 only when the move goes further in.
                 double probe = Math.Min(maxDistance, 1e-4);
@@ -665,11 +668,11 @@ namespace UnityEngine
             // The gap along the path is convex and changes at most as fast as the shape moves.
             double hi = -1.0;
             double fEnd = Gap(mover, direction * maxDistance, target, out _, out _);
-            if (fEnd <= 0.0)
+            if (fEnd <= k_Contact)
             {
                 hi = maxDistance;
             }
-            else if (f0 - maxDistance < 0.0 && fEnd - maxDistance < 0.0)
+            else if (f0 - maxDistance < k_Contact && fEnd - maxDistance < k_Contact)
             {
                 double a = 0.0;
                 double b = maxDistance;
@@ -679,17 +682,17 @@ namespace UnityEngine
                 double f2 = Gap(mover, direction * x2, target, out _, out _);
                 for (int iteration = 0; iteration < 200; iteration++)
                 {
-                    if (f1 <= 0.0)
+                    if (f1 <= k_Contact)
                     {
                         hi = x1;
                         break;
                     }
-                    if (f2 <= 0.0)
+                    if (f2 <= k_Contact)
                     {
                         hi = x2;
                         break;
                     }
-                    if (Math.Min(f1, f2) - (b - a) > 0.0 || b - a < 1e-10)
+                    if (Math.Min(f1, f2) - (b - a) > k_Contact || b - a < 1e-10)
                     {
                         break;
                     }
@@ -720,7 +723,7 @@ namespace UnityEngine
             for (int iteration = 0; iteration < 100 && hi - lo > k_RootTolerance; iteration++)
             {
                 double mid = 0.5 * (lo + hi);
-                if (Gap(mover, direction * mid, target, out _, out _) <= 0.0)
+                if (Gap(mover, direction * mid, target, out _, out _) <= k_Contact)
                 {
                     hi = mid;
                 }
