@@ -22,7 +22,7 @@ namespace Player
             var shutter = canvas.AddComponent<BouncePainterShutter>();
             canvas.AddComponent<PhotonicBounceEmitter>();
             PhotonicPrompt("CanvasPrompt", new Vector3(0f, 1f, -3.5f), "Slide canvas", canvas.transform).OnPressed.AddListener(shutter.Interact);
-            PhotonicPrompt("WalkwayPrompt", new Vector3(0f, 1f, -10f), "Shift canvas hue", canvas.transform).OnPressed.AddListener(shutter.SwapComplementary);
+            PhotonicPrompt("WalkwayPrompt", new Vector3(0f, 1f, -10f), "Shift canvas hue", null).OnPressed.AddListener(shutter.SwapComplementary);
 
             SpectralGeometry amber = PhotonicBridge("AmberBridge", -7f, new Color(1f, 0.48f, 0.08f, 1f), shutter);
             SpectralGeometry cyan = PhotonicBridge("CyanBridge", -13f, new Color(0.08f, 0.82f, 1f, 1f), shutter);
