@@ -658,7 +658,11 @@ namespace UnityEngine
                         continue;
                     }
                     mb.m_Started = true;
-                    Call(mb, "Start");
+                    // A Start that returns IEnumerator runs as a coroutine, as in Unity.
+                    if (Call(mb, "Start") is IEnumerator routine)
+                    {
+                        mb.StartCoroutine(routine);
+                    }
                 }
             }
         }
