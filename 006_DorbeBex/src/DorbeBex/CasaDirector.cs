@@ -2212,13 +2212,14 @@ namespace DorbeBex
                             }
                             else m_Customer.React(Reaction.Nod);
                         }
-                        if (reply == null) continue;
+                        if (reply == null) { yield return null; continue; }
                         if (done())
                         {
                             yield return Line(c, reply, 2.2f);
                             continue;
                         }
                         SayNow(c, reply);
+                        yield return null;
                         continue;
                     }
 
@@ -2237,6 +2238,7 @@ namespace DorbeBex
                         }
                         // Any lie call resets the patience clock's turn.
                         tick = 0f;
+                        yield return null;
                         continue;
                     }
 
