@@ -792,6 +792,7 @@ namespace UnityEngine
                 if (pair.Key is Component from)
                 {
                     CopyFields(from, pair.Value, map);
+                    (pair.Value as ISerializationCallbackReceiver)?.OnAfterDeserialize();
                 }
             }
             Transform rt = root.m_Transform;
@@ -878,6 +879,26 @@ namespace UnityEngine
             return (f.IsPublic && !f.IsInitOnly) || f.IsDefined(typeof(SerializeField), false) || f.IsDefined(typeof(SerializeReference), false);
         }
 
+        static readonly Dictionary<Type, bool> s_HoldsReferences = new Dictionary<Type, bool>();
+
+        static bool HoldsReferences(Type type)
+        {
+            if (!s_HoldsReferences.TryGetValue(type, out bool holds))
+            {
+                foreach (FieldInfo f in type.GetFields(k_AnyInstance))
+                {
+                    Type ft = f.FieldType;
+                    if (!ft.IsPrimitive && !ft.IsEnum && ft != typeof(string) && (!ft.IsValueType || (ft != type && HoldsReferences(ft))))
+                    {
+                        holds = true;
+                        break;
+                    }
+                }
+                s_HoldsReferences[type] = holds;
+            }
+            return holds;
+        }
+
         static void CopyFields(object from, object to, Dictionary<object, object> map)
         {
             for (Type t = from.GetType(); t != null && t != typeof(object); t = t.BaseType)
@@ -907,9 +928,21 @@ namespace UnityEngine
                 return map.TryGetValue(obj, out object mapped) ? mapped : obj;
             }
             Type type = value.GetType();
-            if (type.IsPrimitive || type.IsEnum || value is string || type.IsValueType || value is Delegate)
+            if (type.IsPrimitive || type.IsEnum || value is string || value is Delegate)
             {
                 return value;
+            }
+            if (type.IsValueType)
+            {
+                // A struct copies by value, but what it holds (an InputActionProperty's action)
+                // belongs to the copy too.
+                if (!HoldsReferences(type))
+                {
+                    return value;
+                }
+                object boxed = System.Runtime.CompilerServices.RuntimeHelpers.GetObjectValue(value);
+                CopyFields(value, boxed, map);
+                return boxed;
             }
             if (map.TryGetValue(value, out object done))
             {
