@@ -76,6 +76,7 @@ namespace UnityEngine.UI
         float m_MinWidth = -1f;
         float m_PreferredWidth = -1f;
         float m_PreferredHeight = -1f;
+        float m_FlexibleWidth = -1f;
 
         public virtual bool ignoreLayout
         {
@@ -99,6 +100,12 @@ namespace UnityEngine.UI
         {
             get => m_PreferredHeight;
             set => m_PreferredHeight = value;
+        }
+
+        public virtual float flexibleWidth
+        {
+            get => m_FlexibleWidth;
+            set => m_FlexibleWidth = value;
         }
     }
 
