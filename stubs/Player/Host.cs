@@ -33,6 +33,7 @@ namespace Player
             {
                 Resources.AddRoot(dir);
             }
+            QualitySettings.ReadNames(Path.Combine(FindProjectRoot() ?? ".", "ProjectSettings", "QualityLevels.txt"));
             InputTesting.EnsureDevices(options.Input.Contains("<Gamepad>"), options.Input.Contains("<Touchscreen>"));
             foreach (RuntimeInitializeLoadType phase in k_BeforeScene)
             {
@@ -149,7 +150,7 @@ namespace Player
             return Convert.ChangeType(text, type, CultureInfo.InvariantCulture);
         }
 
-        /// <summary>The texts the screen shows, the main camera, and each active root object.</summary>
+        /// <summary>The texts the screen shows, the main camera, and each active root object (a light's rotation and intensity too).</summary>
         public static void PrintScreen(int frame)
         {
             Console.WriteLine("--- screen at frame " + frame + " ---");
@@ -166,7 +167,9 @@ namespace Player
             {
                 if (go.transform.parent == null && go.activeInHierarchy)
                 {
-                    Console.WriteLine("object " + go.name + " " + Format(go.transform.position));
+                    Light light = go.GetComponent<Light>();
+                    Console.WriteLine("object " + go.name + " " + Format(go.transform.position) + (light == null ? "" :
+                        " rotation " + Format(go.transform.eulerAngles) + " intensity " + light.intensity.ToString("0.00", CultureInfo.InvariantCulture)));
                 }
             }
         }

@@ -53,6 +53,7 @@ namespace Player
             var rigComponent = rig.AddComponent<FirstPersonCameraRig>();
             Set(rigComponent, "m_PitchTransform", pitch.transform);
             Set(player.GetComponent<PlayerInputSource>(), "m_YawSource", rig.transform);
+            CourtyardSky();
         }
     }
 }

@@ -1,11 +1,15 @@
 // Stand-in for UnityEngine.QualitySettings (Unity engine settings): plain quality levels. The names come from the
-// project's settings (the host calls SetNames); until then Low, Medium and High, starting at the highest.
+// project's settings file, one level a line, lowest first (the host calls ReadNames); the current level starts at the
+// last (highest) one. Until a file is read there is one level, "Default".
+using System.IO;
+using System.Linq;
+
 namespace UnityEngine
 {
     public sealed class QualitySettings : Object
     {
-        internal static string[] s_Names = { "Low", "Medium", "High" };
-        static int s_Level = 2;
+        internal static string[] s_Names = { "Default" };
+        static int s_Level;
 
         QualitySettings()
         {
@@ -25,10 +29,13 @@ namespace UnityEngine
             s_Level = index;
         }
 
-        // For the host: the project's level names; the current level becomes the last (highest) one.
-        internal static void SetNames(string[] names)
+        // For the host: reads the project's level names from the file; a missing or empty file leaves one "Default" level.
+        internal static void ReadNames(string file)
         {
-            s_Names = names != null && names.Length > 0 ? (string[])names.Clone() : new[] { "Default" };
+            string[] names = File.Exists(file)
+                ? File.ReadAllLines(file).Select(line => line.Trim()).Where(line => line.Length > 0).ToArray()
+                : new string[0];
+            s_Names = names.Length > 0 ? names : new[] { "Default" };
             s_Level = s_Names.Length - 1;
         }
     }

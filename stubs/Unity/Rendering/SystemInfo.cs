@@ -1,5 +1,6 @@
-// Stand-in for UnityEngine.SystemInfo (Unity engine device info): a plain Linux desktop with a software OpenGL
-// renderer (the stand-in draws nothing). The values are fields the host or tests may change.
+// Stand-in for UnityEngine.SystemInfo (Unity engine device info): a plain Linux desktop whose OpenGL device has a
+// neutral name that names no known GPU, so the project's own rules and benchmark decide about it. The values are
+// fields the host or tests may change.
 using UnityEngine.Rendering;
 
 namespace UnityEngine
@@ -7,9 +8,9 @@ namespace UnityEngine
     public sealed class SystemInfo
     {
         internal static string s_DeviceModel = "Linux Desktop";
-        internal static string s_GraphicsDeviceName = "llvmpipe (LLVM 15.0.7, 256 bits)";
+        internal static string s_GraphicsDeviceName = "Stand-in OpenGL Renderer";
         internal static GraphicsDeviceType s_GraphicsDeviceType = GraphicsDeviceType.OpenGLCore;
-        internal static string s_GraphicsDeviceVersion = "OpenGL 4.5 (Core Profile) Mesa 23.2.1";
+        internal static string s_GraphicsDeviceVersion = "OpenGL 4.5 (Core Profile)";
         internal static string s_OperatingSystem = "Linux 6.1 64bit";
         internal static string s_ProcessorType = "x86-64 processor";
         internal static int s_SystemMemorySize = 16384;
