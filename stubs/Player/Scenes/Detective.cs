@@ -19,16 +19,11 @@ namespace Player
         {
             Courtyard();
 
-            // The sun. Another scene part may bring its own; this one is named Sun too.
-            var sunGo = new GameObject("Sun");
-            sunGo.transform.position = new Vector3(6f, 10f, 0f);
-            var light = sunGo.AddComponent<Light>();
-            light.type = LightType.Directional;
-            var sky = sunGo.AddComponent<SkyLightController>();
-            Set(sky, "_directionalLight", light);
+            // DetectiveSun hangs on the Courtyard's Sun.
+            var sunGo = GameObject.Find("Sun");
             var sun = sunGo.AddComponent<DetectiveSun>();
-            Set(sun, "m_SkyLightController", sky);
-            Set(sun, "m_SunLight", light);
+            Set(sun, "m_SkyLightController", sunGo.GetComponent<SkyLightController>());
+            Set(sun, "m_SunLight", sunGo.GetComponent<Light>());
 
             var start = new GameObject("DetectiveStart");
             start.transform.SetPositionAndRotation(new Vector3(0f, 0f, -3f), Quaternion.Euler(0f, 180f, 0f));
