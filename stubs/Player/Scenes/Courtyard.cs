@@ -54,6 +54,7 @@ namespace Player
             Set(rigComponent, "m_PitchTransform", pitch.transform);
             Set(player.GetComponent<PlayerInputSource>(), "m_YawSource", rig.transform);
             CourtyardInteraction();
+            CourtyardSky();
         }
     }
 }
