@@ -44,6 +44,9 @@ namespace DorbeBex
         GameObject m_Sigil;
         Material m_SigilMat;
         float m_SigilAlpha;
+        /// <summary>Whether the last call asked the sigil out, and the frame it came in.</summary>
+        bool m_SigilOut;
+        int m_SigilAskedAt;
         LineRenderer[] m_SigilLines;
         float[] m_SigilWidths;
 
@@ -183,6 +186,8 @@ namespace DorbeBex
             // Moves at 2.5 per second, so a full fade between 0 and 1 takes 0.4 s. A sealed item
             // always fades out, whatever the exposure.
             m_SigilAlpha = Mathf.MoveTowards(m_SigilAlpha, Sealed ? 0f : exposure, Time.deltaTime * 2.5f);
+            m_SigilOut = Sealed || exposure <= 0f;
+            m_SigilAskedAt = Time.frameCount;
             for (int i = 0; i < m_SigilLines.Length; i++)
                 m_SigilLines[i].widthMultiplier = m_SigilWidths[i] * m_SigilAlpha;
             // Below .01 the sigil object is switched off entirely rather than drawn with near-zero
@@ -191,5 +196,14 @@ namespace DorbeBex
         }
 
         public float SigilAlpha => m_SigilAlpha;
+
+        /// <summary>
+        /// Sealing and the dawn clean-up ask the sigil out only once, so a sigil whose last call
+        /// asked it out, and which no caller is easing any more, goes on fading here.
+        /// </summary>
+        void Update()
+        {
+            if (m_SigilOut && m_SigilAlpha > 0f && Time.frameCount - m_SigilAskedAt > 1) SetLampExposure(0f);
+        }
     }
 }
