@@ -150,7 +150,7 @@ namespace Player
             return Convert.ChangeType(text, type, CultureInfo.InvariantCulture);
         }
 
-        /// <summary>The texts the screen shows, the main camera, and each active root object (a light's rotation and intensity too).</summary>
+        /// <summary>The texts the screen shows, the main camera, and each active root object (its rotation when turned, a light's intensity too).</summary>
         public static void PrintScreen(int frame)
         {
             Console.WriteLine("--- screen at frame " + frame + " ---");
@@ -168,8 +168,10 @@ namespace Player
                 if (go.transform.parent == null && go.activeInHierarchy)
                 {
                     Light light = go.GetComponent<Light>();
-                    Console.WriteLine("object " + go.name + " " + Format(go.transform.position) + (light == null ? "" :
-                        " rotation " + Format(go.transform.eulerAngles) + " intensity " + light.intensity.ToString("0.00", CultureInfo.InvariantCulture)));
+                    bool turned = light != null || go.transform.rotation != Quaternion.identity;
+                    Console.WriteLine("object " + go.name + " " + Format(go.transform.position)
+                        + (turned ? " rotation " + Format(go.transform.eulerAngles) : "")
+                        + (light == null ? "" : " intensity " + light.intensity.ToString("0.00", CultureInfo.InvariantCulture)));
                 }
             }
         }

@@ -1,6 +1,6 @@
 /*
  * Reads the shadow on the sheet. The sheet is rendered through its own orthographic camera into a
- * small private render texture, and AsyncGPUReadback pulls the texels back, as the photonic surface
+ * small render texture, and AsyncGPUReadback pulls the texels back, as the photonic surface
  * sensor does. Each completed read becomes a luminance per texel and bumps Reads. CaptureBaseline
  * keeps the lit, empty sheet; a texel is in shadow when it reads well below its baseline. From that
  * mask come Coverage (the shadowed share of the sheet), EdgeShadow (the shadowed share of its
@@ -88,22 +88,24 @@ namespace Game.ShadowCourt
         }
 
         /// <summary>
-        /// The share of your shadow that falls where the riddle's shadow fell; 0 with no riddle set
-        /// or no shadow on the sheet.
+        /// The share of your shadow that falls where the riddle's shadow fell; a shadow smaller than
+        /// the riddle's counts against the riddle's size instead, so one piece of the answer in place
+        /// is not the whole answer. 0 with no riddle set or no shadow on the sheet.
         /// </summary>
         public float Match
         {
             get
             {
                 if (!m_HasTarget || m_Luma == null) return 0f;
-                int mine = 0, inside = 0;
+                int mine = 0, inside = 0, target = 0;
                 for (int i = 0; i < m_Luma.Length; i++)
                 {
+                    if (m_TargetMask[i]) target++;
                     if (!InShadow(i)) continue;
                     mine++;
                     if (m_TargetMask[i]) inside++;
                 }
-                return mine == 0 ? 0f : inside / (float)mine;
+                return mine == 0 ? 0f : inside / (float)Mathf.Max(mine, target);
             }
         }
 
@@ -206,8 +208,10 @@ namespace Game.ShadowCourt
                 m_Camera = go.AddComponent<Camera>();
                 m_Camera.orthographic = true;
                 m_Camera.orthographicSize = m_HalfHeight;
-                m_Camera.nearClipPlane = 0.05f;
-                m_Camera.farClipPlane = 4f;
+                // Only the sheet itself lies between the clip planes, so the props hanging in
+                // the beam between the camera and the sheet are not read as the sheet.
+                m_Camera.nearClipPlane = 1.9f;
+                m_Camera.farClipPlane = 2.1f;
             }
             m_Camera.aspect = 1f;
             m_Camera.clearFlags = CameraClearFlags.SolidColor;
