@@ -14,7 +14,7 @@ namespace Player
 
         public InputScript(string script)
         {
-            foreach (string raw in (script ?? string.Empty).Split(';', StringSplitOptions.RemoveEmptyEntries))
+            foreach (string raw in (script ?? string.Empty).Split(';', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
             {
                 string item = raw.Trim();
                 int space = item.IndexOf(' ');
