@@ -48,7 +48,6 @@ namespace UnityEngine
     {
         None = 0,
         Locked = 1,
-        Confined = 2
     }
 
     public static class Cursor

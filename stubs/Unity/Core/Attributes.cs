@@ -25,19 +25,6 @@ namespace UnityEngine
         {
             m_Type0 = requiredComponent;
         }
-
-        public RequireComponent(Type requiredComponent, Type requiredComponent2)
-        {
-            m_Type0 = requiredComponent;
-            m_Type1 = requiredComponent2;
-        }
-
-        public RequireComponent(Type requiredComponent, Type requiredComponent2, Type requiredComponent3)
-        {
-            m_Type0 = requiredComponent;
-            m_Type1 = requiredComponent2;
-            m_Type2 = requiredComponent3;
-        }
     }
 
     [AttributeUsage(AttributeTargets.Class)]
@@ -48,7 +35,7 @@ namespace UnityEngine
             this.order = order;
         }
 
-        public int order { get; }
+        internal int order { get; }
     }
 
     public enum RuntimeInitializeLoadType
@@ -63,7 +50,7 @@ namespace UnityEngine
     [AttributeUsage(AttributeTargets.Method)]
     public sealed class RuntimeInitializeOnLoadMethodAttribute : Attribute
     {
-        public RuntimeInitializeOnLoadMethodAttribute()
+        internal RuntimeInitializeOnLoadMethodAttribute()
         {
             loadType = RuntimeInitializeLoadType.AfterSceneLoad;
         }
@@ -73,7 +60,7 @@ namespace UnityEngine
             this.loadType = loadType;
         }
 
-        public RuntimeInitializeLoadType loadType { get; }
+        internal RuntimeInitializeLoadType loadType { get; }
     }
 
     public abstract class PropertyAttribute : Attribute

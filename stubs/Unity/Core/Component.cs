@@ -21,21 +21,13 @@ namespace UnityEngine
             set => m_GameObject.tag = value;
         }
 
-        public bool CompareTag(string tag) => m_GameObject.CompareTag(tag);
+        internal bool CompareTag(string tag) => m_GameObject.CompareTag(tag);
 
         public T GetComponent<T>() => m_GameObject.GetComponent<T>();
-
-        public Component GetComponent(Type type) => m_GameObject.GetComponent(type);
 
         public bool TryGetComponent<T>(out T component) => m_GameObject.TryGetComponent(out component);
 
         public T[] GetComponents<T>() => m_GameObject.GetComponents<T>();
-
-        public void GetComponents<T>(List<T> results)
-        {
-            results.Clear();
-            m_GameObject.CollectSelf(typeof(T), results);
-        }
 
         public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
 
@@ -80,8 +72,6 @@ namespace UnityEngine
             return default;
         }
 
-        public T[] GetComponentsInParent<T>() => GetComponentsInParent<T>(false);
-
         public T[] GetComponentsInParent<T>(bool includeInactive)
         {
             var list = new List<T>();
@@ -94,10 +84,6 @@ namespace UnityEngine
             }
             return list.ToArray();
         }
-
-        public void SendMessage(string methodName) => EngineLoop.SendMessage(m_GameObject, methodName, null, false);
-
-        public void SendMessage(string methodName, object value) => EngineLoop.SendMessage(m_GameObject, methodName, value, false);
 
         public void SendMessage(string methodName, object value, SendMessageOptions options) =>
             EngineLoop.SendMessage(m_GameObject, methodName, value, options == SendMessageOptions.RequireReceiver);

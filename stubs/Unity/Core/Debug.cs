@@ -18,7 +18,7 @@ namespace UnityEngine
 
         public static void LogWarning(object message, Object context) => Write("warning: ", message);
 
-        public static void LogError(object message) => Write("error: ", message);
+        internal static void LogError(object message) => Write("error: ", message);
 
         public static void LogError(object message, Object context) => Write("error: ", message);
 

@@ -13,7 +13,7 @@ namespace UnityEngine
         string m_Tag = "Untagged";
         int m_Layer;
 
-        public GameObject() : this("New Game Object")
+        internal GameObject() : this("New Game Object")
         {
         }
 
@@ -34,8 +34,6 @@ namespace UnityEngine
         }
 
         public Transform transform => m_Transform;
-
-        public GameObject gameObject => this;
 
         public bool activeSelf => m_ActiveSelf;
 
@@ -58,13 +56,13 @@ namespace UnityEngine
             set => m_Layer = value;
         }
 
-        public string tag
+        internal string tag
         {
             get => m_Tag;
             set => m_Tag = value ?? "Untagged";
         }
 
-        public bool CompareTag(string tag) => m_Tag == tag;
+        internal bool CompareTag(string tag) => m_Tag == tag;
 
         public void SetActive(bool value)
         {
@@ -83,7 +81,7 @@ namespace UnityEngine
 
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
 
-        public Component AddComponent(Type componentType)
+        internal Component AddComponent(Type componentType)
         {
             if (typeof(Transform).IsAssignableFrom(componentType))
             {
@@ -118,7 +116,7 @@ namespace UnityEngine
 
         public T GetComponent<T>() => (T)(object)GetComponent(typeof(T));
 
-        public Component GetComponent(Type type)
+        internal Component GetComponent(Type type)
         {
             foreach (Component c in m_Components)
             {
@@ -136,7 +134,7 @@ namespace UnityEngine
             return component != null;
         }
 
-        public T[] GetComponents<T>()
+        internal T[] GetComponents<T>()
         {
             var list = new List<T>();
             CollectSelf(typeof(T), list);
@@ -166,18 +164,9 @@ namespace UnityEngine
 
         public T GetComponentInParent<T>() => m_Transform.GetComponentInParent<T>();
 
-        public T GetComponentInParent<T>(bool includeInactive) => m_Transform.GetComponentInParent<T>(includeInactive);
-
         public T[] GetComponentsInChildren<T>() => m_Transform.GetComponentsInChildren<T>(false);
 
         public T[] GetComponentsInChildren<T>(bool includeInactive) => m_Transform.GetComponentsInChildren<T>(includeInactive);
-
-        public void SendMessage(string methodName) => EngineLoop.SendMessage(this, methodName, null, false);
-
-        public void SendMessage(string methodName, object value) => EngineLoop.SendMessage(this, methodName, value, false);
-
-        public void SendMessage(string methodName, object value, SendMessageOptions options) =>
-            EngineLoop.SendMessage(this, methodName, value, options == SendMessageOptions.RequireReceiver);
 
         public void SendMessage(string methodName, SendMessageOptions options) =>
             EngineLoop.SendMessage(this, methodName, null, options == SendMessageOptions.RequireReceiver);

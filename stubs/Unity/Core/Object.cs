@@ -7,12 +7,6 @@ namespace UnityEngine
     [Flags]
     public enum HideFlags
     {
-        None = 0,
-        HideInHierarchy = 1,
-        HideInInspector = 2,
-        DontSaveInEditor = 4,
-        NotEditable = 8,
-        DontSaveInBuild = 16,
         DontUnloadUnusedAsset = 32,
         DontSave = 52,
         HideAndDontSave = 61
@@ -27,7 +21,6 @@ namespace UnityEngine
     public enum FindObjectsSortMode
     {
         None = 0,
-        InstanceID = 1
     }
 
     public partial class Object
@@ -38,7 +31,7 @@ namespace UnityEngine
         internal bool m_Destroyed;
         string m_Name = string.Empty;
 
-        public Object()
+        internal Object()
         {
             m_InstanceId = s_NextInstanceId++;
         }
@@ -61,7 +54,7 @@ namespace UnityEngine
 
         public HideFlags hideFlags { get; set; }
 
-        public int GetInstanceID() => m_InstanceId;
+        internal int GetInstanceID() => m_InstanceId;
 
         public override string ToString() => m_Name + " (" + GetType().FullName + ")";
 
@@ -91,17 +84,6 @@ namespace UnityEngine
         public static void Destroy(Object obj, float t) => EngineLoop.Destroy(obj, t);
 
         public static void DestroyImmediate(Object obj) => EngineLoop.DestroyNow(obj);
-
-        public static void DestroyImmediate(Object obj, bool allowDestroyingAssets) => EngineLoop.DestroyNow(obj);
-
-        public static void DontDestroyOnLoad(Object target)
-        {
-            GameObject go = target as GameObject ?? (target as Component)?.gameObject;
-            if (go != null)
-            {
-                go.transform.root.gameObject.m_DontDestroyOnLoad = true;
-            }
-        }
 
         public static T Instantiate<T>(T original) where T : Object => (T)EngineLoop.Clone(original, null);
 
