@@ -21,7 +21,7 @@ namespace UnityEngine
             m_OutTangent = 0f;
         }
 
-        public Keyframe(float time, float value, float inTangent, float outTangent)
+        internal Keyframe(float time, float value, float inTangent, float outTangent)
         {
             m_Time = time;
             m_Value = value;
@@ -29,25 +29,25 @@ namespace UnityEngine
             m_OutTangent = outTangent;
         }
 
-        public float time
+        internal float time
         {
             get => m_Time;
             set => m_Time = value;
         }
 
-        public float value
+        internal float value
         {
             get => m_Value;
             set => m_Value = value;
         }
 
-        public float inTangent
+        internal float inTangent
         {
             get => m_InTangent;
             set => m_InTangent = value;
         }
 
-        public float outTangent
+        internal float outTangent
         {
             get => m_OutTangent;
             set => m_OutTangent = value;
@@ -59,7 +59,7 @@ namespace UnityEngine
     {
         [SerializeField] private List<Keyframe> m_Curve = new List<Keyframe>();
 
-        public AnimationCurve()
+        internal AnimationCurve()
         {
         }
 
@@ -68,7 +68,7 @@ namespace UnityEngine
             this.keys = keys;
         }
 
-        public Keyframe[] keys
+        internal Keyframe[] keys
         {
             get => m_Curve.ToArray();
             set
@@ -79,38 +79,6 @@ namespace UnityEngine
         }
 
         public int length => m_Curve.Count;
-
-        public Keyframe this[int index] => m_Curve[index];
-
-        public int AddKey(float time, float value)
-        {
-            return AddKey(new Keyframe(time, value));
-        }
-
-        public int AddKey(Keyframe key)
-        {
-            for (int i = 0; i < m_Curve.Count; i++)
-            {
-                if (m_Curve[i].time == key.time)
-                {
-                    return -1;
-                }
-            }
-            m_Curve.Add(key);
-            SortKeys();
-            return m_Curve.IndexOf(key);
-        }
-
-        public void MoveKey(int index, Keyframe key)
-        {
-            m_Curve[index] = key;
-            SortKeys();
-        }
-
-        public void RemoveKey(int index)
-        {
-            m_Curve.RemoveAt(index);
-        }
 
         public float Evaluate(float time)
         {

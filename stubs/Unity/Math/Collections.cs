@@ -11,15 +11,11 @@ namespace Unity.Collections
         Invalid = 0,
         None = 1,
         Temp = 2,
-        TempJob = 3,
         Persistent = 4,
-        AudioKernel = 5,
-        Domain = 6
     }
 
     public enum NativeArrayOptions
     {
-        UninitializedMemory = 0,
         ClearMemory = 1
     }
 
@@ -52,19 +48,13 @@ namespace Unity.Collections
             m_Allocator = allocator;
         }
 
-        public NativeArray(T[] array, Allocator allocator)
+        internal NativeArray(T[] array, Allocator allocator)
         {
             if (array == null)
             {
                 throw new ArgumentNullException(nameof(array));
             }
             m_Array = (T[])array.Clone();
-            m_Allocator = allocator;
-        }
-
-        public NativeArray(NativeArray<T> array, Allocator allocator)
-        {
-            m_Array = array.ToArray();
             m_Allocator = allocator;
         }
 
@@ -76,9 +66,6 @@ namespace Unity.Collections
             result.m_Allocator = allocator;
             return result;
         }
-
-        // Stand-in helper for other engine parts: the managed array behind this native array.
-        internal T[] ManagedArray => m_Array;
 
         public bool IsCreated => m_Array != null;
 
@@ -106,49 +93,6 @@ namespace Unity.Collections
             }
             m_Array = null;
             m_Allocator = Allocator.Invalid;
-        }
-
-        public JobHandle Dispose(JobHandle inputDeps)
-        {
-            inputDeps.Complete();
-            Dispose();
-            return default;
-        }
-
-        public void CopyFrom(T[] array)
-        {
-            CheckCreated();
-            if (array.Length != m_Array.Length)
-            {
-                throw new ArgumentException("source and destination length must be the same");
-            }
-            Array.Copy(array, m_Array, array.Length);
-        }
-
-        public void CopyFrom(NativeArray<T> array)
-        {
-            CopyFrom(array.ManagedArray);
-        }
-
-        public void CopyTo(T[] array)
-        {
-            CheckCreated();
-            if (array.Length != m_Array.Length)
-            {
-                throw new ArgumentException("source and destination length must be the same");
-            }
-            Array.Copy(m_Array, array, m_Array.Length);
-        }
-
-        public void CopyTo(NativeArray<T> array)
-        {
-            CopyTo(array.ManagedArray);
-        }
-
-        public T[] ToArray()
-        {
-            CheckCreated();
-            return (T[])m_Array.Clone();
         }
 
         private void CheckCreated()
@@ -183,16 +127,6 @@ namespace Unity.Collections
         public override int GetHashCode()
         {
             return m_Array == null ? 0 : m_Array.GetHashCode();
-        }
-
-        public static bool operator ==(NativeArray<T> left, NativeArray<T> right)
-        {
-            return left.Equals(right);
-        }
-
-        public static bool operator !=(NativeArray<T> left, NativeArray<T> right)
-        {
-            return !left.Equals(right);
         }
     }
 }

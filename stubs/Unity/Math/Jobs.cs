@@ -14,8 +14,6 @@ namespace Unity.Jobs
         public void Complete()
         {
         }
-
-        public bool IsCompleted => true;
     }
 
     public static class IJobParallelForExtensions

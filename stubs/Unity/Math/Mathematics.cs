@@ -22,25 +22,12 @@ namespace Unity.Mathematics
             this.z = z;
         }
 
-        public float3(float v)
-        {
-            x = v;
-            y = v;
-            z = v;
-        }
-
         public static float3 operator +(float3 a, float3 b) => new float3(a.x + b.x, a.y + b.y, a.z + b.z);
         public static float3 operator -(float3 a, float3 b) => new float3(a.x - b.x, a.y - b.y, a.z - b.z);
-        public static float3 operator *(float3 a, float3 b) => new float3(a.x * b.x, a.y * b.y, a.z * b.z);
-        public static float3 operator /(float3 a, float3 b) => new float3(a.x / b.x, a.y / b.y, a.z / b.z);
-        public static float3 operator +(float3 a, float b) => new float3(a.x + b, a.y + b, a.z + b);
-        public static float3 operator -(float3 a, float b) => new float3(a.x - b, a.y - b, a.z - b);
         public static float3 operator *(float3 a, float b) => new float3(a.x * b, a.y * b, a.z * b);
         public static float3 operator *(float a, float3 b) => new float3(a * b.x, a * b.y, a * b.z);
         public static float3 operator /(float3 a, float b) => new float3(a.x / b, a.y / b, a.z / b);
-        public static float3 operator -(float3 a) => new float3(-a.x, -a.y, -a.z);
 
-        public static implicit operator float3(float v) => new float3(v);
         public static implicit operator float3(UnityEngine.Vector3 v) => new float3(v.x, v.y, v.z);
         public static implicit operator UnityEngine.Vector3(float3 v) => new UnityEngine.Vector3(v.x, v.y, v.z);
 
@@ -64,8 +51,6 @@ namespace Unity.Mathematics
         public float z;
         public float w;
 
-        public static readonly float4 zero;
-
         public float4(float x, float y, float z, float w)
         {
             this.x = x;
@@ -82,14 +67,6 @@ namespace Unity.Mathematics
             this.w = w;
         }
 
-        public float4(float v)
-        {
-            x = v;
-            y = v;
-            z = v;
-            w = v;
-        }
-
         public float3 xyz
         {
             get => new float3(x, y, z);
@@ -103,16 +80,8 @@ namespace Unity.Mathematics
 
         public static float4 operator +(float4 a, float4 b) => new float4(a.x + b.x, a.y + b.y, a.z + b.z, a.w + b.w);
         public static float4 operator -(float4 a, float4 b) => new float4(a.x - b.x, a.y - b.y, a.z - b.z, a.w - b.w);
-        public static float4 operator *(float4 a, float4 b) => new float4(a.x * b.x, a.y * b.y, a.z * b.z, a.w * b.w);
-        public static float4 operator /(float4 a, float4 b) => new float4(a.x / b.x, a.y / b.y, a.z / b.z, a.w / b.w);
         public static float4 operator *(float4 a, float b) => new float4(a.x * b, a.y * b, a.z * b, a.w * b);
         public static float4 operator *(float a, float4 b) => new float4(a * b.x, a * b.y, a * b.z, a * b.w);
-        public static float4 operator /(float4 a, float b) => new float4(a.x / b, a.y / b, a.z / b, a.w / b);
-        public static float4 operator -(float4 a) => new float4(-a.x, -a.y, -a.z, -a.w);
-
-        public static implicit operator float4(float v) => new float4(v);
-        public static implicit operator float4(UnityEngine.Vector4 v) => new float4(v.x, v.y, v.z, v.w);
-        public static implicit operator UnityEngine.Vector4(float4 v) => new UnityEngine.Vector4(v.x, v.y, v.z, v.w);
 
         public bool Equals(float4 rhs) => x == rhs.x && y == rhs.y && z == rhs.z && w == rhs.w;
         public override bool Equals(object o) => o is float4 v && Equals(v);
@@ -135,30 +104,12 @@ namespace Unity.Mathematics
         public float4 c2;
         public float4 c3;
 
-        public static readonly float4x4 identity = new float4x4(
-            new float4(1f, 0f, 0f, 0f),
-            new float4(0f, 1f, 0f, 0f),
-            new float4(0f, 0f, 1f, 0f),
-            new float4(0f, 0f, 0f, 1f));
-
-        public static readonly float4x4 zero;
-
         public float4x4(float4 c0, float4 c1, float4 c2, float4 c3)
         {
             this.c0 = c0;
             this.c1 = c1;
             this.c2 = c2;
             this.c3 = c3;
-        }
-
-        public static implicit operator float4x4(UnityEngine.Matrix4x4 m)
-        {
-            return new float4x4(m.GetColumn(0), m.GetColumn(1), m.GetColumn(2), m.GetColumn(3));
-        }
-
-        public static implicit operator UnityEngine.Matrix4x4(float4x4 m)
-        {
-            return new UnityEngine.Matrix4x4(m.c0, m.c1, m.c2, m.c3);
         }
 
         public bool Equals(float4x4 rhs) => c0.Equals(rhs.c0) && c1.Equals(rhs.c1) && c2.Equals(rhs.c2) && c3.Equals(rhs.c3);
@@ -176,28 +127,20 @@ namespace Unity.Mathematics
         public static float floor(float x) => (float)Math.Floor(x);
 
         public static float saturate(float x) => clamp(x, 0f, 1f);
-        public static float3 saturate(float3 x) => new float3(saturate(x.x), saturate(x.y), saturate(x.z));
-        public static float4 saturate(float4 x) => new float4(saturate(x.x), saturate(x.y), saturate(x.z), saturate(x.w));
 
-        public static float clamp(float x, float a, float b) => max(a, min(b, x));
+        internal static float clamp(float x, float a, float b) => max(a, min(b, x));
 
         // Unclamped, as in the package: x + s * (y - x).
         public static float lerp(float x, float y, float s) => x + s * (y - x);
-        public static float3 lerp(float3 x, float3 y, float s) => x + s * (y - x);
         public static float4 lerp(float4 x, float4 y, float s) => x + s * (y - x);
 
-        public static float dot(float3 x, float3 y) => x.x * y.x + x.y * y.y + x.z * y.z;
-        public static float length(float3 x) => (float)Math.Sqrt(dot(x, x));
+        internal static float dot(float3 x, float3 y) => x.x * y.x + x.y * y.y + x.z * y.z;
+        internal static float length(float3 x) => (float)Math.Sqrt(dot(x, x));
         public static float distance(float3 x, float3 y) => length(y - x);
 
         public static float4 mul(float4x4 a, float4 b)
         {
             return a.c0 * b.x + a.c1 * b.y + a.c2 * b.z + a.c3 * b.w;
-        }
-
-        public static float4x4 mul(float4x4 a, float4x4 b)
-        {
-            return new float4x4(mul(a, b.c0), mul(a, b.c1), mul(a, b.c2), mul(a, b.c3));
         }
     }
 }

@@ -24,7 +24,7 @@ namespace UnityEngine
         public float m23;
         public float m33;
 
-        public Matrix4x4(Vector4 column0, Vector4 column1, Vector4 column2, Vector4 column3)
+        internal Matrix4x4(Vector4 column0, Vector4 column1, Vector4 column2, Vector4 column3)
         {
             m00 = column0.x; m10 = column0.y; m20 = column0.z; m30 = column0.w;
             m01 = column1.x; m11 = column1.y; m21 = column1.z; m31 = column1.w;
@@ -32,13 +32,13 @@ namespace UnityEngine
             m03 = column3.x; m13 = column3.y; m23 = column3.z; m33 = column3.w;
         }
 
-        public float this[int row, int column]
+        internal float this[int row, int column]
         {
             get => this[row + column * 4];
             set => this[row + column * 4] = value;
         }
 
-        public float this[int index]
+        internal float this[int index]
         {
             get
             {
@@ -88,33 +88,13 @@ namespace UnityEngine
             }
         }
 
-        public static Matrix4x4 zero => new Matrix4x4();
+        internal static Matrix4x4 zero => new Matrix4x4();
 
         public static Matrix4x4 identity => new Matrix4x4(
             new Vector4(1f, 0f, 0f, 0f),
             new Vector4(0f, 1f, 0f, 0f),
             new Vector4(0f, 0f, 1f, 0f),
             new Vector4(0f, 0f, 0f, 1f));
-
-        public bool isIdentity => this.Equals(identity);
-
-        public Matrix4x4 transpose
-        {
-            get
-            {
-                Matrix4x4 r = new Matrix4x4();
-                for (int row = 0; row < 4; row++)
-                {
-                    for (int col = 0; col < 4; col++)
-                    {
-                        r[row, col] = this[col, row];
-                    }
-                }
-                return r;
-            }
-        }
-
-        public float determinant => (float)Determinant(ToArray(this));
 
         public Matrix4x4 inverse
         {
@@ -154,86 +134,9 @@ namespace UnityEngine
             }
         }
 
-        public Quaternion rotation
-        {
-            get
-            {
-                Vector3 xAxis = new Vector3(m00, m10, m20).normalized;
-                Vector3 yAxis = new Vector3(m01, m11, m21).normalized;
-                Vector3 zAxis = new Vector3(m02, m12, m22).normalized;
-                if (Vector3.Dot(Vector3.Cross(xAxis, yAxis), zAxis) < 0f)
-                {
-                    xAxis = -xAxis;
-                }
-                return Quaternion.FromAxes(xAxis, yAxis, zAxis);
-            }
-        }
-
-        public Vector3 lossyScale
-        {
-            get
-            {
-                float sx = new Vector3(m00, m10, m20).magnitude;
-                float sy = new Vector3(m01, m11, m21).magnitude;
-                float sz = new Vector3(m02, m12, m22).magnitude;
-                if (determinant < 0f)
-                {
-                    sx = -sx;
-                }
-                return new Vector3(sx, sy, sz);
-            }
-        }
-
         public Vector4 GetColumn(int index)
         {
             return new Vector4(this[0, index], this[1, index], this[2, index], this[3, index]);
-        }
-
-        public Vector4 GetRow(int index)
-        {
-            return new Vector4(this[index, 0], this[index, 1], this[index, 2], this[index, 3]);
-        }
-
-        public void SetColumn(int index, Vector4 column)
-        {
-            this[0, index] = column.x;
-            this[1, index] = column.y;
-            this[2, index] = column.z;
-            this[3, index] = column.w;
-        }
-
-        public void SetRow(int index, Vector4 row)
-        {
-            this[index, 0] = row.x;
-            this[index, 1] = row.y;
-            this[index, 2] = row.z;
-            this[index, 3] = row.w;
-        }
-
-        public Vector3 GetPosition()
-        {
-            return new Vector3(m03, m13, m23);
-        }
-
-        public void SetTRS(Vector3 pos, Quaternion q, Vector3 s)
-        {
-            this = TRS(pos, q, s);
-        }
-
-        public Vector3 MultiplyPoint(Vector3 point)
-        {
-            float x = m00 * point.x + m01 * point.y + m02 * point.z + m03;
-            float y = m10 * point.x + m11 * point.y + m12 * point.z + m13;
-            float z = m20 * point.x + m21 * point.y + m22 * point.z + m23;
-            float w = m30 * point.x + m31 * point.y + m32 * point.z + m33;
-            if (w != 0f)
-            {
-                w = 1f / w;
-                x *= w;
-                y *= w;
-                z *= w;
-            }
-            return new Vector3(x, y, z);
         }
 
         public Vector3 MultiplyPoint3x4(Vector3 point)
@@ -244,7 +147,7 @@ namespace UnityEngine
                 m20 * point.x + m21 * point.y + m22 * point.z + m23);
         }
 
-        public Vector3 MultiplyVector(Vector3 vector)
+        internal Vector3 MultiplyVector(Vector3 vector)
         {
             return new Vector3(
                 m00 * vector.x + m01 * vector.y + m02 * vector.z,
@@ -252,25 +155,7 @@ namespace UnityEngine
                 m20 * vector.x + m21 * vector.y + m22 * vector.z);
         }
 
-        public static Matrix4x4 Translate(Vector3 vector)
-        {
-            Matrix4x4 m = identity;
-            m.m03 = vector.x;
-            m.m13 = vector.y;
-            m.m23 = vector.z;
-            return m;
-        }
-
-        public static Matrix4x4 Scale(Vector3 vector)
-        {
-            Matrix4x4 m = identity;
-            m.m00 = vector.x;
-            m.m11 = vector.y;
-            m.m22 = vector.z;
-            return m;
-        }
-
-        public static Matrix4x4 Rotate(Quaternion q)
+        internal static Matrix4x4 Rotate(Quaternion q)
         {
             Vector3 xAxis = q * Vector3.right;
             Vector3 yAxis = q * Vector3.up;
@@ -294,31 +179,6 @@ namespace UnityEngine
             return m;
         }
 
-        // Camera-style projection (OpenGL clip space, as Unity's Matrix4x4.Perspective documents).
-        public static Matrix4x4 Perspective(float fov, float aspect, float zNear, float zFar)
-        {
-            float f = 1f / (float)Math.Tan(fov * Mathf.Deg2Rad * 0.5f);
-            Matrix4x4 m = zero;
-            m.m00 = f / aspect;
-            m.m11 = f;
-            m.m22 = (zFar + zNear) / (zNear - zFar);
-            m.m23 = 2f * zFar * zNear / (zNear - zFar);
-            m.m32 = -1f;
-            return m;
-        }
-
-        public static Matrix4x4 Ortho(float left, float right, float bottom, float top, float zNear, float zFar)
-        {
-            Matrix4x4 m = identity;
-            m.m00 = 2f / (right - left);
-            m.m11 = 2f / (top - bottom);
-            m.m22 = -2f / (zFar - zNear);
-            m.m03 = -(right + left) / (right - left);
-            m.m13 = -(top + bottom) / (top - bottom);
-            m.m23 = -(zFar + zNear) / (zFar - zNear);
-            return m;
-        }
-
         public static Matrix4x4 operator *(Matrix4x4 lhs, Matrix4x4 rhs)
         {
             Matrix4x4 r = new Matrix4x4();
@@ -332,26 +192,6 @@ namespace UnityEngine
             return r;
         }
 
-        public static Vector4 operator *(Matrix4x4 lhs, Vector4 vector)
-        {
-            return new Vector4(
-                lhs.m00 * vector.x + lhs.m01 * vector.y + lhs.m02 * vector.z + lhs.m03 * vector.w,
-                lhs.m10 * vector.x + lhs.m11 * vector.y + lhs.m12 * vector.z + lhs.m13 * vector.w,
-                lhs.m20 * vector.x + lhs.m21 * vector.y + lhs.m22 * vector.z + lhs.m23 * vector.w,
-                lhs.m30 * vector.x + lhs.m31 * vector.y + lhs.m32 * vector.z + lhs.m33 * vector.w);
-        }
-
-        public static bool operator ==(Matrix4x4 lhs, Matrix4x4 rhs)
-        {
-            return lhs.GetColumn(0) == rhs.GetColumn(0) && lhs.GetColumn(1) == rhs.GetColumn(1)
-                && lhs.GetColumn(2) == rhs.GetColumn(2) && lhs.GetColumn(3) == rhs.GetColumn(3);
-        }
-
-        public static bool operator !=(Matrix4x4 lhs, Matrix4x4 rhs)
-        {
-            return !(lhs == rhs);
-        }
-
         private static double[] ToArray(Matrix4x4 m)
         {
             double[] a = new double[16];
@@ -360,23 +200,6 @@ namespace UnityEngine
                 a[i] = m[i / 4, i % 4];
             }
             return a;
-        }
-
-        private static double Determinant(double[] a)
-        {
-            double s0 = a[0] * a[5] - a[4] * a[1];
-            double s1 = a[0] * a[6] - a[4] * a[2];
-            double s2 = a[0] * a[7] - a[4] * a[3];
-            double s3 = a[1] * a[6] - a[5] * a[2];
-            double s4 = a[1] * a[7] - a[5] * a[3];
-            double s5 = a[2] * a[7] - a[6] * a[3];
-            double c5 = a[10] * a[15] - a[14] * a[11];
-            double c4 = a[9] * a[15] - a[13] * a[11];
-            double c3 = a[9] * a[14] - a[13] * a[10];
-            double c2 = a[8] * a[15] - a[12] * a[11];
-            double c1 = a[8] * a[14] - a[12] * a[10];
-            double c0 = a[8] * a[13] - a[12] * a[9];
-            return s0 * c5 - s1 * c4 + s2 * c3 + s3 * c2 - s4 * c1 + s5 * c0;
         }
 
         public bool Equals(Matrix4x4 other)
@@ -398,11 +221,6 @@ namespace UnityEngine
         public override string ToString()
         {
             return ToString(null, null);
-        }
-
-        public string ToString(string format)
-        {
-            return ToString(format, null);
         }
 
         public string ToString(string format, IFormatProvider formatProvider)

@@ -7,12 +7,12 @@ namespace Unity.Profiling
     {
         private readonly string m_Name;
 
-        public ProfilerCategory(string categoryName)
+        internal ProfilerCategory(string categoryName)
         {
             m_Name = categoryName;
         }
 
-        public string Name => m_Name ?? string.Empty;
+        internal string Name => m_Name ?? string.Empty;
 
         public static ProfilerCategory Internal => new ProfilerCategory("Internal");
         public static ProfilerCategory Memory => new ProfilerCategory("Memory");

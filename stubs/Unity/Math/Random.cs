@@ -19,7 +19,7 @@ namespace UnityEngine
             EngineLoop.Reset += () => InitState(k_DefaultSeed);
         }
 
-        public static void InitState(int seed)
+        internal static void InitState(int seed)
         {
             // Spread the seed over the four state words with a simple linear congruential step.
             uint s = (uint)seed;

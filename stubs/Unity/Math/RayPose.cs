@@ -26,11 +26,6 @@ namespace UnityEngine
             set => m_Direction = value.normalized;
         }
 
-        public Vector3 GetPoint(float distance)
-        {
-            return m_Origin + m_Direction * distance;
-        }
-
         public override string ToString()
         {
             return "Origin: " + m_Origin + ", Dir: " + m_Direction;
@@ -47,27 +42,6 @@ namespace UnityEngine
         {
             this.position = position;
             this.rotation = rotation;
-        }
-
-        public static Pose identity => new Pose(Vector3.zero, Quaternion.identity);
-
-        public Vector3 forward => rotation * Vector3.forward;
-        public Vector3 right => rotation * Vector3.right;
-        public Vector3 up => rotation * Vector3.up;
-
-        public Pose GetTransformedBy(Pose lhs)
-        {
-            return new Pose(lhs.position + lhs.rotation * position, lhs.rotation * rotation);
-        }
-
-        public static bool operator ==(Pose a, Pose b)
-        {
-            return a.position == b.position && a.rotation == b.rotation;
-        }
-
-        public static bool operator !=(Pose a, Pose b)
-        {
-            return !(a == b);
         }
 
         public bool Equals(Pose other)
