@@ -19,8 +19,6 @@ namespace UnityEngine
     public enum RigidbodyInterpolation
     {
         None = 0,
-        Interpolate = 1,
-        Extrapolate = 2
     }
 
     /// <summary>What a physics query hit: where, facing which way, how far along, and which collider.</summary>
