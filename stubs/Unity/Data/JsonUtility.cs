@@ -45,7 +45,7 @@ namespace UnityEngine
             return ToJson(obj, false);
         }
 
-        public static string ToJson(object obj, bool prettyPrint)
+        internal static string ToJson(object obj, bool prettyPrint)
         {
             if (obj == null)
             {

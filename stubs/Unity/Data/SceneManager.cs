@@ -15,7 +15,7 @@ namespace UnityEngine.SceneManagement
             m_BuildIndex = buildIndex;
         }
 
-        public string name
+        internal string name
         {
             get { return m_Name ?? ""; }
         }
@@ -40,11 +40,6 @@ namespace UnityEngine.SceneManagement
             EngineLoop.RequestSceneLoad(sceneBuildIndex == active.buildIndex
                 ? active.name
                 : sceneBuildIndex.ToString(CultureInfo.InvariantCulture));
-        }
-
-        public static void LoadScene(string sceneName)
-        {
-            EngineLoop.RequestSceneLoad(sceneName);
         }
     }
 }
