@@ -5,7 +5,7 @@ namespace UnityEngine
 {
     public sealed partial class AnimationClip : Object
     {
-        public AnimationClip()
+        internal AnimationClip()
         {
         }
 

@@ -21,7 +21,7 @@ namespace UnityEngine
         readonly List<AnimatorControllerState> m_States = new List<AnimatorControllerState>();
         AnimatorControllerState m_DefaultState;
 
-        protected internal RuntimeAnimatorController()
+        internal RuntimeAnimatorController()
         {
         }
 

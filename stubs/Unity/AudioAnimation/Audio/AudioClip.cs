@@ -70,25 +70,5 @@ namespace UnityEngine
             }
             return true;
         }
-
-        // Reads interleaved samples starting at offsetSamples (per channel), wrapping at the end.
-        public bool GetData(float[] data, int offsetSamples)
-        {
-            if (data == null)
-            {
-                throw new ArgumentNullException(nameof(data));
-            }
-            int total = m_Data.Length;
-            if (total == 0 || offsetSamples < 0)
-            {
-                return false;
-            }
-            int start = (int)((long)offsetSamples * m_Channels % total);
-            for (int i = 0; i < data.Length; i++)
-            {
-                data[i] = m_Data[(start + i) % total];
-            }
-            return true;
-        }
     }
 }

@@ -196,11 +196,6 @@ namespace UnityEngine
             PlayCount++;
         }
 
-        public void PlayOneShot(AudioClip clip)
-        {
-            PlayOneShot(clip, 1f);
-        }
-
         public void PlayOneShot(AudioClip clip, float volumeScale)
         {
             if (clip == null)

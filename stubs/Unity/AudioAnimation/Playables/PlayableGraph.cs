@@ -9,7 +9,6 @@ namespace UnityEngine.Playables
         DSPClock = 0,
         GameTime = 1,
         UnscaledGameTime = 2,
-        Manual = 3
     }
 
     public enum PlayState

@@ -10,7 +10,7 @@ namespace UnityEngine.Playables
 
     public interface IPlayable
     {
-        PlayableHandle GetHandle();
+        internal PlayableHandle GetHandle();
     }
 
     public struct PlayableOutputHandle
@@ -22,7 +22,7 @@ namespace UnityEngine.Playables
 
     public interface IPlayableOutput
     {
-        PlayableOutputHandle GetHandle();
+        internal PlayableOutputHandle GetHandle();
     }
 
     public static class PlayableExtensions
