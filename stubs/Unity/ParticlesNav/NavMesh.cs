@@ -245,7 +245,7 @@ namespace UnityEngine.AI
     {
         internal Vector3[] m_Corners = new Vector3[0];
 
-        public NavMeshPath()
+        internal NavMeshPath()
         {
         }
 

@@ -7,7 +7,6 @@ namespace UnityEngine.AI
 {
     public enum NavMeshCollectGeometry
     {
-        RenderMeshes = 0,
         PhysicsColliders = 1
     }
 

@@ -10,7 +10,7 @@ namespace UnityEngine.AI
         internal Vector3 m_Position = Vector3.zero;
         internal Quaternion m_Rotation = Quaternion.identity;
 
-        public NavMeshData()
+        internal NavMeshData()
         {
         }
 

@@ -77,7 +77,7 @@ namespace UnityEngine
             internal Color m_ColorMax;
             internal Gradient m_Gradient;
 
-            public MinMaxGradient(Color color)
+            internal MinMaxGradient(Color color)
             {
                 m_Mode = GradientMode.Color;
                 m_ColorMin = color;
@@ -93,7 +93,7 @@ namespace UnityEngine
                 m_Gradient = null;
             }
 
-            public MinMaxGradient(Gradient gradient)
+            internal MinMaxGradient(Gradient gradient)
             {
                 m_Mode = GradientMode.Gradient;
                 m_ColorMin = Color.white;

@@ -75,15 +75,9 @@ namespace UnityEngine
         internal uint[] m_Seeds = new uint[0];
         internal Vector4[] m_Custom1 = new Vector4[0];
 
-        public bool isPlaying => m_State == PlayState.Playing;
+        internal bool isPlaying => m_State == PlayState.Playing;
 
-        public bool isEmitting => m_State == PlayState.Playing && m_Emitting;
-
-        public bool isStopped => m_State == PlayState.Stopped;
-
-        public int particleCount => m_Count;
-
-        public float time => m_Time;
+        internal int particleCount => m_Count;
 
         System.Random Rng
         {
@@ -114,36 +108,11 @@ namespace UnityEngine
 
         public void Stop() => Stop(true, ParticleSystemStopBehavior.StopEmitting);
 
-        public void Stop(bool withChildren) => Stop(withChildren, ParticleSystemStopBehavior.StopEmitting);
-
         public void Stop(bool withChildren, ParticleSystemStopBehavior stopBehavior)
         {
             foreach (ParticleSystem system in Systems(withChildren))
             {
                 system.StopSelf(stopBehavior);
-            }
-        }
-
-        public void Pause() => Pause(true);
-
-        public void Pause(bool withChildren)
-        {
-            foreach (ParticleSystem system in Systems(withChildren))
-            {
-                if (system.m_State == PlayState.Playing)
-                {
-                    system.m_State = PlayState.Paused;
-                }
-            }
-        }
-
-        public void Clear() => Clear(true);
-
-        public void Clear(bool withChildren)
-        {
-            foreach (ParticleSystem system in Systems(withChildren))
-            {
-                system.m_Count = 0;
             }
         }
 
