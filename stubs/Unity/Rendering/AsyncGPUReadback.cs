@@ -36,7 +36,7 @@ namespace UnityEngine.Rendering
         // The pixels as T (Color for RGBAFloat, Color32 or byte for RGBA32, ...).
         public NativeArray<T> GetData<T>() where T : struct => GetData<T>(0);
 
-        public NativeArray<T> GetData<T>(int layer) where T : struct
+        internal NativeArray<T> GetData<T>(int layer) where T : struct
         {
             if (m_State == null || !m_State.Done || m_State.HasError || m_State.Data == null)
             {
@@ -66,19 +66,12 @@ namespace UnityEngine.Rendering
             EngineLoop.Reset += s_Pending.Clear;
         }
 
-        public static AsyncGPUReadbackRequest Request(Texture src, int mipIndex = 0, Action<AsyncGPUReadbackRequest> callback = null) =>
-            Queue(src, mipIndex, 0, src != null ? src.m_Width : 0, 0, src != null ? src.m_Height : 0, null, callback);
-
         public static AsyncGPUReadbackRequest Request(Texture src, int mipIndex, TextureFormat dstFormat, Action<AsyncGPUReadbackRequest> callback = null) =>
             Queue(src, mipIndex, 0, src != null ? src.m_Width : 0, 0, src != null ? src.m_Height : 0, dstFormat, callback);
 
         public static AsyncGPUReadbackRequest Request(Texture src, int mipIndex, int x, int width, int y, int height, int z, int depth,
             Action<AsyncGPUReadbackRequest> callback = null) =>
             Queue(src, mipIndex, x, width, y, height, null, callback);
-
-        public static AsyncGPUReadbackRequest Request(Texture src, int mipIndex, int x, int width, int y, int height, int z, int depth,
-            TextureFormat dstFormat, Action<AsyncGPUReadbackRequest> callback = null) =>
-            Queue(src, mipIndex, x, width, y, height, dstFormat, callback);
 
         static AsyncGPUReadbackRequest Queue(Texture src, int mipIndex, int x, int width, int y, int height, TextureFormat? format,
             Action<AsyncGPUReadbackRequest> callback)

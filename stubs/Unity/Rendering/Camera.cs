@@ -8,17 +8,11 @@ namespace UnityEngine
     {
         Skybox = 1,
         SolidColor = 2,
-        Depth = 3,
-        Nothing = 4
     }
 
     public enum CameraType
     {
         Game = 1,
-        SceneView = 2,
-        Preview = 4,
-        VR = 8,
-        Reflection = 16
     }
 
     public class Camera : Behaviour
@@ -143,13 +137,6 @@ namespace UnityEngine
             set => m_Depth = value;
         }
 
-        // Normalized viewport rect on the target.
-        public Rect rect
-        {
-            get => m_Rect;
-            set => m_Rect = value;
-        }
-
         public CameraType cameraType
         {
             get => m_CameraType;
@@ -168,9 +155,9 @@ namespace UnityEngine
             set => m_AllowMSAA = value;
         }
 
-        public int pixelWidth => Mathf.RoundToInt(Mathf.Clamp01(m_Rect.width) * TargetWidth);
+        internal int pixelWidth => Mathf.RoundToInt(Mathf.Clamp01(m_Rect.width) * TargetWidth);
 
-        public int pixelHeight => Mathf.RoundToInt(Mathf.Clamp01(m_Rect.height) * TargetHeight);
+        internal int pixelHeight => Mathf.RoundToInt(Mathf.Clamp01(m_Rect.height) * TargetHeight);
 
         int TargetWidth => m_TargetTexture != null ? m_TargetTexture.width : Screen.width;
 
@@ -180,12 +167,7 @@ namespace UnityEngine
 
         float PixelY => Mathf.Clamp01(m_Rect.y) * TargetHeight;
 
-        // Draws nothing: the target keeps the pixels it has.
-        public void Render()
-        {
-        }
-
-        public Vector3 WorldToViewportPoint(Vector3 position)
+        internal Vector3 WorldToViewportPoint(Vector3 position)
         {
             Vector3 local = ToCameraSpace(position);
             float z = local.z;
@@ -212,69 +194,11 @@ namespace UnityEngine
             return new Vector3(PixelX + viewport.x * pixelWidth, PixelY + viewport.y * pixelHeight, viewport.z);
         }
 
-        // The z of the viewport point is the distance in front of the camera.
-        public Vector3 ViewportToWorldPoint(Vector3 position)
-        {
-            float nx = position.x * 2f - 1f;
-            float ny = position.y * 2f - 1f;
-            float z = position.z;
-            Vector3 local;
-            if (m_Orthographic)
-            {
-                local = new Vector3(nx * m_OrthographicSize * aspect, ny * m_OrthographicSize, z);
-            }
-            else
-            {
-                float halfHeight = z * Mathf.Tan(m_FieldOfView * 0.5f * Mathf.Deg2Rad);
-                local = new Vector3(nx * halfHeight * aspect, ny * halfHeight, z);
-            }
-            return FromCameraSpace(local);
-        }
-
-        public Vector3 ScreenToWorldPoint(Vector3 position)
-        {
-            return ViewportToWorldPoint(ScreenToViewport(position));
-        }
-
-        public Ray ViewportPointToRay(Vector3 position)
-        {
-            float nx = position.x * 2f - 1f;
-            float ny = position.y * 2f - 1f;
-            Transform t = transform;
-            if (m_Orthographic)
-            {
-                Vector3 origin = FromCameraSpace(new Vector3(nx * m_OrthographicSize * aspect, ny * m_OrthographicSize, m_NearClipPlane));
-                return new Ray(origin, t.rotation * Vector3.forward);
-            }
-            float tan = Mathf.Tan(m_FieldOfView * 0.5f * Mathf.Deg2Rad);
-            Vector3 direction = new Vector3(nx * tan * aspect, ny * tan, 1f);
-            Vector3 start = FromCameraSpace(direction * m_NearClipPlane);
-            return new Ray(start, t.rotation * direction.normalized);
-        }
-
-        public Ray ScreenPointToRay(Vector3 position)
-        {
-            return ViewportPointToRay(ScreenToViewport(position));
-        }
-
-        Vector3 ScreenToViewport(Vector3 position)
-        {
-            int w = pixelWidth;
-            int h = pixelHeight;
-            return new Vector3(w > 0 ? (position.x - PixelX) / w : 0f, h > 0 ? (position.y - PixelY) / h : 0f, position.z);
-        }
-
         // Camera space here is the transform's rotation and position, without scale, looking down +z.
         Vector3 ToCameraSpace(Vector3 world)
         {
             Transform t = transform;
             return Quaternion.Inverse(t.rotation) * (world - t.position);
-        }
-
-        Vector3 FromCameraSpace(Vector3 local)
-        {
-            Transform t = transform;
-            return t.position + t.rotation * local;
         }
 
         internal override void OnComponentEnabled()

@@ -95,9 +95,6 @@ namespace UnityEngine.Rendering
             });
         }
 
-        public void ClearRenderTarget(bool clearDepth, bool clearColor, Color backgroundColor, float depth) =>
-            ClearRenderTarget(clearDepth, clearColor, backgroundColor);
-
         // Draws nothing.
         public void DrawProcedural(Matrix4x4 matrix, Material material, int shaderPass, MeshTopology topology, int vertexCount)
         {

@@ -51,27 +51,6 @@ namespace UnityEngine
             m_Positions = copy;
         }
 
-        public Vector3 GetPosition(int index) => m_Positions[index];
-
-        public int GetPositions(Vector3[] positions)
-        {
-            int count = Mathf.Min(positions.Length, m_Positions.Length);
-            System.Array.Copy(m_Positions, positions, count);
-            return count;
-        }
-
-        public float startWidth
-        {
-            get => m_StartWidth;
-            set => m_StartWidth = value;
-        }
-
-        public float endWidth
-        {
-            get => m_EndWidth;
-            set => m_EndWidth = value;
-        }
-
         public float widthMultiplier
         {
             get => m_WidthMultiplier;

@@ -9,9 +9,6 @@ namespace UnityEngine
     public enum MaterialGlobalIlluminationFlags
     {
         None = 0,
-        RealtimeEmissive = 1,
-        BakedEmissive = 2,
-        AnyEmissive = 3,
         EmissiveIsBlack = 4
     }
 
@@ -60,12 +57,6 @@ namespace UnityEngine
             set => m_Shader = value;
         }
 
-        public Color color
-        {
-            get => GetColor(MainColorId);
-            set => SetColor(MainColorId, value);
-        }
-
         public Texture mainTexture
         {
             get => GetTexture(MainTextureId);
@@ -89,16 +80,6 @@ namespace UnityEngine
         {
             get => m_DoubleSidedGI;
             set => m_DoubleSidedGI = value;
-        }
-
-        // The shader's main colour is _BaseColor where it has one (URP), else _Color.
-        int MainColorId
-        {
-            get
-            {
-                int baseColor = Shader.PropertyToID("_BaseColor");
-                return m_Shader != null && m_Shader.Declares(baseColor) || m_Vectors.ContainsKey(baseColor) ? baseColor : Shader.PropertyToID("_Color");
-            }
         }
 
         int MainTextureId
@@ -138,27 +119,15 @@ namespace UnityEngine
         // Integers are held as floats, as Unity does for SetInt.
         public void SetInt(string name, int value) => SetFloat(name, value);
 
-        public void SetInt(int nameID, int value) => SetFloat(nameID, value);
-
-        public int GetInt(string name) => (int)GetFloat(name);
-
-        public int GetInt(int nameID) => (int)GetFloat(nameID);
-
         public void SetColor(string name, Color value) => SetColor(Shader.PropertyToID(name), value);
 
         public void SetColor(int nameID, Color value) => m_Vectors = m_Vectors.SetItem(nameID, value);
 
-        public Color GetColor(string name) => GetColor(Shader.PropertyToID(name));
+        internal Color GetColor(string name) => GetColor(Shader.PropertyToID(name));
 
         public Color GetColor(int nameID) => GetVector(nameID);
 
-        public void SetVector(string name, Vector4 value) => SetVector(Shader.PropertyToID(name), value);
-
-        public void SetVector(int nameID, Vector4 value) => m_Vectors = m_Vectors.SetItem(nameID, value);
-
-        public Vector4 GetVector(string name) => GetVector(Shader.PropertyToID(name));
-
-        public Vector4 GetVector(int nameID)
+        internal Vector4 GetVector(int nameID)
         {
             if (m_Vectors.TryGetValue(nameID, out Vector4 value))
             {
@@ -171,24 +140,14 @@ namespace UnityEngine
 
         public void SetTexture(int nameID, Texture value) => m_Textures = m_Textures.SetItem(nameID, value);
 
-        public Texture GetTexture(string name) => GetTexture(Shader.PropertyToID(name));
-
         public Texture GetTexture(int nameID) => m_Textures.TryGetValue(nameID, out Texture value) ? value : null;
 
         public void SetTextureScale(string name, Vector2 value) => SetTextureScale(Shader.PropertyToID(name), value);
 
-        public void SetTextureScale(int nameID, Vector2 value)
+        internal void SetTextureScale(int nameID, Vector2 value)
         {
             Vector4 st = GetTextureST(nameID);
             m_TextureST = m_TextureST.SetItem(nameID, new Vector4(value.x, value.y, st.z, st.w));
-        }
-
-        public Vector2 GetTextureScale(string name) => GetTextureScale(Shader.PropertyToID(name));
-
-        public Vector2 GetTextureScale(int nameID)
-        {
-            Vector4 st = GetTextureST(nameID);
-            return new Vector2(st.x, st.y);
         }
 
         Vector4 GetTextureST(int nameID) => m_TextureST.TryGetValue(nameID, out Vector4 st) ? st : k_DefaultST;
@@ -196,8 +155,6 @@ namespace UnityEngine
         public void EnableKeyword(string keyword) => m_Keywords = m_Keywords.Add(keyword ?? string.Empty);
 
         public void DisableKeyword(string keyword) => m_Keywords = m_Keywords.Remove(keyword ?? string.Empty);
-
-        public bool IsKeywordEnabled(string keyword) => m_Keywords.Contains(keyword ?? string.Empty);
 
         public void SetOverrideTag(string tag, string val)
         {
@@ -209,21 +166,14 @@ namespace UnityEngine
             m_Tags = m_Tags.SetItem(tag ?? string.Empty, val);
         }
 
-        public string GetTag(string tag, bool searchFallbacks) => GetTag(tag, searchFallbacks, string.Empty);
-
-        public string GetTag(string tag, bool searchFallbacks, string defaultValue) =>
-            m_Tags.TryGetValue(tag ?? string.Empty, out string value) ? value : defaultValue;
-
         public void SetShaderPassEnabled(string passName, bool enabled)
         {
             string key = (passName ?? string.Empty).ToUpperInvariant();
             m_DisabledPasses = enabled ? m_DisabledPasses.Remove(key) : m_DisabledPasses.Add(key);
         }
 
-        public bool GetShaderPassEnabled(string passName) => !m_DisabledPasses.Contains((passName ?? string.Empty).ToUpperInvariant());
-
         // Every property, keyword, tag and setting of the other material (the shader stays).
-        public void CopyPropertiesFromMaterial(Material mat)
+        internal void CopyPropertiesFromMaterial(Material mat)
         {
             if (mat == null)
             {
@@ -247,29 +197,9 @@ namespace UnityEngine
         ImmutableDictionary<int, float> m_Floats = ImmutableDictionary<int, float>.Empty;
         ImmutableDictionary<int, Vector4> m_Vectors = ImmutableDictionary<int, Vector4>.Empty;
 
-        public bool isEmpty => m_Floats.IsEmpty && m_Vectors.IsEmpty;
-
-        public void Clear()
-        {
-            m_Floats = ImmutableDictionary<int, float>.Empty;
-            m_Vectors = ImmutableDictionary<int, Vector4>.Empty;
-        }
-
-        public void SetFloat(string name, float value) => SetFloat(Shader.PropertyToID(name), value);
-
-        public void SetFloat(int nameID, float value) => m_Floats = m_Floats.SetItem(nameID, value);
-
-        public float GetFloat(string name) => GetFloat(Shader.PropertyToID(name));
-
-        public float GetFloat(int nameID) => m_Floats.TryGetValue(nameID, out float value) ? value : 0f;
-
         public void SetColor(string name, Color value) => SetColor(Shader.PropertyToID(name), value);
 
-        public void SetColor(int nameID, Color value) => m_Vectors = m_Vectors.SetItem(nameID, value);
-
-        public Color GetColor(string name) => GetColor(Shader.PropertyToID(name));
-
-        public Color GetColor(int nameID) => m_Vectors.TryGetValue(nameID, out Vector4 value) ? (Color)value : new Color(0f, 0f, 0f, 0f);
+        internal void SetColor(int nameID, Color value) => m_Vectors = m_Vectors.SetItem(nameID, value);
 
         internal void CopyFrom(MaterialPropertyBlock other)
         {

@@ -5,10 +5,9 @@ using UnityEngine.Rendering;
 
 namespace UnityEngine.Rendering
 {
-    public enum IndexFormat
+    internal enum IndexFormat
     {
         UInt16 = 0,
-        UInt32 = 1
     }
 }
 
@@ -17,10 +16,6 @@ namespace UnityEngine
     public enum MeshTopology
     {
         Triangles = 0,
-        Quads = 2,
-        Lines = 3,
-        LineStrip = 4,
-        Points = 5
     }
 
     public struct BoneWeight
@@ -71,14 +66,6 @@ namespace UnityEngine
 
         public bool isReadable => true;
 
-        public int vertexCount => m_Vertices.Length;
-
-        public IndexFormat indexFormat
-        {
-            get => m_IndexFormat;
-            set => m_IndexFormat = value;
-        }
-
         public Bounds bounds
         {
             get => m_Bounds;
@@ -97,34 +84,16 @@ namespace UnityEngine
             set => m_Normals = value != null ? (Vector3[])value.Clone() : new Vector3[0];
         }
 
-        public Vector4[] tangents
-        {
-            get => (Vector4[])m_Tangents.Clone();
-            set => m_Tangents = value != null ? (Vector4[])value.Clone() : new Vector4[0];
-        }
-
         public Vector2[] uv
         {
             get => (Vector2[])m_Uv.Clone();
             set => m_Uv = value != null ? (Vector2[])value.Clone() : new Vector2[0];
         }
 
-        public Color[] colors
-        {
-            get => (Color[])m_Colors.Clone();
-            set => m_Colors = value != null ? (Color[])value.Clone() : new Color[0];
-        }
-
         public BoneWeight[] boneWeights
         {
             get => (BoneWeight[])m_BoneWeights.Clone();
             set => m_BoneWeights = value != null ? (BoneWeight[])value.Clone() : new BoneWeight[0];
-        }
-
-        public Matrix4x4[] bindposes
-        {
-            get => (Matrix4x4[])m_Bindposes.Clone();
-            set => m_Bindposes = value != null ? (Matrix4x4[])value.Clone() : new Matrix4x4[0];
         }
 
         public int subMeshCount
@@ -168,11 +137,7 @@ namespace UnityEngine
 
         public void SetVertices(List<Vector3> inVertices) => vertices = inVertices?.ToArray();
 
-        public void SetVertices(Vector3[] inVertices) => vertices = inVertices;
-
         public void SetNormals(List<Vector3> inNormals) => normals = inNormals?.ToArray();
-
-        public void SetNormals(Vector3[] inNormals) => normals = inNormals;
 
         // Only the first UV channel is held.
         public void SetUVs(int channel, List<Vector2> uvs)
@@ -183,34 +148,12 @@ namespace UnityEngine
             }
         }
 
-        public void SetUVs(int channel, Vector2[] uvs)
-        {
-            if (channel == 0)
-            {
-                uv = uvs;
-            }
-        }
-
-        public void SetTriangles(int[] triangles, int submesh) => SetTriangles(triangles, submesh, true, 0);
-
-        public void SetTriangles(int[] triangles, int submesh, bool calculateBounds) => SetTriangles(triangles, submesh, calculateBounds, 0);
-
-        public void SetTriangles(int[] triangles, int submesh, bool calculateBounds, int baseVertex) =>
-            SetIndices(triangles, MeshTopology.Triangles, submesh, calculateBounds, baseVertex);
-
         public void SetTriangles(List<int> triangles, int submesh) => SetTriangles(triangles, submesh, true, 0);
 
-        public void SetTriangles(List<int> triangles, int submesh, bool calculateBounds) => SetTriangles(triangles, submesh, calculateBounds, 0);
-
-        public void SetTriangles(List<int> triangles, int submesh, bool calculateBounds, int baseVertex) =>
+        internal void SetTriangles(List<int> triangles, int submesh, bool calculateBounds, int baseVertex) =>
             SetIndices(triangles?.ToArray(), MeshTopology.Triangles, submesh, calculateBounds, baseVertex);
 
-        public void SetIndices(int[] indices, MeshTopology topology, int submesh) => SetIndices(indices, topology, submesh, true, 0);
-
-        public void SetIndices(int[] indices, MeshTopology topology, int submesh, bool calculateBounds) =>
-            SetIndices(indices, topology, submesh, calculateBounds, 0);
-
-        public void SetIndices(int[] indices, MeshTopology topology, int submesh, bool calculateBounds, int baseVertex)
+        internal void SetIndices(int[] indices, MeshTopology topology, int submesh, bool calculateBounds, int baseVertex)
         {
             CheckSubMesh(submesh);
             int[] stored = indices != null ? (int[])indices.Clone() : new int[0];
@@ -233,9 +176,9 @@ namespace UnityEngine
             }
         }
 
-        public void Clear() => Clear(true);
+        internal void Clear() => Clear(true);
 
-        public void Clear(bool keepVertexLayout)
+        internal void Clear(bool keepVertexLayout)
         {
             m_Vertices = new Vector3[0];
             m_Normals = new Vector3[0];
@@ -245,11 +188,6 @@ namespace UnityEngine
             m_BoneWeights = new BoneWeight[0];
             m_SubMeshes = new[] { new SubMesh { Indices = new int[0], Topology = MeshTopology.Triangles } };
             m_Bounds = new Bounds();
-        }
-
-        // Nothing to upload: the data stays where it is.
-        public void MarkDynamic()
-        {
         }
 
         public void RecalculateBounds()
@@ -361,15 +299,6 @@ namespace UnityEngine
             {
                 throw new System.IndexOutOfRangeException("Mesh: submesh " + submesh + " is out of range (" + m_SubMeshes.Length + " submeshes).");
             }
-        }
-
-        // A separate mesh with the same data (used for MeshFilter.mesh and BakeMesh).
-        internal Mesh Copy()
-        {
-            var copy = new Mesh();
-            copy.CopyFrom(this);
-            copy.name = name;
-            return copy;
         }
 
         internal void CopyFrom(Mesh source)

@@ -47,10 +47,6 @@ namespace UnityEngine
         {
         }
 
-        public RenderTexture(int width, int height, int depth) : this(width, height, depth, RenderTextureFormat.Default, RenderTextureReadWrite.Default)
-        {
-        }
-
         public RenderTexture(int width, int height, int depth, RenderTextureFormat format) : this(width, height, depth, format, RenderTextureReadWrite.Default)
         {
         }
@@ -91,12 +87,6 @@ namespace UnityEngine
             }
         }
 
-        public int depth
-        {
-            get => m_Depth;
-            set => m_Depth = value;
-        }
-
         public RenderTextureFormat format
         {
             get => m_Format;
@@ -130,8 +120,6 @@ namespace UnityEngine
             return true;
         }
 
-        public bool IsCreated() => m_Created;
-
         // Frees the pixels; they come back cleared when the texture is used again.
         public void Release()
         {
@@ -139,20 +127,11 @@ namespace UnityEngine
             m_Pixels = null;
         }
 
-        public static RenderTexture GetTemporary(int width, int height) =>
-            GetTemporary(width, height, 0, RenderTextureFormat.Default, RenderTextureReadWrite.Default, 1);
-
-        public static RenderTexture GetTemporary(int width, int height, int depthBuffer) =>
-            GetTemporary(width, height, depthBuffer, RenderTextureFormat.Default, RenderTextureReadWrite.Default, 1);
-
-        public static RenderTexture GetTemporary(int width, int height, int depthBuffer, RenderTextureFormat format) =>
-            GetTemporary(width, height, depthBuffer, format, RenderTextureReadWrite.Default, 1);
-
         public static RenderTexture GetTemporary(int width, int height, int depthBuffer, RenderTextureFormat format, RenderTextureReadWrite readWrite) =>
             GetTemporary(width, height, depthBuffer, format, readWrite, 1);
 
         // A free pooled texture of the same description when there is one (its old pixels kept), else a new one.
-        public static RenderTexture GetTemporary(int width, int height, int depthBuffer, RenderTextureFormat format, RenderTextureReadWrite readWrite, int antiAliasing)
+        internal static RenderTexture GetTemporary(int width, int height, int depthBuffer, RenderTextureFormat format, RenderTextureReadWrite readWrite, int antiAliasing)
         {
             for (int i = 0; i < s_FreeTemporaries.Count; i++)
             {

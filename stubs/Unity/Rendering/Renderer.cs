@@ -26,9 +26,6 @@ namespace UnityEngine
             set => m_Enabled = value;
         }
 
-        // Nothing is drawn, so a renderer counts as seen while it is enabled on an active object.
-        public bool isVisible => m_Enabled && gameObject != null && gameObject.activeInHierarchy;
-
         public ShadowCastingMode shadowCastingMode
         {
             get => m_ShadowCastingMode;
@@ -103,28 +100,6 @@ namespace UnityEngine
             }
         }
 
-        public Material[] materials
-        {
-            get
-            {
-                for (int i = 0; i < m_Materials.Length; i++)
-                {
-                    InstanceSlot(i);
-                }
-                return (Material[])m_Materials.Clone();
-            }
-            set
-            {
-                sharedMaterials = value;
-                var instanced = new bool[m_Materials.Length];
-                for (int i = 0; i < instanced.Length; i++)
-                {
-                    instanced[i] = true;
-                }
-                m_Instanced = instanced;
-            }
-        }
-
         bool IsInstanced(int index) => index < m_Instanced.Length && m_Instanced[index];
 
         void InstanceSlot(int index)
@@ -156,20 +131,6 @@ namespace UnityEngine
             }
             m_PropertyBlock = new MaterialPropertyBlock();
             m_PropertyBlock.CopyFrom(properties);
-        }
-
-        public void GetPropertyBlock(MaterialPropertyBlock dest)
-        {
-            if (dest == null)
-            {
-                return;
-            }
-            if (m_PropertyBlock == null)
-            {
-                dest.Clear();
-                return;
-            }
-            dest.CopyFrom(m_PropertyBlock);
         }
 
         // World-space box around what this renderer would draw.
@@ -221,31 +182,6 @@ namespace UnityEngine
             {
                 m_Mesh = value;
                 m_OwnsMesh = false;
-            }
-        }
-
-        // This filter's own copy of its mesh, made on first access (an empty mesh when there is none).
-        public Mesh mesh
-        {
-            get
-            {
-                if (m_OwnsMesh && m_Mesh != null)
-                {
-                    return m_Mesh;
-                }
-                Mesh copy = m_Mesh != null ? m_Mesh.Copy() : new Mesh();
-                if (m_Mesh != null)
-                {
-                    copy.name = m_Mesh.name + " Instance";
-                }
-                m_Mesh = copy;
-                m_OwnsMesh = true;
-                return copy;
-            }
-            set
-            {
-                m_Mesh = value;
-                m_OwnsMesh = true;
             }
         }
     }

@@ -39,7 +39,7 @@ namespace UnityEngine
         public static void CaptureScreenshot(string filename) => CaptureScreenshot(filename, 1);
 
         // Writes a blank image of the screen's size (times superSize) to the file.
-        public static void CaptureScreenshot(string filename, int superSize)
+        internal static void CaptureScreenshot(string filename, int superSize)
         {
             if (string.IsNullOrEmpty(filename))
             {

@@ -51,7 +51,7 @@ namespace UnityEngine
         // Nothing is compiled, so every shader counts as supported.
         public bool isSupported => true;
 
-        public int renderQueue => 2000;
+        internal int renderQueue => 2000;
 
         internal bool Declares(int id) => m_Declared.ContainsKey(id);
 

@@ -38,7 +38,7 @@ namespace UnityEngine
         }
 
         // Bounds in the root bone's space (the renderer's own when there is no root bone); the mesh's until set.
-        public Bounds localBounds
+        internal Bounds localBounds
         {
             get => m_LocalBoundsSet ? m_LocalBounds : (m_SharedMesh != null ? m_SharedMesh.bounds : new Bounds());
             set
@@ -61,7 +61,7 @@ namespace UnityEngine
         public void BakeMesh(Mesh mesh) => BakeMesh(mesh, false);
 
         // The skinned pose in this renderer's space; without useScale the space leaves out the renderer's scale.
-        public void BakeMesh(Mesh mesh, bool useScale)
+        internal void BakeMesh(Mesh mesh, bool useScale)
         {
             if (mesh == null)
             {

@@ -25,15 +25,6 @@ namespace UnityEngine
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) =>
             Create(texture, rect, pivot, 100f, 0, SpriteMeshType.Tight, Vector4.zero);
 
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit) =>
-            Create(texture, rect, pivot, pixelsPerUnit, 0, SpriteMeshType.Tight, Vector4.zero);
-
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude) =>
-            Create(texture, rect, pivot, pixelsPerUnit, extrude, SpriteMeshType.Tight, Vector4.zero);
-
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude, SpriteMeshType meshType) =>
-            Create(texture, rect, pivot, pixelsPerUnit, extrude, meshType, Vector4.zero);
-
         // pivot is given normalized within rect; Sprite.pivot hands it back in pixels, as Unity does.
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude, SpriteMeshType meshType, Vector4 border)
         {
@@ -52,16 +43,5 @@ namespace UnityEngine
                 m_Border = border
             };
         }
-
-        public Texture2D texture => m_Texture;
-
-        public Rect rect => m_Rect;
-
-        public Vector2 pivot => m_Pivot;
-
-        public float pixelsPerUnit => m_PixelsPerUnit;
-
-        // Left, bottom, right, top in pixels.
-        public Vector4 border => m_Border;
     }
 }

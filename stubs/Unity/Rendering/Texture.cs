@@ -7,15 +7,12 @@ namespace UnityEngine
     {
         Point = 0,
         Bilinear = 1,
-        Trilinear = 2
     }
 
     public enum TextureWrapMode
     {
         Repeat = 0,
         Clamp = 1,
-        Mirror = 2,
-        MirrorOnce = 3
     }
 
     public enum TextureFormat
@@ -102,20 +99,6 @@ namespace UnityEngine
         }
 
         static float Byte(float v) => Mathf.Round(Mathf.Clamp01(v) * 255f) / 255f;
-
-        internal int WrapCoordinate(int v, int size)
-        {
-            if (size <= 0)
-            {
-                return 0;
-            }
-            if (m_WrapMode == TextureWrapMode.Repeat)
-            {
-                int m = v % size;
-                return m < 0 ? m + size : m;
-            }
-            return Mathf.Clamp(v, 0, size - 1);
-        }
     }
 
     public class Texture2D : Texture
@@ -131,7 +114,7 @@ namespace UnityEngine
         {
         }
 
-        public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true, false)
+        internal Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true, false)
         {
         }
 
@@ -139,13 +122,13 @@ namespace UnityEngine
         {
         }
 
-        public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain, bool linear)
+        internal Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain, bool linear)
             : this(width, height, textureFormat, mipChain ? -1 : 1, linear)
         {
         }
 
         // A mipCount of -1 means a full chain.
-        public Texture2D(int width, int height, TextureFormat textureFormat, int mipCount, bool linear)
+        internal Texture2D(int width, int height, TextureFormat textureFormat, int mipCount, bool linear)
         {
             if (width <= 0 || height <= 0)
             {
@@ -179,19 +162,10 @@ namespace UnityEngine
             }
         }
 
-        public TextureFormat format => m_Format;
-
-        public int mipmapCount => m_MipmapCount;
-
-        public bool isReadable => m_IsReadable;
+        internal TextureFormat format => m_Format;
 
         internal override TexelPrecision Precision =>
             m_Format == TextureFormat.RGBAFloat ? TexelPrecision.Float : m_Format == TextureFormat.RGBAHalf ? TexelPrecision.Half : TexelPrecision.Byte;
-
-        // Outside the texture the coordinates wrap or clamp by wrapMode.
-        public Color GetPixel(int x, int y) => ReadTexel(WrapCoordinate(x, m_Width), WrapCoordinate(y, m_Height));
-
-        public Color[] GetPixels() => (Color[])Pixels.Clone();
 
         public Color32[] GetPixels32()
         {
@@ -213,7 +187,7 @@ namespace UnityEngine
             WriteTexel(x, y, color);
         }
 
-        public void SetPixels(Color[] colors)
+        internal void SetPixels(Color[] colors)
         {
             CheckLength(colors, colors?.Length ?? 0);
             Color[] pixels = Pixels;
@@ -246,8 +220,6 @@ namespace UnityEngine
                 m_IsReadable = false;
             }
         }
-
-        public void ReadPixels(Rect source, int destX, int destY) => ReadPixels(source, destX, destY, true);
 
         // Copies a block of RenderTexture.active (the blank screen when none) into this texture at destX, destY.
         public void ReadPixels(Rect source, int destX, int destY, bool recalculateMipMaps)

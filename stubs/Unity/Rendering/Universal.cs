@@ -11,7 +11,6 @@ namespace UnityEngine.Rendering.Universal
 
     public enum CameraOverrideOption
     {
-        Off = 0,
         On = 1,
         UsePipelineSettings = 2
     }

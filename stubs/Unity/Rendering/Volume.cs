@@ -7,24 +7,24 @@ namespace UnityEngine.Rendering
 {
     public abstract class VolumeParameter
     {
-        public bool overrideState { get; set; }
+        internal bool overrideState { get; set; }
     }
 
     public class VolumeParameter<T> : VolumeParameter
     {
         T m_Value;
 
-        public VolumeParameter()
+        internal VolumeParameter()
         {
         }
 
-        public VolumeParameter(T value, bool overrideState = false)
+        internal VolumeParameter(T value, bool overrideState = false)
         {
             m_Value = value;
             this.overrideState = overrideState;
         }
 
-        public virtual T value
+        internal virtual T value
         {
             get => m_Value;
             set => m_Value = value;
@@ -58,7 +58,7 @@ namespace UnityEngine.Rendering
 
     public sealed class VolumeProfile : ScriptableObject
     {
-        public List<VolumeComponent> components = new List<VolumeComponent>();
+        internal List<VolumeComponent> components = new List<VolumeComponent>();
 
         // Adds a component of type T; overrides sets every parameter's override state. A profile holds one of each type.
         public T Add<T>(bool overrides = false) where T : VolumeComponent
@@ -78,22 +78,6 @@ namespace UnityEngine.Rendering
             }
             components.Add(component);
             return component;
-        }
-
-        public bool Has<T>() where T : VolumeComponent => TryGet<T>(out _);
-
-        public bool TryGet<T>(out T component) where T : VolumeComponent
-        {
-            foreach (VolumeComponent existing in components)
-            {
-                if (existing is T found)
-                {
-                    component = found;
-                    return true;
-                }
-            }
-            component = null;
-            return false;
         }
     }
 
@@ -121,16 +105,6 @@ namespace UnityEngine.Rendering
         {
             get => m_Weight;
             set => m_Weight = value;
-        }
-
-        public VolumeProfile sharedProfile
-        {
-            get => m_SharedProfile;
-            set
-            {
-                m_SharedProfile = value;
-                m_Profile = null;
-            }
         }
 
         // This volume's own profile: made on first access as a copy of the shared profile (empty when there is none).
