@@ -17,7 +17,7 @@ namespace UnityEngine
         int m_SortingOrder;
         Camera m_WorldCamera;
 
-        public Canvas()
+        internal Canvas()
         {
         }
 

@@ -8,7 +8,7 @@ namespace UnityEngine
         bool m_Interactable = true;
         bool m_BlocksRaycasts = true;
 
-        public CanvasGroup()
+        internal CanvasGroup()
         {
         }
 

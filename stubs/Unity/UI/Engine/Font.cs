@@ -23,7 +23,7 @@ namespace UnityEngine
         readonly HashSet<(char, int, FontStyle)> m_Requested = new HashSet<(char, int, FontStyle)>();
         int m_DefaultSize = k_DefaultSize;
 
-        public Font()
+        internal Font()
         {
         }
 

@@ -13,7 +13,7 @@ namespace UnityEngine
         // Set while a Canvas sits on this object; a root screen-space canvas drives its own geometry.
         internal bool m_HasCanvas;
 
-        public RectTransform()
+        internal RectTransform()
         {
         }
 

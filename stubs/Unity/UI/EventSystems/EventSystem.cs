@@ -9,7 +9,7 @@ using UnityEngine.UI;
 namespace UnityEngine.EventSystems
 {
     [DisallowMultipleComponent]
-    public class EventSystem : MonoBehaviour
+    internal class EventSystem : MonoBehaviour
     {
         internal const int k_MousePointerId = -1;
         internal const float k_DragThresholdPixels = 10f;
@@ -34,7 +34,7 @@ namespace UnityEngine.EventSystems
             EngineLoop.Reset += () => s_Systems.Clear();
         }
 
-        public static EventSystem current
+        internal static EventSystem current
         {
             get
             {

@@ -22,7 +22,7 @@ namespace UnityEngine.EventSystems
         void OnPointerUp(PointerEventData eventData);
     }
 
-    public interface IPointerClickHandler
+    internal interface IPointerClickHandler
     {
         void OnPointerClick(PointerEventData eventData);
     }

@@ -6,7 +6,7 @@ namespace UnityEngine.EventSystems
     {
         readonly EventSystem m_EventSystem;
 
-        public PointerEventData(EventSystem eventSystem)
+        internal PointerEventData(EventSystem eventSystem)
         {
             m_EventSystem = eventSystem;
         }

@@ -41,7 +41,6 @@ namespace TMPro
 
     public enum AtlasPopulationMode
     {
-        Static = 0,
         Dynamic = 1
     }
 }

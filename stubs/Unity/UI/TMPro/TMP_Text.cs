@@ -10,7 +10,7 @@ namespace TMPro
     {
         public int characterCount;
 
-        public TMP_TextInfo()
+        internal TMP_TextInfo()
         {
         }
     }
@@ -36,7 +36,7 @@ namespace TMPro
         readonly TMP_TextInfo m_TextInfo = new TMP_TextInfo();
         string m_ParsedText;
 
-        protected TMP_Text()
+        internal TMP_Text()
         {
         }
 

@@ -12,7 +12,6 @@ namespace UnityEngine.UI
         {
             ConstantPixelSize = 0,
             ScaleWithScreenSize = 1,
-            ConstantPhysicalSize = 2
         }
 
         ScaleMode m_UiScaleMode = ScaleMode.ConstantPixelSize;

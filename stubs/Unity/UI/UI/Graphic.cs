@@ -9,7 +9,7 @@ namespace UnityEngine.UI
         Color m_Color = Color.white;
         bool m_RaycastTarget = true;
 
-        protected Graphic()
+        internal Graphic()
         {
         }
 

@@ -36,8 +36,6 @@ namespace UnityEngine.UI
         {
             None = 0,
             ColorTint = 1,
-            SpriteSwap = 2,
-            Animation = 3
         }
 
         Transition m_Transition = Transition.ColorTint;

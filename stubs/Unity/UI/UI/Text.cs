@@ -11,7 +11,7 @@ namespace UnityEngine.UI
         HorizontalWrapMode m_HorizontalOverflow = HorizontalWrapMode.Wrap;
         VerticalWrapMode m_VerticalOverflow = VerticalWrapMode.Truncate;
 
-        public Text()
+        internal Text()
         {
             // Unity's legacy text starts dark grey.
             color = new Color(50f / 255f, 50f / 255f, 50f / 255f, 1f);
