@@ -25,26 +25,24 @@ namespace UnityEngine.InputSystem.Controls
 
     public class ButtonControl : AxisControl
     {
-        public float pressPoint = -1f;
+        internal float pressPoint = -1f;
 
         // The update number (InputSystem.Update count) in which the button last went down / up.
         internal int m_PressedUpdate = -1;
         internal int m_ReleasedUpdate = -1;
 
-        public float pressPointOrDefault => pressPoint > 0f ? pressPoint : InputSystem.k_DefaultButtonPressPoint;
+        internal float pressPointOrDefault => pressPoint > 0f ? pressPoint : InputSystem.k_DefaultButtonPressPoint;
 
-        public bool IsValueConsideredPressed(float value) => value >= pressPointOrDefault;
+        internal bool IsValueConsideredPressed(float value) => value >= pressPointOrDefault;
 
         public bool isPressed => IsValueConsideredPressed(ReadValue());
 
         public bool wasPressedThisFrame => m_Device != null && m_PressedUpdate == InputSystem.s_UpdateCount;
-
-        public bool wasReleasedThisFrame => m_Device != null && m_ReleasedUpdate == InputSystem.s_UpdateCount;
     }
 
     public class KeyControl : ButtonControl
     {
-        public Key keyCode { get; internal set; }
+        internal Key keyCode { get; set; }
     }
 
     // A button that reads as pressed when either of two other buttons is (Keyboard.shiftKey and friends).
@@ -65,9 +63,9 @@ namespace UnityEngine.InputSystem.Controls
     {
         internal static readonly FourCC k_FormatVector2 = new FourCC('V', 'E', 'C', '2');
 
-        public AxisControl x { get; internal set; }
+        internal AxisControl x { get; set; }
 
-        public AxisControl y { get; internal set; }
+        internal AxisControl y { get; set; }
 
         public Vector2Control()
         {
@@ -146,7 +144,7 @@ namespace UnityEngine.InputSystem.Controls
         }
     }
 
-    public class TouchPhaseControl : InputControl<TouchPhase>
+    internal class TouchPhaseControl : InputControl<TouchPhase>
     {
         public TouchPhaseControl()
         {
@@ -165,29 +163,18 @@ namespace UnityEngine.InputSystem.Controls
 
         public ButtonControl press { get; internal set; }
 
-        public Vector2Control position { get; internal set; }
+        internal Vector2Control position { get; set; }
 
-        public Vector2Control delta { get; internal set; }
+        internal Vector2Control delta { get; set; }
 
-        public TouchPhaseControl phase { get; internal set; }
-
-        public bool isInProgress
-        {
-            get
-            {
-                TouchPhase p = phase != null ? phase.ReadValue() : TouchPhase.None;
-                return p == TouchPhase.Began || p == TouchPhase.Moved || p == TouchPhase.Stationary;
-            }
-        }
+        internal TouchPhaseControl phase { get; set; }
 
         public TouchControl()
         {
             m_StateSize = k_SizeInBytes;
         }
 
-        public override Type valueType => typeof(Vector2);
-
-        public override object ReadValueAsObject() => position != null ? position.ReadValue() : Vector2.zero;
+        internal override object ReadValueAsObject() => position != null ? position.ReadValue() : Vector2.zero;
 
         internal override object ReadObjectFrom(byte[] state) => position.ReadValueFrom(state);
 

@@ -123,7 +123,7 @@ namespace UnityEngine.InputSystem
 
     public class Keyboard : InputDevice
     {
-        public const int KeyCount = (int)Key.OEM5;
+        internal const int KeyCount = (int)Key.OEM5;
 
         KeyControl[] m_Keys = Array.Empty<KeyControl>();
 
@@ -144,9 +144,9 @@ namespace UnityEngine.InputSystem
 
         public ButtonControl shiftKey { get; private set; }
 
-        public ButtonControl ctrlKey { get; private set; }
+        internal ButtonControl ctrlKey { get; private set; }
 
-        public ButtonControl altKey { get; private set; }
+        internal ButtonControl altKey { get; private set; }
 
         public KeyControl aKey => this[Key.A];
         public KeyControl dKey => this[Key.D];
@@ -278,13 +278,13 @@ namespace UnityEngine.InputSystem
 
         public ButtonControl leftButton { get; private set; }
 
-        public ButtonControl rightButton { get; private set; }
+        internal ButtonControl rightButton { get; private set; }
 
-        public ButtonControl middleButton { get; private set; }
+        internal ButtonControl middleButton { get; private set; }
 
-        public ButtonControl forwardButton { get; private set; }
+        internal ButtonControl forwardButton { get; private set; }
 
-        public ButtonControl backButton { get; private set; }
+        internal ButtonControl backButton { get; private set; }
 
         internal override void BuildControls()
         {
@@ -326,7 +326,7 @@ namespace UnityEngine.InputSystem
 
         public static new Touchscreen current { get; internal set; }
 
-        public TouchControl primaryTouch { get; private set; }
+        internal TouchControl primaryTouch { get; private set; }
 
         public ReadOnlyArray<TouchControl> touches => new ReadOnlyArray<TouchControl>(m_Touches);
 
@@ -418,23 +418,23 @@ namespace UnityEngine.InputSystem
 
         public ButtonControl rightShoulder { get; private set; }
 
-        public ButtonControl leftTrigger { get; private set; }
+        internal ButtonControl leftTrigger { get; private set; }
 
-        public ButtonControl rightTrigger { get; private set; }
+        internal ButtonControl rightTrigger { get; private set; }
 
         public ButtonControl startButton { get; private set; }
 
-        public ButtonControl selectButton { get; private set; }
+        internal ButtonControl selectButton { get; private set; }
 
-        public ButtonControl leftStickButton { get; private set; }
+        internal ButtonControl leftStickButton { get; private set; }
 
-        public ButtonControl rightStickButton { get; private set; }
+        internal ButtonControl rightStickButton { get; private set; }
 
         public DpadControl dpad { get; private set; }
 
-        public StickControl leftStick { get; private set; }
+        internal StickControl leftStick { get; private set; }
 
-        public StickControl rightStick { get; private set; }
+        internal StickControl rightStick { get; private set; }
 
         internal override void BuildControls()
         {
@@ -473,11 +473,11 @@ namespace UnityEngine.InputSystem
 
     public class Joystick : InputDevice
     {
-        public static Joystick current { get; internal set; }
+        internal static Joystick current { get; set; }
 
-        public ButtonControl trigger { get; private set; }
+        internal ButtonControl trigger { get; private set; }
 
-        public StickControl stick { get; private set; }
+        internal StickControl stick { get; private set; }
 
         internal override void BuildControls()
         {

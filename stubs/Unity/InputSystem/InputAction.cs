@@ -16,7 +16,7 @@ namespace UnityEngine.InputSystem
         PassThrough
     }
 
-    public enum InputActionPhase
+    internal enum InputActionPhase
     {
         Disabled,
         Waiting,
@@ -75,17 +75,17 @@ namespace UnityEngine.InputSystem
             }
         }
 
-        public event Action<CallbackContext> started;
+        internal event Action<CallbackContext> started;
 
         public event Action<CallbackContext> performed;
 
-        public event Action<CallbackContext> canceled;
+        internal event Action<CallbackContext> canceled;
 
         public string name => m_Name;
 
         public InputActionType type => m_Type;
 
-        public Guid id
+        internal Guid id
         {
             get
             {
@@ -104,21 +104,13 @@ namespace UnityEngine.InputSystem
             set => m_ExpectedControlType = value;
         }
 
-        public string processors => m_Processors;
-
-        public string interactions => m_Interactions;
-
         public InputActionMap actionMap => m_ActionMap;
 
         public ReadOnlyArray<InputBinding> bindings => new ReadOnlyArray<InputBinding>(BindingArray);
 
         public bool enabled => m_Enabled;
 
-        public InputActionPhase phase => m_Phase;
-
         public InputControl activeControl => IsInProgress() || (m_Enabled && m_Type == InputActionType.PassThrough) ? m_ActiveControl : null;
-
-        public bool triggered => WasPerformedThisFrame();
 
         internal InputBinding[] BindingArray => m_SingletonActionBindings ?? (m_SingletonActionBindings = Array.Empty<InputBinding>());
 
@@ -179,20 +171,11 @@ namespace UnityEngine.InputSystem
             return ConvertValue<TValue>(m_Value, this);
         }
 
-        public object ReadValueAsObject()
-        {
-            return m_Enabled && (IsInProgress() || m_Type == InputActionType.PassThrough) ? m_Value : null;
-        }
-
         public bool IsPressed() => m_Enabled && m_Pressed && !m_IgnoreUntilRelease;
 
-        public bool IsInProgress() => m_Phase == InputActionPhase.Started || m_Phase == InputActionPhase.Performed;
+        internal bool IsInProgress() => m_Phase == InputActionPhase.Started || m_Phase == InputActionPhase.Performed;
 
         public bool WasPressedThisFrame() => m_Enabled && m_PressedUpdate == InputSystem.s_UpdateCount;
-
-        public bool WasReleasedThisFrame() => m_Enabled && m_ReleasedUpdate == InputSystem.s_UpdateCount;
-
-        public bool WasPerformedThisFrame() => m_Enabled && m_PerformedUpdate == InputSystem.s_UpdateCount;
 
         public override string ToString()
         {
@@ -568,25 +551,9 @@ namespace UnityEngine.InputSystem
 
             public InputAction action => m_Action;
 
-            public InputActionPhase phase => m_Phase;
-
-            public bool started => m_Phase == InputActionPhase.Started;
-
-            public bool performed => m_Phase == InputActionPhase.Performed;
-
-            public bool canceled => m_Phase == InputActionPhase.Canceled;
-
             public InputControl control => m_Control;
 
-            public double time => m_Time;
-
-            public Type valueType => m_Value != null ? m_Value.GetType() : null;
-
             public TValue ReadValue<TValue>() where TValue : struct => ConvertValue<TValue>(m_Value, m_Action);
-
-            public object ReadValueAsObject() => m_Value;
-
-            public bool ReadValueAsButton() => m_Magnitude >= InputSystem.k_DefaultButtonPressPoint;
 
             public override string ToString()
             {

@@ -15,11 +15,11 @@ namespace UnityEngine.InputSystem
 
         [NonSerialized] internal InputActionAsset m_Asset;
 
-        public InputActionMap()
+        internal InputActionMap()
         {
         }
 
-        public InputActionMap(string name)
+        internal InputActionMap(string name)
         {
             m_Name = name;
         }
@@ -28,7 +28,7 @@ namespace UnityEngine.InputSystem
 
         public InputActionAsset asset => m_Asset;
 
-        public Guid id
+        internal Guid id
         {
             get
             {
@@ -38,36 +38,6 @@ namespace UnityEngine.InputSystem
                     m_Id = guid.ToString();
                 }
                 return guid;
-            }
-        }
-
-        public ReadOnlyArray<InputAction> actions => new ReadOnlyArray<InputAction>(ActionArray);
-
-        public ReadOnlyArray<InputBinding> bindings
-        {
-            get
-            {
-                var all = new List<InputBinding>();
-                foreach (InputAction action in ActionArray)
-                {
-                    all.AddRange(action.BindingArray);
-                }
-                return new ReadOnlyArray<InputBinding>(all.ToArray());
-            }
-        }
-
-        public bool enabled
-        {
-            get
-            {
-                foreach (InputAction action in ActionArray)
-                {
-                    if (action.enabled)
-                    {
-                        return true;
-                    }
-                }
-                return false;
             }
         }
 
@@ -91,7 +61,7 @@ namespace UnityEngine.InputSystem
             }
         }
 
-        public InputAction FindAction(string actionNameOrId, bool throwIfNotFound = false)
+        internal InputAction FindAction(string actionNameOrId, bool throwIfNotFound = false)
         {
             if (actionNameOrId == null)
             {
@@ -117,7 +87,7 @@ namespace UnityEngine.InputSystem
             return null;
         }
 
-        public void Enable()
+        internal void Enable()
         {
             foreach (InputAction action in ActionArray)
             {
@@ -125,7 +95,7 @@ namespace UnityEngine.InputSystem
             }
         }
 
-        public void Disable()
+        internal void Disable()
         {
             foreach (InputAction action in ActionArray)
             {
@@ -146,8 +116,6 @@ namespace UnityEngine.InputSystem
         [SerializeField] internal InputActionMap[] m_ActionMaps;
         [SerializeField] internal InputControlScheme[] m_ControlSchemes;
 
-        public ReadOnlyArray<InputActionMap> actionMaps => new ReadOnlyArray<InputActionMap>(MapArray);
-
         public ReadOnlyArray<InputControlScheme> controlSchemes => new ReadOnlyArray<InputControlScheme>(m_ControlSchemes ?? Array.Empty<InputControlScheme>());
 
         public IEnumerable<InputBinding> bindings
@@ -164,21 +132,6 @@ namespace UnityEngine.InputSystem
                         }
                     }
                 }
-            }
-        }
-
-        public bool enabled
-        {
-            get
-            {
-                foreach (InputActionMap map in MapArray)
-                {
-                    if (map.enabled)
-                    {
-                        return true;
-                    }
-                }
-                return false;
             }
         }
 
@@ -236,7 +189,7 @@ namespace UnityEngine.InputSystem
             return null;
         }
 
-        public InputActionMap FindActionMap(string nameOrId, bool throwIfNotFound = false)
+        internal InputActionMap FindActionMap(string nameOrId, bool throwIfNotFound = false)
         {
             if (nameOrId == null)
             {
@@ -257,19 +210,11 @@ namespace UnityEngine.InputSystem
             return null;
         }
 
-        public void Enable()
+        internal void Enable()
         {
             foreach (InputActionMap map in MapArray)
             {
                 map.Enable();
-            }
-        }
-
-        public void Disable()
-        {
-            foreach (InputActionMap map in MapArray)
-            {
-                map.Disable();
             }
         }
     }
@@ -281,9 +226,7 @@ namespace UnityEngine.InputSystem
 
         [NonSerialized] InputAction m_Action;
 
-        public InputActionAsset asset => m_Asset;
-
-        public InputAction action
+        internal InputAction action
         {
             get
             {
@@ -293,27 +236,6 @@ namespace UnityEngine.InputSystem
                 }
                 return m_Action;
             }
-        }
-
-        public void Set(InputAction action)
-        {
-            m_Action = action;
-            m_Asset = action != null && action.actionMap != null ? action.actionMap.asset : null;
-            m_ActionId = action != null ? action.id.ToString() : null;
-            name = action != null ? (action.actionMap != null ? action.actionMap.name + "/" : string.Empty) + action.name : string.Empty;
-        }
-
-        public void Set(InputActionAsset asset, string mapName, string actionName)
-        {
-            InputAction found = asset != null ? asset.FindAction(mapName + "/" + actionName, true) : null;
-            Set(found);
-        }
-
-        public static InputActionReference Create(InputAction action)
-        {
-            var reference = CreateInstance<InputActionReference>();
-            reference.Set(action);
-            return reference;
         }
     }
 
@@ -363,15 +285,6 @@ namespace UnityEngine.InputSystem
         [SerializeField] string m_BindingGroup;
         [SerializeField] DeviceRequirement[] m_DeviceRequirements;
 
-        public InputControlScheme(string name, IEnumerable<DeviceRequirement> devices = null, string bindingGroup = null)
-        {
-            m_Name = name;
-            m_BindingGroup = string.IsNullOrEmpty(bindingGroup) ? name : bindingGroup;
-            m_DeviceRequirements = devices != null ? new List<DeviceRequirement>(devices).ToArray() : Array.Empty<DeviceRequirement>();
-        }
-
-        public string name => m_Name;
-
         public string bindingGroup
         {
             get => m_BindingGroup;
@@ -402,12 +315,6 @@ namespace UnityEngine.InputSystem
             {
                 get => m_ControlPath;
                 set => m_ControlPath = value;
-            }
-
-            public bool isOptional
-            {
-                get => m_Optional;
-                set => m_Optional = value;
             }
 
             public bool Equals(DeviceRequirement other)

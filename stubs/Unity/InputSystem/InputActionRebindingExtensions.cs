@@ -87,7 +87,7 @@ namespace UnityEngine.InputSystem
             list[bindingIndex].RemoveOverrides();
         }
 
-        public static void RemoveAllBindingOverrides(this InputAction action)
+        internal static void RemoveAllBindingOverrides(this InputAction action)
         {
             if (action == null)
             {
@@ -232,7 +232,7 @@ namespace UnityEngine.InputSystem
                 m_BindingIndex = bindingIndex;
             }
 
-            public bool valid => m_Action != null && m_BindingIndex >= 0 && m_BindingIndex < m_Action.BindingArray.Length;
+            internal bool valid => m_Action != null && m_BindingIndex >= 0 && m_BindingIndex < m_Action.BindingArray.Length;
 
             // Removes the binding (a composite goes with its parts).
             public void Erase()
@@ -271,29 +271,12 @@ namespace UnityEngine.InputSystem
                 m_Action = action;
                 m_CompositeIndex = compositeIndex;
             }
-
-            public CompositeSyntax With(string name, string binding, string groups = null, string processors = null)
-            {
-                InputBinding[] list = m_Action.BindingArray;
-                int insertAt = m_CompositeIndex + 1;
-                while (insertAt < list.Length && list[insertAt].isPartOfComposite)
-                {
-                    insertAt++;
-                }
-                var part = new InputBinding(binding, m_Action.name, groups, processors, null, name);
-                part.isPartOfComposite = true;
-                part.id = Guid.NewGuid();
-                var grown = new List<InputBinding>(list);
-                grown.Insert(insertAt, part);
-                m_Action.m_SingletonActionBindings = grown.ToArray();
-                return this;
-            }
         }
     }
 
-    public static class InputActionSetupExtensions
+    internal static class InputActionSetupExtensions
     {
-        public static InputActionMap AddActionMap(this InputActionAsset asset, string name)
+        internal static InputActionMap AddActionMap(this InputActionAsset asset, string name)
         {
             if (asset == null)
             {
@@ -313,7 +296,7 @@ namespace UnityEngine.InputSystem
             return map;
         }
 
-        public static InputAction AddAction(this InputActionMap map, string name, InputActionType type = default(InputActionType), string binding = null,
+        internal static InputAction AddAction(this InputActionMap map, string name, InputActionType type = default(InputActionType), string binding = null,
             string interactions = null, string processors = null, string groups = null, string expectedControlType = null)
         {
             if (map == null)
@@ -337,16 +320,6 @@ namespace UnityEngine.InputSystem
             var actions = new List<InputAction>(map.ActionArray) { action };
             map.m_Actions = actions.ToArray();
             return action;
-        }
-
-        public static void AddControlScheme(this InputActionAsset asset, InputControlScheme controlScheme)
-        {
-            if (asset == null)
-            {
-                throw new ArgumentNullException(nameof(asset));
-            }
-            var schemes = new List<InputControlScheme>(asset.m_ControlSchemes ?? Array.Empty<InputControlScheme>()) { controlScheme };
-            asset.m_ControlSchemes = schemes.ToArray();
         }
     }
 }

@@ -7,8 +7,6 @@ namespace UnityEngine.InputSystem
     [Serializable]
     public struct InputBinding : IEquatable<InputBinding>
     {
-        public const char Separator = ';';
-
         [Flags]
         internal enum Flags
         {
@@ -30,7 +28,7 @@ namespace UnityEngine.InputSystem
         [NonSerialized] string m_OverrideInteractions;
         [NonSerialized] string m_OverrideProcessors;
 
-        public InputBinding(string path, string action = null, string groups = null, string processors = null, string interactions = null, string name = null)
+        internal InputBinding(string path, string action = null, string groups = null, string processors = null, string interactions = null, string name = null)
         {
             m_Name = name;
             m_Id = null;
@@ -71,33 +69,21 @@ namespace UnityEngine.InputSystem
 
         public string effectivePath => m_OverridePath ?? m_Path;
 
-        public string interactions
-        {
-            get => m_Interactions;
-            set => m_Interactions = value;
-        }
-
-        public string overrideInteractions
+        internal string overrideInteractions
         {
             get => m_OverrideInteractions;
             set => m_OverrideInteractions = value;
         }
 
-        public string effectiveInteractions => m_OverrideInteractions ?? m_Interactions;
+        internal string effectiveInteractions => m_OverrideInteractions ?? m_Interactions;
 
-        public string processors
-        {
-            get => m_Processors;
-            set => m_Processors = value;
-        }
-
-        public string overrideProcessors
+        internal string overrideProcessors
         {
             get => m_OverrideProcessors;
             set => m_OverrideProcessors = value;
         }
 
-        public string effectiveProcessors => m_OverrideProcessors ?? m_Processors;
+        internal string effectiveProcessors => m_OverrideProcessors ?? m_Processors;
 
         public string groups
         {
@@ -105,7 +91,7 @@ namespace UnityEngine.InputSystem
             set => m_Groups = value;
         }
 
-        public string action
+        internal string action
         {
             get => m_Action;
             set => m_Action = value;

@@ -20,29 +20,21 @@ namespace UnityEngine.InputSystem
         // Noisy controls (pointer position and delta) change without the user meaning to press anything.
         internal bool m_Noisy;
 
-        protected InputControl()
+        internal InputControl()
         {
         }
 
         public string name => m_Name;
 
-        public string displayName => string.IsNullOrEmpty(m_DisplayName) ? m_Name : m_DisplayName;
-
-        public string layout => m_Layout;
+        internal string displayName => string.IsNullOrEmpty(m_DisplayName) ? m_Name : m_DisplayName;
 
         public InputDevice device => m_Device;
 
-        public InputControl parent => m_Parent;
+        internal string path => m_Parent == null ? "/" + m_Name : m_Parent.path + "/" + m_Name;
 
-        public ReadOnlyArray<InputControl> children => new ReadOnlyArray<InputControl>(m_Children.ToArray());
+        internal abstract object ReadValueAsObject();
 
-        public string path => m_Parent == null ? "/" + m_Name : m_Parent.path + "/" + m_Name;
-
-        public abstract Type valueType { get; }
-
-        public abstract object ReadValueAsObject();
-
-        public float EvaluateMagnitude()
+        internal float EvaluateMagnitude()
         {
             return m_Device != null ? MagnitudeIn(m_Device.m_State) : -1f;
         }
@@ -129,14 +121,12 @@ namespace UnityEngine.InputSystem
 
     public abstract class InputControl<TValue> : InputControl where TValue : struct
     {
-        public override Type valueType => typeof(TValue);
-
         public TValue ReadValue()
         {
             return m_Device != null ? ReadValueFrom(m_Device.m_State) : default(TValue);
         }
 
-        public override object ReadValueAsObject() => ReadValue();
+        internal override object ReadValueAsObject() => ReadValue();
 
         internal override object ReadObjectFrom(byte[] state) => ReadValueFrom(state);
 

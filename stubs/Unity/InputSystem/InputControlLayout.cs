@@ -26,33 +26,21 @@ namespace UnityEngine.InputSystem.Layouts
         internal string m_BaseLayout;
         internal readonly List<ControlItem> m_Controls = new List<ControlItem>();
 
-        public string name => m_Name;
-
-        public string displayName => string.IsNullOrEmpty(m_DisplayName) ? m_Name : m_DisplayName;
-
-        public Type type => m_Type;
-
-        public FourCC stateFormat => m_StateFormat;
-
-        public int stateSizeInBytes => m_StateSizeInBytes;
-
-        public bool isDeviceLayout => m_Type != null && typeof(InputDevice).IsAssignableFrom(m_Type);
-
         public class Builder
         {
             internal readonly List<ControlItem> m_Controls = new List<ControlItem>();
 
-            public string name { get; set; }
+            internal string name { get; set; }
 
-            public string displayName { get; set; }
+            internal string displayName { get; set; }
 
-            public Type type { get; set; }
+            internal Type type { get; set; }
 
-            public FourCC stateFormat { get; set; }
+            internal FourCC stateFormat { get; set; }
 
-            public int stateSizeInBytes { get; set; }
+            internal int stateSizeInBytes { get; set; }
 
-            public string extendsLayout { get; set; }
+            internal string extendsLayout { get; set; }
 
             public Builder WithName(string name)
             {
@@ -78,21 +66,9 @@ namespace UnityEngine.InputSystem.Layouts
                 return this;
             }
 
-            public Builder WithFormat(string format)
-            {
-                stateFormat = new FourCC(format);
-                return this;
-            }
-
             public Builder WithSizeInBytes(int sizeInBytes)
             {
                 stateSizeInBytes = sizeInBytes;
-                return this;
-            }
-
-            public Builder Extend(string baseLayoutName)
-            {
-                extendsLayout = baseLayoutName;
                 return this;
             }
 
@@ -148,12 +124,6 @@ namespace UnityEngine.InputSystem.Layouts
                 public ControlBuilder WithLayout(string layout)
                 {
                     Item.m_Layout = layout;
-                    return this;
-                }
-
-                public ControlBuilder WithFormat(FourCC format)
-                {
-                    Item.m_Format = format;
                     return this;
                 }
 

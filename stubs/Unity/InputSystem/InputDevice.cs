@@ -9,7 +9,7 @@ namespace UnityEngine.InputSystem
 {
     public class InputDevice : InputControl
     {
-        public const int InvalidDeviceId = 0;
+        internal const int InvalidDeviceId = 0;
 
         static int s_CurrentCounter;
 
@@ -30,17 +30,11 @@ namespace UnityEngine.InputSystem
             m_Device = this;
         }
 
-        public int deviceId => m_DeviceId;
-
         public bool added => m_Added;
 
         public bool wasUpdatedThisFrame => m_LastUpdate == InputSystem.s_UpdateCount;
 
-        public ReadOnlyArray<InputControl> allControls => new ReadOnlyArray<InputControl>(m_AllControls.ToArray());
-
-        public override Type valueType => typeof(byte[]);
-
-        public override object ReadValueAsObject() => m_State.Clone();
+        internal override object ReadValueAsObject() => m_State.Clone();
 
         internal override object ReadObjectFrom(byte[] state) => state.Clone();
 
@@ -49,7 +43,7 @@ namespace UnityEngine.InputSystem
             m_CurrentStamp = ++s_CurrentCounter;
         }
 
-        protected virtual void OnAdded()
+        internal virtual void OnAdded()
         {
         }
 
@@ -107,13 +101,5 @@ namespace UnityEngine.InputSystem
     {
         Added,
         Removed,
-        Disconnected,
-        Reconnected,
-        Enabled,
-        Disabled,
-        UsageChanged,
-        ConfigurationChanged,
-        SoftReset,
-        HardReset
     }
 }

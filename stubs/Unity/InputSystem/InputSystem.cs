@@ -61,7 +61,7 @@ namespace UnityEngine.InputSystem
 
         public static event Action<InputDevice, InputDeviceChange> onDeviceChange;
 
-        public static ReadOnlyArray<InputDevice> devices => new ReadOnlyArray<InputDevice>(s_Devices.ToArray());
+        internal static ReadOnlyArray<InputDevice> devices => new ReadOnlyArray<InputDevice>(s_Devices.ToArray());
 
         public static void RegisterLayoutBuilder(Func<InputControlLayout> buildMethod, string name, string baseLayout = null)
         {
@@ -104,7 +104,7 @@ namespace UnityEngine.InputSystem
             return Add(device, name);
         }
 
-        public static TDevice AddDevice<TDevice>(string name = null) where TDevice : InputDevice
+        internal static TDevice AddDevice<TDevice>(string name = null) where TDevice : InputDevice
         {
             foreach (KeyValuePair<string, LayoutEntry> pair in s_Layouts)
             {
@@ -133,7 +133,7 @@ namespace UnityEngine.InputSystem
             RaiseDeviceChange(device, InputDeviceChange.Removed);
         }
 
-        public static InputDevice GetDeviceById(int deviceId)
+        internal static InputDevice GetDeviceById(int deviceId)
         {
             foreach (InputDevice device in s_Devices)
             {
@@ -161,7 +161,7 @@ namespace UnityEngine.InputSystem
             s_Queue.Enqueue(copy);
         }
 
-        public static void Update()
+        internal static void Update()
         {
             if (s_Updating)
             {

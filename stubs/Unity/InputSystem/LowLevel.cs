@@ -8,7 +8,7 @@ namespace UnityEngine.InputSystem.LowLevel
 {
     public interface IInputEventTypeInfo
     {
-        FourCC typeStatic { get; }
+        internal FourCC typeStatic { get; }
     }
 
     // One event as the stand-in keeps it: a header and the state bytes it carries, starting at stateOffset.
@@ -43,31 +43,19 @@ namespace UnityEngine.InputSystem.LowLevel
             m_Data = data;
         }
 
-        public bool valid => m_Data != null;
+        internal bool valid => m_Data != null;
 
-        public FourCC type => m_Data != null ? m_Data.m_Type : default(FourCC);
-
-        public int deviceId
+        internal int deviceId
         {
             get => m_Data != null ? m_Data.m_DeviceId : InputDevice.InvalidDeviceId;
             set => Data.m_DeviceId = value;
         }
-
-        public int id => m_Data != null ? m_Data.m_Id : 0;
 
         public double time
         {
             get => m_Data != null ? m_Data.m_Time : 0.0;
             set => Data.m_Time = value;
         }
-
-        public bool handled
-        {
-            get => m_Data != null && m_Data.m_Handled;
-            set => Data.m_Handled = value;
-        }
-
-        public uint sizeInBytes => m_Data != null ? (uint)(20 + m_Data.m_State.Length) : 0u;
 
         InputEventData Data
         {
@@ -94,7 +82,7 @@ namespace UnityEngine.InputSystem.LowLevel
 
     public struct StateEvent : IInputEventTypeInfo
     {
-        public const int Type = 0x53544154; // 'STAT'
+        internal const int Type = 0x53544154; // 'STAT'
 
         public FourCC typeStatic => Type;
 
@@ -121,12 +109,12 @@ namespace UnityEngine.InputSystem.LowLevel
 
     public struct DeltaStateEvent : IInputEventTypeInfo
     {
-        public const int Type = 0x444C5441; // 'DLTA'
+        internal const int Type = 0x444C5441; // 'DLTA'
 
         public FourCC typeStatic => Type;
 
         // An event carrying just one control's part of its device's state, initialised from the current value.
-        public static NativeArray<byte> From(InputControl control, out InputEventPtr eventPtr, Allocator allocator = Allocator.Temp)
+        internal static NativeArray<byte> From(InputControl control, out InputEventPtr eventPtr, Allocator allocator = Allocator.Temp)
         {
             if (control == null)
             {

@@ -9,7 +9,7 @@ namespace UnityEngine.InputSystem.Utilities
     {
         int m_Code;
 
-        public FourCC(int i)
+        internal FourCC(int i)
         {
             m_Code = i;
         }
@@ -19,7 +19,7 @@ namespace UnityEngine.InputSystem.Utilities
             m_Code = (a << 24) | (b << 16) | (c << 8) | d;
         }
 
-        public FourCC(string str)
+        internal FourCC(string str)
         {
             if (str == null)
             {
@@ -35,8 +35,6 @@ namespace UnityEngine.InputSystem.Utilities
             char d = str.Length > 3 ? str[3] : ' ';
             m_Code = (a << 24) | (b << 16) | (c << 8) | d;
         }
-
-        public static implicit operator int(FourCC fourCC) => fourCC.m_Code;
 
         public static implicit operator FourCC(int i) => new FourCC(i);
 
@@ -68,18 +66,11 @@ namespace UnityEngine.InputSystem.Utilities
         internal int m_StartIndex;
         internal int m_Length;
 
-        public ReadOnlyArray(TValue[] array)
+        internal ReadOnlyArray(TValue[] array)
         {
             m_Array = array;
             m_StartIndex = 0;
             m_Length = array != null ? array.Length : 0;
-        }
-
-        public ReadOnlyArray(TValue[] array, int index, int length)
-        {
-            m_Array = array;
-            m_StartIndex = index;
-            m_Length = length;
         }
 
         public int Count => m_Length;
@@ -96,23 +87,11 @@ namespace UnityEngine.InputSystem.Utilities
             }
         }
 
-        public TValue[] ToArray()
-        {
-            var result = new TValue[m_Length];
-            if (m_Length > 0)
-            {
-                Array.Copy(m_Array, m_StartIndex, result, 0, m_Length);
-            }
-            return result;
-        }
-
         public Enumerator GetEnumerator() => new Enumerator(m_Array, m_StartIndex, m_Length);
 
         IEnumerator<TValue> IEnumerable<TValue>.GetEnumerator() => GetEnumerator();
 
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
-
-        public static implicit operator ReadOnlyArray<TValue>(TValue[] array) => new ReadOnlyArray<TValue>(array);
 
         public override string ToString() => "ReadOnlyArray<" + typeof(TValue).Name + ">[" + m_Length + "]";
 
