@@ -27,9 +27,8 @@ namespace UnityEngine.InputSystem.Controls
     {
         internal float pressPoint = -1f;
 
-        // The update number (InputSystem.Update count) in which the button last went down / up.
+        // The update number (InputSystem.Update count) in which the button last went down.
         internal int m_PressedUpdate = -1;
-        internal int m_ReleasedUpdate = -1;
 
         internal float pressPointOrDefault => pressPoint > 0f ? pressPoint : InputSystem.k_DefaultButtonPressPoint;
 

@@ -51,8 +51,6 @@ namespace UnityEngine.InputSystem
         [NonSerialized] bool m_Pressed;
         [NonSerialized] bool m_IgnoreUntilRelease;
         [NonSerialized] int m_PressedUpdate = -1;
-        [NonSerialized] int m_ReleasedUpdate = -1;
-        [NonSerialized] int m_PerformedUpdate = -1;
         [NonSerialized] double m_Time;
 
         public InputAction()
@@ -214,10 +212,6 @@ namespace UnityEngine.InputSystem
             {
                 m_PressedUpdate = update;
             }
-            else if (!pressed && m_Pressed)
-            {
-                m_ReleasedUpdate = update;
-            }
             m_Pressed = pressed;
 
             object previous = m_Value;
@@ -307,10 +301,6 @@ namespace UnityEngine.InputSystem
         void Fire(InputActionPhase phase, InputControl control, object value, float magnitude)
         {
             m_Phase = phase;
-            if (phase == InputActionPhase.Performed)
-            {
-                m_PerformedUpdate = InputSystem.s_UpdateCount;
-            }
             Action<CallbackContext> listeners = phase == InputActionPhase.Started ? started
                 : phase == InputActionPhase.Performed ? performed
                 : canceled;
@@ -322,7 +312,6 @@ namespace UnityEngine.InputSystem
                     m_Phase = phase,
                     m_Control = control,
                     m_Value = value,
-                    m_Magnitude = magnitude,
                     m_Time = m_Time,
                 };
                 foreach (Delegate listener in listeners.GetInvocationList())
@@ -546,7 +535,6 @@ namespace UnityEngine.InputSystem
             internal InputActionPhase m_Phase;
             internal InputControl m_Control;
             internal object m_Value;
-            internal float m_Magnitude;
             internal double m_Time;
 
             public InputAction action => m_Action;

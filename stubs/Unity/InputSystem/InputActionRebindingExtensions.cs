@@ -263,13 +263,8 @@ namespace UnityEngine.InputSystem
 
         public struct CompositeSyntax
         {
-            readonly InputAction m_Action;
-            readonly int m_CompositeIndex;
-
             internal CompositeSyntax(InputAction action, int compositeIndex)
             {
-                m_Action = action;
-                m_CompositeIndex = compositeIndex;
             }
         }
     }

@@ -18,7 +18,6 @@ namespace UnityEngine.InputSystem.Layouts
             internal uint m_Offset = uint.MaxValue;
         }
 
-        internal string m_Name;
         internal string m_DisplayName;
         internal Type m_Type;
         internal FourCC m_StateFormat;
@@ -86,7 +85,6 @@ namespace UnityEngine.InputSystem.Layouts
             {
                 var layout = new InputControlLayout
                 {
-                    m_Name = name,
                     m_DisplayName = displayName,
                     m_Type = type ?? typeof(InputDevice),
                     m_StateFormat = stateFormat,

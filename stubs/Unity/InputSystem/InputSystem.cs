@@ -314,10 +314,6 @@ namespace UnityEngine.InputSystem
                 {
                     button.m_PressedUpdate = s_UpdateCount;
                 }
-                else if (was && !now)
-                {
-                    button.m_ReleasedUpdate = s_UpdateCount;
-                }
             }
             device.MakeCurrent();
         }

@@ -30,7 +30,6 @@ namespace UnityEngine
         int m_AntiAliasing = 1;
         bool m_UseMipMap;
         bool m_AutoGenerateMips = true;
-        bool m_Created;
         bool m_Temporary;
 
         static RenderTexture()
@@ -115,7 +114,6 @@ namespace UnityEngine
 
         public bool Create()
         {
-            m_Created = true;
             _ = Pixels;
             return true;
         }
@@ -123,7 +121,6 @@ namespace UnityEngine
         // Frees the pixels; they come back cleared when the texture is used again.
         public void Release()
         {
-            m_Created = false;
             m_Pixels = null;
         }
 

@@ -171,9 +171,6 @@ namespace UnityEngine
     public sealed class MeshFilter : Component
     {
         Mesh m_Mesh;
-        // Whether m_Mesh is this filter's own copy; a copy made by Instantiate makes its own again.
-        [System.NonSerialized]
-        bool m_OwnsMesh;
 
         public Mesh sharedMesh
         {
@@ -181,7 +178,6 @@ namespace UnityEngine
             set
             {
                 m_Mesh = value;
-                m_OwnsMesh = false;
             }
         }
     }

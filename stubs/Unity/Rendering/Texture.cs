@@ -106,8 +106,6 @@ namespace UnityEngine
         static Texture2D s_WhiteTexture;
 
         TextureFormat m_Format = TextureFormat.RGBA32;
-        int m_MipmapCount = 1;
-        bool m_IsReadable = true;
 
         // For copies made by Instantiate.
         Texture2D()
@@ -137,8 +135,6 @@ namespace UnityEngine
             m_Width = width;
             m_Height = height;
             m_Format = textureFormat;
-            int full = 1 + (int)System.Math.Floor(System.Math.Log(System.Math.Max(width, height), 2));
-            m_MipmapCount = mipCount < 0 ? full : Mathf.Clamp(mipCount, 1, full);
         }
 
         // A 4x4 opaque white texture.
@@ -215,10 +211,6 @@ namespace UnityEngine
 
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable)
         {
-            if (makeNoLongerReadable)
-            {
-                m_IsReadable = false;
-            }
         }
 
         // Copies a block of RenderTexture.active (the blank screen when none) into this texture at destX, destY.

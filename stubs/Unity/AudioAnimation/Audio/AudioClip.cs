@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.AudioClip (Unity engine audio): real sample data (Create, SetData, GetData) and its length.
+// Stand-in for UnityEngine.AudioClip (Unity engine audio): real sample data (Create, SetData) and its length.
 using System;
 using UnityEngine.Audio;
 
