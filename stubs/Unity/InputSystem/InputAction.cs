@@ -16,7 +16,7 @@ namespace UnityEngine.InputSystem
         PassThrough
     }
 
-    public enum InputActionPhase
+    internal enum InputActionPhase
     {
         Disabled,
         Waiting,
@@ -51,8 +51,6 @@ namespace UnityEngine.InputSystem
         [NonSerialized] bool m_Pressed;
         [NonSerialized] bool m_IgnoreUntilRelease;
         [NonSerialized] int m_PressedUpdate = -1;
-        [NonSerialized] int m_ReleasedUpdate = -1;
-        [NonSerialized] int m_PerformedUpdate = -1;
         [NonSerialized] double m_Time;
 
         public InputAction()
@@ -75,17 +73,17 @@ namespace UnityEngine.InputSystem
             }
         }
 
-        public event Action<CallbackContext> started;
+        internal event Action<CallbackContext> started;
 
         public event Action<CallbackContext> performed;
 
-        public event Action<CallbackContext> canceled;
+        internal event Action<CallbackContext> canceled;
 
         public string name => m_Name;
 
         public InputActionType type => m_Type;
 
-        public Guid id
+        internal Guid id
         {
             get
             {
@@ -104,21 +102,13 @@ namespace UnityEngine.InputSystem
             set => m_ExpectedControlType = value;
         }
 
-        public string processors => m_Processors;
-
-        public string interactions => m_Interactions;
-
         public InputActionMap actionMap => m_ActionMap;
 
         public ReadOnlyArray<InputBinding> bindings => new ReadOnlyArray<InputBinding>(BindingArray);
 
         public bool enabled => m_Enabled;
 
-        public InputActionPhase phase => m_Phase;
-
         public InputControl activeControl => IsInProgress() || (m_Enabled && m_Type == InputActionType.PassThrough) ? m_ActiveControl : null;
-
-        public bool triggered => WasPerformedThisFrame();
 
         internal InputBinding[] BindingArray => m_SingletonActionBindings ?? (m_SingletonActionBindings = Array.Empty<InputBinding>());
 
@@ -179,20 +169,11 @@ namespace UnityEngine.InputSystem
             return ConvertValue<TValue>(m_Value, this);
         }
 
-        public object ReadValueAsObject()
-        {
-            return m_Enabled && (IsInProgress() || m_Type == InputActionType.PassThrough) ? m_Value : null;
-        }
-
         public bool IsPressed() => m_Enabled && m_Pressed && !m_IgnoreUntilRelease;
 
-        public bool IsInProgress() => m_Phase == InputActionPhase.Started || m_Phase == InputActionPhase.Performed;
+        internal bool IsInProgress() => m_Phase == InputActionPhase.Started || m_Phase == InputActionPhase.Performed;
 
         public bool WasPressedThisFrame() => m_Enabled && m_PressedUpdate == InputSystem.s_UpdateCount;
-
-        public bool WasReleasedThisFrame() => m_Enabled && m_ReleasedUpdate == InputSystem.s_UpdateCount;
-
-        public bool WasPerformedThisFrame() => m_Enabled && m_PerformedUpdate == InputSystem.s_UpdateCount;
 
         public override string ToString()
         {
@@ -230,10 +211,6 @@ namespace UnityEngine.InputSystem
             if (pressed && !m_Pressed)
             {
                 m_PressedUpdate = update;
-            }
-            else if (!pressed && m_Pressed)
-            {
-                m_ReleasedUpdate = update;
             }
             m_Pressed = pressed;
 
@@ -324,10 +301,6 @@ namespace UnityEngine.InputSystem
         void Fire(InputActionPhase phase, InputControl control, object value, float magnitude)
         {
             m_Phase = phase;
-            if (phase == InputActionPhase.Performed)
-            {
-                m_PerformedUpdate = InputSystem.s_UpdateCount;
-            }
             Action<CallbackContext> listeners = phase == InputActionPhase.Started ? started
                 : phase == InputActionPhase.Performed ? performed
                 : canceled;
@@ -339,7 +312,6 @@ namespace UnityEngine.InputSystem
                     m_Phase = phase,
                     m_Control = control,
                     m_Value = value,
-                    m_Magnitude = magnitude,
                     m_Time = m_Time,
                 };
                 foreach (Delegate listener in listeners.GetInvocationList())
@@ -563,30 +535,13 @@ namespace UnityEngine.InputSystem
             internal InputActionPhase m_Phase;
             internal InputControl m_Control;
             internal object m_Value;
-            internal float m_Magnitude;
             internal double m_Time;
 
             public InputAction action => m_Action;
 
-            public InputActionPhase phase => m_Phase;
-
-            public bool started => m_Phase == InputActionPhase.Started;
-
-            public bool performed => m_Phase == InputActionPhase.Performed;
-
-            public bool canceled => m_Phase == InputActionPhase.Canceled;
-
             public InputControl control => m_Control;
 
-            public double time => m_Time;
-
-            public Type valueType => m_Value != null ? m_Value.GetType() : null;
-
             public TValue ReadValue<TValue>() where TValue : struct => ConvertValue<TValue>(m_Value, m_Action);
-
-            public object ReadValueAsObject() => m_Value;
-
-            public bool ReadValueAsButton() => m_Magnitude >= InputSystem.k_DefaultButtonPressPoint;
 
             public override string ToString()
             {

@@ -30,7 +30,6 @@ namespace UnityEngine
         int m_AntiAliasing = 1;
         bool m_UseMipMap;
         bool m_AutoGenerateMips = true;
-        bool m_Created;
         bool m_Temporary;
 
         static RenderTexture()
@@ -44,10 +43,6 @@ namespace UnityEngine
 
         // For copies made by Instantiate.
         RenderTexture()
-        {
-        }
-
-        public RenderTexture(int width, int height, int depth) : this(width, height, depth, RenderTextureFormat.Default, RenderTextureReadWrite.Default)
         {
         }
 
@@ -91,12 +86,6 @@ namespace UnityEngine
             }
         }
 
-        public int depth
-        {
-            get => m_Depth;
-            set => m_Depth = value;
-        }
-
         public RenderTextureFormat format
         {
             get => m_Format;
@@ -125,34 +114,21 @@ namespace UnityEngine
 
         public bool Create()
         {
-            m_Created = true;
             _ = Pixels;
             return true;
         }
 
-        public bool IsCreated() => m_Created;
-
         // Frees the pixels; they come back cleared when the texture is used again.
         public void Release()
         {
-            m_Created = false;
             m_Pixels = null;
         }
-
-        public static RenderTexture GetTemporary(int width, int height) =>
-            GetTemporary(width, height, 0, RenderTextureFormat.Default, RenderTextureReadWrite.Default, 1);
-
-        public static RenderTexture GetTemporary(int width, int height, int depthBuffer) =>
-            GetTemporary(width, height, depthBuffer, RenderTextureFormat.Default, RenderTextureReadWrite.Default, 1);
-
-        public static RenderTexture GetTemporary(int width, int height, int depthBuffer, RenderTextureFormat format) =>
-            GetTemporary(width, height, depthBuffer, format, RenderTextureReadWrite.Default, 1);
 
         public static RenderTexture GetTemporary(int width, int height, int depthBuffer, RenderTextureFormat format, RenderTextureReadWrite readWrite) =>
             GetTemporary(width, height, depthBuffer, format, readWrite, 1);
 
         // A free pooled texture of the same description when there is one (its old pixels kept), else a new one.
-        public static RenderTexture GetTemporary(int width, int height, int depthBuffer, RenderTextureFormat format, RenderTextureReadWrite readWrite, int antiAliasing)
+        internal static RenderTexture GetTemporary(int width, int height, int depthBuffer, RenderTextureFormat format, RenderTextureReadWrite readWrite, int antiAliasing)
         {
             for (int i = 0; i < s_FreeTemporaries.Count; i++)
             {

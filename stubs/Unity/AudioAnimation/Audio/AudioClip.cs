@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.AudioClip (Unity engine audio): real sample data (Create, SetData, GetData) and its length.
+// Stand-in for UnityEngine.AudioClip (Unity engine audio): real sample data (Create, SetData) and its length.
 using System;
 using UnityEngine.Audio;
 
@@ -67,26 +67,6 @@ namespace UnityEngine
             for (int i = 0; i < count; i++)
             {
                 m_Data[(start + i) % total] = data[i];
-            }
-            return true;
-        }
-
-        // Reads interleaved samples starting at offsetSamples (per channel), wrapping at the end.
-        public bool GetData(float[] data, int offsetSamples)
-        {
-            if (data == null)
-            {
-                throw new ArgumentNullException(nameof(data));
-            }
-            int total = m_Data.Length;
-            if (total == 0 || offsetSamples < 0)
-            {
-                return false;
-            }
-            int start = (int)((long)offsetSamples * m_Channels % total);
-            for (int i = 0; i < data.Length; i++)
-            {
-                data[i] = m_Data[(start + i) % total];
             }
             return true;
         }
