@@ -1,5 +1,6 @@
 // Jobs P1-P7 of the Photonic game (002) through the Photonic scene, and the rules they rest on: stage order, crossing
 // only while a bridge is solid, the reset, the records, the sensor's reading, the gate's timers and the panel pool.
+using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using Player;
@@ -215,18 +216,31 @@ namespace Game.Tests
         }
 
         [Fact]
-        public void P7_ThePerfProbeAveragesOneWindowOfFrames()
+        public void P7_ThePerfProbeAveragesOneWindowOfMeasuredFrames()
         {
             Playing();
             var probe = Find<PhotonicPerfProbe>();
             World.Frames(200);
             Assert.Equal(180, probe.SampledFrames);
-            Assert.InRange(probe.AverageMainThreadMs, 16.5, 16.8);
-            Assert.True(probe.AverageGcBytesPerFrame > 0d && probe.MaxGcBytesInAFrame > 0);
+            double fast = probe.AverageMainThreadMs;
+            Assert.True(fast > 0d && probe.AverageGcBytesPerFrame > 0d && probe.MaxGcBytesInAFrame > 0);
             Assert.StartsWith("frames=180 ", probe.Summary);
+
+            probe.StartCoroutine(SlowFrames());
+            World.Frames(1);
             probe.ResetStats();
-            World.Frames(2);
-            Assert.Equal(2, probe.SampledFrames);
+            World.Frames(10);
+            Assert.Equal(10, probe.SampledFrames);
+            Assert.True(probe.AverageMainThreadMs >= 40d && probe.AverageMainThreadMs > fast, probe.Summary);
+        }
+
+        static IEnumerator SlowFrames()
+        {
+            while (true)
+            {
+                System.Threading.Thread.Sleep(40);
+                yield return null;
+            }
         }
 
         [Fact]

@@ -2,6 +2,7 @@
 // shutter) and its two prompts, the amber and cyan bridges gated by the canvas, the goal lantern, three prisms, the
 // bounce sensor with its world panel, the graft controller with its panel prefab, the torch, the sundial with its
 // prompt, the sound feedback, the perf probe, the title flyover, and the session menu with the HUD on one UI object.
+using System.Collections;
 using Game;
 using TMPro;
 using Unity.BuildingBlocks.Gameplay;
@@ -107,7 +108,8 @@ namespace Player
             Set(indicator, "m_FillBar", fill);
             Set(indicator, "m_FillBarRect", fill.rectTransform);
 
-            new GameObject("PerfProbe").AddComponent<PhotonicPerfProbe>();
+            var probe = new GameObject("PerfProbe").AddComponent<PhotonicPerfProbe>();
+            probe.StartCoroutine(LogProbeSummary(probe));
             new GameObject("EventSystem").AddComponent<EventSystem>();
 
             // The session menu and the HUD share one object; the title flyover hides the HUD canvas during the title.
@@ -271,6 +273,16 @@ namespace Player
             text.text = label;
             text.raycastTarget = false;
             return background.gameObject.AddComponent<Button>();
+        }
+
+        /// <summary>The probe's reader: logs its summary once the window is full.</summary>
+        static IEnumerator LogProbeSummary(PhotonicPerfProbe probe)
+        {
+            while (probe.SampledFrames < Get<int>(probe, "m_WindowFrames"))
+            {
+                yield return null;
+            }
+            Debug.Log("[PerfProbe] " + probe.Summary);
         }
     }
 }

@@ -25,6 +25,9 @@ namespace UnityEngine
 
         internal static bool s_QuitRequested;
 
+        /// <summary>Wall-clock nanoseconds the last completed frame's work took (the profiler's "Main Thread").</summary>
+        internal static long s_LastFrameNanoseconds;
+
         /// <summary>Start of each frame, after Time advanced (the Input System applies queued events here).</summary>
         internal static event Action BeforeFrame;
 
@@ -670,6 +673,7 @@ namespace UnityEngine
         /// <summary>Runs one frame of game time (1/60 s scaled by Time.timeScale).</summary>
         internal static void Step()
         {
+            long started = System.Diagnostics.Stopwatch.GetTimestamp();
             Time.s_FrameCount++;
             Time.s_UnscaledDeltaTime = k_FrameSeconds;
             Time.s_DeltaTime = k_FrameSeconds * Time.timeScale;
@@ -714,6 +718,7 @@ namespace UnityEngine
             }
             Broadcast("LateUpdate");
             EndOfFrame();
+            s_LastFrameNanoseconds = System.Diagnostics.Stopwatch.GetElapsedTime(started).Ticks * 100L;
         }
 
         static void EndOfFrame()

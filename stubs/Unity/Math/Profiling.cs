@@ -1,4 +1,5 @@
-// Stand-in for Unity.Profiling (Unity profiler counters): recorders report the frame time and the managed bytes allocated since the last frame; other counters read 0.
+// Stand-in for Unity.Profiling (Unity profiler counters): recorders report the measured wall-clock time of the
+// last frame's work and the managed bytes allocated since the last frame; a counter it can't measure gives a recorder that is not Valid.
 using System;
 
 namespace Unity.Profiling
@@ -27,7 +28,10 @@ namespace Unity.Profiling
         public static ProfilerRecorder StartNew(ProfilerCategory category, string statName, int capacity = 1)
         {
             ProfilerRecorder recorder = default;
-            recorder.m_Sampler = new Sampler(statName ?? string.Empty);
+            if (statName == "Main Thread" || statName == "GC Allocated In Frame")
+            {
+                recorder.m_Sampler = new Sampler(statName);
+            }
             return recorder;
         }
 
@@ -69,17 +73,13 @@ namespace Unity.Profiling
                 m_LastFrame = frame;
                 if (m_StatName == "Main Thread")
                 {
-                    m_LastValue = (long)(UnityEngine.Time.unscaledDeltaTime * 1e9);
+                    m_LastValue = UnityEngine.EngineLoop.s_LastFrameNanoseconds;
                 }
-                else if (m_StatName == "GC Allocated In Frame")
+                else
                 {
                     long now = GC.GetTotalAllocatedBytes(false);
                     m_LastValue = Math.Max(0L, now - m_LastAllocated);
                     m_LastAllocated = now;
-                }
-                else
-                {
-                    m_LastValue = 0L;
                 }
                 return m_LastValue;
             }
