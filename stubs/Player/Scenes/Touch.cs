@@ -1,6 +1,8 @@
 // The Touch scene: the touch-input library's one short example. An overlay canvas with its raycaster and an event
 // system, a touch rig published as an input device by its bridge, a joystick and a button with their views and images,
 // and an action asset whose Move and Jump actions read the rig's device through TouchRebinding's mappings.
+using System;
+using System.Linq;
 using Unity.BuildingBlocks.TouchInput;
 using UnityEngine;
 using UnityEngine.EventSystems;
@@ -52,8 +54,9 @@ namespace Player
     }
 
     /// <summary>
-    /// The example's host code: loads the saved mapping, or maps Move and Jump onto the rig's controls and saves them,
-    /// then logs each action's value when it changes.
+    /// The example's host code: loads the saved mapping, or maps Move and Jump onto the rig's controls and saves them;
+    /// runs the -touch-rebind Action=id, -touch-unmap Action=id and -touch-reset Action game arguments, saving after
+    /// each; then logs each action's value when it changes.
     /// </summary>
     public sealed class TouchActionsLog : MonoBehaviour
     {
@@ -72,15 +75,32 @@ namespace Player
             if (loaded.Succeeded)
             {
                 Debug.Log("loaded the saved mapping: " + loaded + " Move reads " + string.Join(", ", TouchRebinding.RuntimeMappings(m_Move))
-                    + ", Jump reads " + string.Join(", ", TouchRebinding.RuntimeMappings(m_Jump)));
+                    + ", Jump reads " + JumpReads());
             }
             else
             {
                 Debug.Log("mapped Move: " + TouchRebinding.Map(m_Move, "Move") + " Jump: " + TouchRebinding.Map(m_Jump, "Jump")
                     + " saved: " + TouchRebinding.Save(m_Actions));
             }
+            string[] args = Environment.GetCommandLineArgs();
+            for (int i = 0; i < args.Length - 1; i++)
+            {
+                string[] job = args[i + 1].Split('=');
+                InputAction action = m_Actions.FindAction("Player/" + job[0]);
+                string id = job.Length > 1 ? job[1] : null;
+                TouchRebindResult result = args[i] == "-touch-rebind" ? TouchRebinding.Rebind(action, id)
+                    : args[i] == "-touch-unmap" ? TouchRebinding.Unmap(action, id)
+                    : args[i] == "-touch-reset" ? TouchRebinding.Reset(action) : null;
+                if (result != null)
+                {
+                    Debug.Log(args[i] + " " + args[i + 1] + ": " + result + " saved: " + (result.Succeeded && TouchRebinding.Save(m_Actions))
+                        + ", Jump reads " + JumpReads());
+                }
+            }
             m_Actions.Enable();
         }
+
+        string JumpReads() => string.Join(", ", m_Jump.bindings.Select(b => b.effectivePath));
 
         void Update()
         {
