@@ -1,5 +1,5 @@
 // Jobs B5 (inspect an item for clues) and B9 (the house dressed in code) of DorbeBex, through the pieces the director
-// builds at the counter (ShopSet, ShopHud, Inspector, CounterCam, HouseDressing), and the rules they rest on.
+// builds at the counter (ShopSet, ShopHud, Inspector, CounterCam) and the DorbeBex scene, and the rules they rest on.
 using System.Collections.Generic;
 using System.Linq;
 using DorbeBex;
@@ -164,39 +164,20 @@ namespace Game.Tests
         }
 
         [Fact]
-        public void B9_HouseDressingBuildsTheGradeTheStreetAndTheSideTable()
+        public void B9_TheDorbeBexSceneDressesTheHouseWithTheGradeTheStreetAndTheSideTable()
         {
-            World.Fresh();
-            var wall = new GameObject("WallSegment_Subdivision (16)");
-            wall.AddComponent<MeshFilter>().sharedMesh = MeshKit.Cube;
-            wall.AddComponent<MeshRenderer>();
-            var table = new GameObject("SideTable");
-            var tableTop = new GameObject("Top");
-            tableTop.transform.SetParent(table.transform, false);
-            tableTop.transform.localPosition = new Vector3(0f, 0.7f, 0f);
-            tableTop.AddComponent<MeshFilter>().sharedMesh = MeshKit.Cube;
-            tableTop.AddComponent<MeshRenderer>();
-            tableTop.transform.localScale = new Vector3(0.8f, 0.1f, 0.5f);
-            var letter = new GameObject("Letter");
-            QualavoProps props = null;
-            World.Build(() =>
-            {
-                props = new GameObject("QualavoProps").AddComponent<QualavoProps>();
-                props.SideTable = table;
-                props.Letter = letter;
-            });
-
-            ShopSet.Build();
-            HouseDressing.Apply();
+            World.Scene("DorbeBex");
             World.Frames(2);
 
             Assert.NotNull(GameObject.Find("DorbeBex_Grade"));
             Assert.NotNull(GameObject.Find("DorbeBex_Street"));
-            Assert.False(wall.activeSelf);
+            Assert.False(GameObject.Find("SetDressing").transform.Find("WallSegment_Subdivision (16)").gameObject.activeSelf);
             Assert.NotNull(Object.FindAnyObjectByType<StreetLife>());
-            Assert.True(table.transform.position.z > -5.3f && table.transform.position.z < ShopSet.CustomerSpot.z);
-            Assert.Equal(0.75f, letter.transform.position.y, 3);
-            Assert.InRange(Vector3.Distance(letter.transform.position, table.transform.position + Vector3.up * 0.75f), 0.05f, 0.2f);
+            Transform table = GameObject.Find("SideTable").transform;
+            Assert.True(table.position.z > -5.3f && table.position.z < ShopSet.CustomerSpot.z);
+            Transform letter = GameObject.Find("Letter").transform;
+            Assert.Equal(0.75f, letter.position.y, 3);
+            Assert.InRange(Vector3.Distance(letter.position, table.position + Vector3.up * 0.75f), 0.05f, 0.2f);
         }
     }
 }

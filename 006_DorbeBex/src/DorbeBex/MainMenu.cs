@@ -220,9 +220,9 @@ namespace DorbeBex
                    v => { Music.MusicVolume = v; });
             Toggle(m_Settings.transform, "Full screen", 290f, Screen.fullScreen,
                    v => { Screen.fullScreen = v; });
-            // The toggle starts On exactly when the current quality level is Desktop_High; changing
-            // it goes through SetHighQuality with saving on.
-            Toggle(m_Settings.transform, "High-quality graphics", 370f, QualitySettings.names[QualitySettings.GetQualityLevel()] == "Desktop_High",
+            // The toggle starts On exactly when the current quality index is 0; changing it goes
+            // through SetHighQuality with saving on.
+            Toggle(m_Settings.transform, "High-quality graphics", 370f, QualitySettings.GetQualityLevel() == 0,
                    v => { SetHighQuality(v, true); });
             Toggle(m_Settings.transform, "Relaxed clock (more time to think)", 450f, Relaxed,
                    v =>

@@ -1,8 +1,10 @@
 // The DorbeBex scene: Courtyard plus what the pawnshop game finds in it. The CasaDirector (it builds the shop, HUD, menu
 // and night watch itself), an EventSystem for the menus' buttons, the house's door Interactable (named *_door, which
 // ShopSet shuts off) and its entrance door leaves (Geo_EntranceDoor_*: the street pair that swings as callers pass, the
-// inner pair that ShopSet swings open), the SetDressing root whose pieces inside the shop room are hidden, and the
-// FirefliesToMark Interactable that NightWatch plays when every curse is sealed. No art: the game's fallbacks run.
+// inner pair that ShopSet swings open), the SetDressing root whose pieces inside the shop room are hidden, the
+// zaguán end wall that Street hides and tiles along the facade, the QualavoProps with the atrium's side table, candles,
+// box and letter that HouseDressing carries into the shop, and the FirefliesToMark Interactable that NightWatch plays
+// when every curse is sealed. No art: the props are blank placeholders and the game's fallbacks run.
 using System.Collections.Generic;
 using DorbeBex;
 using Unity.BuildingBlocks.Gameplay;
@@ -37,6 +39,22 @@ namespace Player
             var dressing = new GameObject("SetDressing");
             Piece(dressing.transform, "Chest", new Vector3(1f, 0.4f, -4f));
             Piece(dressing.transform, "WallLantern", new Vector3(-3f, 3.2f, -4f));
+
+            // The zaguán end wall at the facade line: one 2.5 m by 3.7 m tile, the size Street steps its copies by.
+            var endWall = new GameObject("WallSegment_Subdivision (16)");
+            endWall.transform.SetParent(dressing.transform, false);
+            endWall.transform.SetPositionAndRotation(new Vector3(1.25f, 1.85f, Street.FacadeZ), Quaternion.identity);
+            endWall.transform.localScale = new Vector3(2.5f, 3.7f, 0.2f);
+            endWall.AddComponent<MeshFilter>().sharedMesh = MeshKit.Cube;
+            endWall.AddComponent<MeshRenderer>();
+
+            // The atrium's props, blank: the table has no renderer, so HouseDressing stands the others at its default
+            // height.
+            var props = new GameObject("QualavoProps").AddComponent<QualavoProps>();
+            props.SideTable = new GameObject("SideTable");
+            props.Candles = new GameObject("Candles");
+            props.Box = new GameObject("Box");
+            props.Letter = new GameObject("Letter");
 
             // The fireflies that carry the mark into the sky, set to rise as the player walks under them; playing it
             // shows the swarm.

@@ -1,6 +1,6 @@
 // Stand-in for UnityEngine.QualitySettings (Unity engine settings): plain quality levels. The names come from the
-// project's settings file, one level a line, lowest first (the host calls ReadNames); the current level starts at the
-// last (highest) one. Until a file is read there is one level, "Default".
+// project's settings file, one level a line, level 0 first (the host calls ReadNames); the current level starts at
+// level 0. Until a file is read there is one level, "Default".
 using System.IO;
 using System.Linq;
 
@@ -36,7 +36,7 @@ namespace UnityEngine
                 ? File.ReadAllLines(file).Select(line => line.Trim()).Where(line => line.Length > 0).ToArray()
                 : new string[0];
             s_Names = names.Length > 0 ? names : new[] { "Default" };
-            s_Level = s_Names.Length - 1;
+            s_Level = 0;
         }
     }
 }
