@@ -386,10 +386,11 @@ namespace Unity.BuildingBlocks.Gameplay
 
             if (m_Reported.Contains(other))
             {
-                Unreport(other);
-                // A destroyed collider is not handed on; other volumes drop it when they prune.
+                // A destroyed collider is not handed on; other volumes drop it when they prune. Handing on comes
+                // before letting go, so a listener counting both never sees the collider pass through zero.
                 if (other != null)
                     HandOver(other);
+                Unreport(other);
             }
 
             if (applyAfterFiring)
