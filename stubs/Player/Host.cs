@@ -1,5 +1,6 @@
 // The start program's host duties: a fresh world, the RuntimeInitializeOnLoadMethod hooks in Unity's order, the scene
-// built with --set values applied before Awake, and the screen printout (texts, main camera, root objects).
+// built with --set values applied before Awake, and the screen printout (texts, main camera, lights, animator
+// parameters, root objects).
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -150,7 +151,8 @@ namespace Player
             return Convert.ChangeType(text, type, CultureInfo.InvariantCulture);
         }
 
-        /// <summary>The texts the screen shows, the main camera, and each active root object (its rotation when turned, a light's intensity too).</summary>
+        /// <summary>The texts the screen shows, the main camera (its field of view too), each active light wherever it hangs,
+        /// the parameters of each animator that has any, and each active root object (its rotation when turned).</summary>
         public static void PrintScreen(int frame)
         {
             Console.WriteLine("--- screen at frame " + frame + " ---");
@@ -161,18 +163,46 @@ namespace Player
             Camera camera = Camera.main;
             if (camera != null)
             {
-                Console.WriteLine("camera " + Format(camera.transform.position) + " rotation " + Format(camera.transform.eulerAngles));
+                Console.WriteLine("camera " + Format(camera.transform.position) + " rotation " + Format(camera.transform.eulerAngles)
+                    + " fov " + camera.fieldOfView.ToString("0.0", CultureInfo.InvariantCulture));
+            }
+            List<string> lights = EngineLoop.FindComponents<Light>(false).Where(l => l.enabled)
+                .Select(l => l.name + " " + l.intensity.ToString("0.00", CultureInfo.InvariantCulture)).ToList();
+            if (lights.Count > 0)
+            {
+                Console.WriteLine("lights " + string.Join(", ", lights));
+            }
+            foreach (Animator animator in EngineLoop.FindComponents<Animator>(false))
+            {
+                AnimatorControllerParameter[] parameters = animator.parameters;
+                if (parameters.Length > 0)
+                {
+                    Console.WriteLine("animator " + animator.name + " " + string.Join(" ", parameters.Select(p => p.name + "=" + Value(animator, p))));
+                }
             }
             foreach (GameObject go in EngineLoop.Objects)
             {
                 if (go.transform.parent == null && go.activeInHierarchy)
                 {
-                    Light light = go.GetComponent<Light>();
-                    bool turned = light != null || go.transform.rotation != Quaternion.identity;
+                    bool turned = go.GetComponent<Light>() != null || go.transform.rotation != Quaternion.identity;
                     Console.WriteLine("object " + go.name + " " + Format(go.transform.position)
-                        + (turned ? " rotation " + Format(go.transform.eulerAngles) : "")
-                        + (light == null ? "" : " intensity " + light.intensity.ToString("0.00", CultureInfo.InvariantCulture)));
+                        + (turned ? " rotation " + Format(go.transform.eulerAngles) : ""));
                 }
+            }
+        }
+
+        static string Value(Animator animator, AnimatorControllerParameter parameter)
+        {
+            switch (parameter.type)
+            {
+                case AnimatorControllerParameterType.Float:
+                    return animator.ReadFloat(parameter.name).ToString("0.00", CultureInfo.InvariantCulture);
+                case AnimatorControllerParameterType.Int:
+                    return animator.ReadInteger(parameter.name).ToString(CultureInfo.InvariantCulture);
+                case AnimatorControllerParameterType.Bool:
+                    return animator.ReadBool(parameter.name) ? "true" : "false";
+                default:
+                    return animator.IsTriggerSet(parameter.name) ? "set" : "unset";
             }
         }
 
