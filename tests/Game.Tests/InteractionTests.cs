@@ -1,4 +1,4 @@
-// Jobs G8-G12 of the interaction part (001, 005) through the Courtyard's lever, and the rules they rest on.
+// Jobs G8-G12 of the interaction part (001, 005) through the Courtyard's lever and shed, and the rules they rest on.
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
@@ -20,22 +20,10 @@ namespace Game.Tests
         static Interactable Lever => GameObject.Find("Lever").GetComponent<Interactable>();
         static InputPrompt Prompt => GameObject.Find("Lever").GetComponent<InputPrompt>();
 
-        static TriggerVolume Volume(string name, float x, float width, int priority)
+        // On the line through the lever and the shed: z -4 is in the shed's yard only, -6 in the yard and the step, -2 outside.
+        static void StandAt(float z)
         {
-            var go = new GameObject(name);
-            go.transform.position = new Vector3(x, 0f, 0f);
-            var volume = go.AddComponent<TriggerVolume>();
-            var box = go.GetComponent<BoxCollider>();
-            box.isTrigger = true;
-            box.size = new Vector3(width, 2f, 2f);
-            box.center = Vector3.up;
-            volume.Priority = priority;
-            return volume;
-        }
-
-        static void StandAt(float x)
-        {
-            Mover.Teleport(new Vector3(x, 0f, 0f), Quaternion.identity);
+            Mover.Teleport(new Vector3(-6f, 0f, z), Quaternion.identity);
             World.Frames(3);
         }
 
@@ -51,65 +39,26 @@ namespace Game.Tests
         }
 
         [Fact]
-        public void G8_TheLeverZoneReportsThePlayerWalkingInAndOut()
+        public void G8_TheShedGroupCountsOneEntryAndExitWhileItsVolumesHandThePlayerOver()
         {
-            InputScript script = World.Scene("Courtyard", "10-65 <Keyboard>/a; 100-160 <Keyboard>/d");
-            var zone = GameObject.Find("Lever Zone").GetComponent<TriggerVolume>();
+            World.Scene("Courtyard");
+            var group = Object.FindAnyObjectByType<TriggerVolumeGroup>();
+            TriggerVolume yard = group.Volumes[0], step = group.Volumes[1];
+            var door = GameObject.Find("Shed Door").GetComponent<Interactable>();
             var seen = new List<string>();
-            zone.TriggerEntered += (v, c) => seen.Add("in " + c.name);
-            zone.TriggerExited += (v, c) => seen.Add("out " + c.name);
-            World.Frames(90, script);
-            Assert.True(zone.Contains(PlayerCollider));
-            World.Frames(80, script);
-            Assert.False(zone.IsOccupied);
-            Assert.Equal(new[] { "in Player", "out Player" }, seen);
-        }
-
-        [Fact]
-        public void AHigherPriorityVolumeTakesTheColliderAndHandsItBack()
-        {
-            World.Scene("Courtyard");
-            TriggerVolume low = Volume("Low", 10f, 4f, 0);
-            TriggerVolume high = Volume("High", 11f, 2f, 2);
-            var lowSeen = new List<string>();
-            low.TriggerEntered += (v, c) => lowSeen.Add("in");
-            low.TriggerExited += (v, c) => lowSeen.Add("out");
+            group.EnteredAny += (g, c) => seen.Add("entered");
+            group.ExitedAll += (g, c) => seen.Add("left");
+            yard.TriggerEntered += (v, c) => seen.Add("yard in");
+            yard.TriggerExited += (v, c) => seen.Add("yard out");
             World.Frames(1);
-            StandAt(8.8f);
-            Assert.True(low.Contains(PlayerCollider) && !high.IsInside(PlayerCollider));
-            StandAt(11f);
-            Assert.True(high.Contains(PlayerCollider));
-            Assert.False(low.Contains(PlayerCollider));
-            Assert.True(low.IsInside(PlayerCollider));
-            StandAt(8.8f);
-            Assert.True(low.Contains(PlayerCollider));
-            StandAt(20f);
-            Assert.Equal(new[] { "in", "out", "in", "out" }, lowSeen);
-        }
-
-        [Fact]
-        public void AGroupCountsOneEntryAndOneExitAcrossItsVolumes()
-        {
-            World.Scene("Courtyard");
-            var glow = new GameObject("Glow");
-            glow.SetActive(false);
-            var group = new GameObject("Rooms").AddComponent<TriggerVolumeGroup>();
-            group.AddVolume(Volume("A", 10f, 2f, 0));
-            group.AddVolume(Volume("B", 11.5f, 2f, 0));
-            group.ActiveWhileInside = new Object[] { glow };
-            int entered = 0, exited = 0;
-            group.EnteredAny += (g, c) => entered++;
-            group.ExitedAll += (g, c) => exited++;
-            World.Frames(1);
-            StandAt(10f);
-            Assert.True(glow.activeSelf);
-            StandAt(10.8f);
-            StandAt(12f);
-            Assert.True(group.Contains(PlayerCollider));
-            Assert.Equal((1, 0), (entered, exited));
-            StandAt(20f);
-            Assert.Equal((1, 1), (entered, exited));
-            Assert.False(glow.activeSelf);
+            StandAt(-4f);
+            Assert.True(door.enabled);
+            StandAt(-6f);
+            Assert.True(step.Contains(PlayerCollider) && yard.IsInside(PlayerCollider) && !yard.Contains(PlayerCollider));
+            StandAt(-4f);
+            StandAt(-2f);
+            Assert.False(door.enabled);
+            Assert.Equal(new[] { "entered", "yard in", "yard out", "yard in", "left", "yard out" }, seen);
         }
 
         [Fact]
@@ -169,9 +118,9 @@ namespace Game.Tests
         }
 
         [Fact]
-        public void G12_ThePromptShowsTheDotNearbyAndEPullTheLeverInTheZone()
+        public void G12_ThePromptShowsTheDotNearbyAndItsGlyphPullsTheLeverInTheZone()
         {
-            InputScript script = World.Scene("Courtyard", k_Pull.Replace("90 <Keyboard>/e", "80 <Gamepad>/buttonNorth"));
+            InputScript script = World.Scene("Courtyard", k_Pull.Replace("90 <Keyboard>/e", "80 <Gamepad>/buttonNorth; 90 <Gamepad>/buttonSouth"));
             World.Frames(1, script);
             Assert.Equal(InputPromptState.Hidden, Prompt.State);
             World.Frames(39, script);
@@ -182,6 +131,8 @@ namespace Game.Tests
             Assert.Equal(new[] { "E", "Pull the lever" }, UiScreen.VisibleTexts());
             World.Frames(10, script);
             Assert.Equal(new[] { "A", "Pull the lever" }, UiScreen.VisibleTexts());
+            World.Frames(5, script);
+            Assert.True(Lever.IsPlaying);
         }
 
         [Fact]
@@ -237,29 +188,21 @@ namespace Game.Tests
         }
 
         [Fact]
-        public void G11_AnimationStepsSetAParameterWaitForATimelineAndRideAClipsCamera()
+        public void G11_TheShedDoorSetsItsParameterWaitsForItsTimelineThenPlaysItsClip()
         {
             World.Scene("Courtyard");
-            var door = new GameObject("Door").AddComponent<Animator>();
-            var controller = new RuntimeAnimatorController("Door");
-            controller.AddParameter("Open", AnimatorControllerParameterType.Bool);
-            door.runtimeAnimatorController = controller;
-            var view = new GameObject("Door Camera");
-            var clip = new PlayAnimationStep { Animators = new[] { door }, Clip = AnimationClip.Make("Open", 0.5f), PointOfView = view };
-            Interactable thing = Thing(new StepGroup(new SetAnimatorParameterStep { Animator = door, Parameter = "Open" }, new PlayTimelineStep()),
-                new StepGroup(clip));
-            thing.gameObject.AddComponent<UnityEngine.Playables.PlayableDirector>().Duration = 0.3;
-            var rig = Object.FindAnyObjectByType<FirstPersonCameraRig>();
-            thing.Play();
-            Assert.True(door.ReadBool("Open"));
-            World.Frames(15);
-            Assert.Equal(0, thing.CurrentGroupIndex);
+            var door = GameObject.Find("Shed Door").GetComponent<Interactable>();
+            var clip = door.Groups[1].Steps.OfType<PlayAnimationStep>().Single();
+            World.Frames(1);
+            StandAt(-4f);
+            Assert.True(door.IsPlaying && door.GetComponent<Animator>().ReadBool("Open"));
+            World.Frames(50);
+            Assert.Equal(0, door.CurrentGroupIndex);
             World.Frames(20);
-            Assert.Equal(1, thing.CurrentGroupIndex);
+            Assert.Equal(1, door.CurrentGroupIndex);
             Assert.True(clip.IsPlaying && clip.ClipTime > 0f);
-            Assert.True(rig.IsAnchored);
-            World.Frames(40);
-            Assert.False(thing.IsPlaying || clip.IsPlaying || rig.IsAnchored);
+            World.Frames(130);
+            Assert.False(door.IsPlaying || clip.IsPlaying);
         }
 
         sealed class StopsTheRun : InteractionStep

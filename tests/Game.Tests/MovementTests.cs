@@ -1,5 +1,6 @@
 // Jobs G1-G7 of the gameplay part (003, 004) through the Courtyard scene, and the movement rules they rest on.
 using System.Collections.Generic;
+using System.Linq;
 using Player;
 using Unity.BuildingBlocks.Gameplay;
 using UnityEngine;
@@ -146,60 +147,45 @@ namespace Game.Tests
         }
 
         [Fact]
-        public void G4_CameraRidesAnAnchorCopiesItsFieldOfViewAndBlendsBack()
+        public void G4_TheShedCameraTakesTheViewWithItsFieldOfViewAndGivesItBack()
         {
             Courtyard();
-            World.Frames(5);
-            var rig = Object.FindAnyObjectByType<FirstPersonCameraRig>();
+            World.Frames(1);
             float baseFov = Camera.main.fieldOfView;
-            var anchor = new GameObject("Anchor");
-            anchor.transform.position = new Vector3(4f, 3f, 1f);
-            anchor.transform.rotation = Quaternion.Euler(0f, -90f, 0f);
-            anchor.AddComponent<Camera>().fieldOfView = 30f;
-            anchor.GetComponent<Camera>().enabled = false;
-            rig.AttachTo(anchor.transform, Quaternion.identity, true, 0.25f);
-            World.Frames(30);
+            Transform view = GameObject.Find("Shed Camera").transform;
+            var rig = Object.FindAnyObjectByType<FirstPersonCameraRig>();
+            Mover.Teleport(new Vector3(-6f, 0f, -4f), Quaternion.identity);
+            World.Frames(90);
             Assert.True(rig.IsAnchored);
-            Assert.True((Camera.main.transform.position - anchor.transform.position).magnitude < 0.01f);
-            Assert.Equal(30f, Camera.main.fieldOfView, 2);
-            rig.Release(0.25f);
-            World.Frames(30);
+            Assert.True((Camera.main.transform.position - view.position).magnitude < 0.01f);
+            Assert.Equal(40f, Camera.main.fieldOfView, 2);
+            World.Frames(130);
             Assert.False(rig.IsAnchored);
             Assert.Equal(baseFov, Camera.main.fieldOfView, 2);
-            Assert.True((Camera.main.transform.position - anchor.transform.position).magnitude > 2f);
-        }
-
-        sealed class DashProcessor : MoveProcessor
-        {
-            public InputSlot Dash = "Dash";
-            public InputSlot Missing = "NoSuchButton";
-            public readonly List<(bool pressed, bool held)> Seen = new List<(bool, bool)>();
-
-            public override void UpdateVelocity(ref MoveState state, in MoveCommand command, float deltaTime)
-            {
-                Seen.Add((command.Pressed(Dash), command.Held(Dash)));
-                Assert.False(command.Held(Missing));
-            }
+            Assert.True((Camera.main.transform.position - view.position).magnitude > 2f);
         }
 
         [Fact]
-        public void G5_ANamedCustomButtonReachesAProcessorSlot()
+        public void G5_TheDashButtonReachesTheCourtyardProcessorsSlot()
         {
-            var dash = new DashProcessor();
-            World.Fresh();
-            World.Build(() =>
+            InputScript script = Courtyard("10-14 <Keyboard>/c");
+            var dash = Scenes.PlayerObject.GetComponent<Character>().Processors.OfType<DashProcessor>().Single();
+            var logged = new List<string>();
+            Debug.s_Sink = logged.Add;
+            try
             {
-                Scenes.Courtyard();
-                var source = Scenes.PlayerObject.GetComponent<PlayerInputSource>();
-                var action = new InputAction("Dash", InputActionType.Button, "<Keyboard>/e");
-                source.CustomButtons.Add(new CommandButton("Dash", action));
-                Scenes.PlayerObject.GetComponent<Character>().Processors.Add(dash);
-            });
-            World.Frames(20, new InputScript("10-14 <Keyboard>/e"));
-            Assert.True(dash.Dash.IsBound);
-            Assert.False(dash.Missing.IsBound);
-            Assert.Equal(1, dash.Seen.FindAll(s => s.pressed).Count);
-            Assert.InRange(dash.Seen.FindAll(s => s.held).Count, 3, 5);
+                World.Frames(9, script);
+                float z = Mover.GetState().Position.z;
+                World.Frames(20, script);
+                Assert.True(dash.Slot.IsBound);
+                Assert.Equal(-1, Scenes.PlayerObject.GetComponent<PlayerInputSource>().FindButton("NoSuchButton"));
+                Assert.Single(logged, line => line.EndsWith("] Dash"));
+                Assert.InRange(Mover.GetState().Position.z - z, 0.4f, 2f);
+            }
+            finally
+            {
+                Debug.s_Sink = System.Console.WriteLine;
+            }
         }
 
         [Fact]

@@ -1,7 +1,9 @@
-// The Courtyard scene: the place every game was made in. A floor, a wall, a low step and the first-person player.
+// The Courtyard scene: the place every game was made in. A floor, a wall, a low step and the first-person player with
+// a Dash custom button.
 using System.Collections.Generic;
 using Unity.BuildingBlocks.Gameplay;
 using UnityEngine;
+using UnityEngine.InputSystem;
 
 namespace Player
 {
@@ -22,7 +24,12 @@ namespace Player
             player.AddComponent<CapsuleCollider>();
             player.AddComponent<Rigidbody>().isKinematic = true;
             player.AddComponent<KinematicMover>();
-            player.AddComponent<PlayerInputSource>();
+            var source = player.AddComponent<PlayerInputSource>();
+            // A custom button row that the scene's own DashProcessor reads through its InputSlot.
+            var dash = new InputAction("Dash", InputActionType.Button);
+            dash.AddBinding("<Keyboard>/c");
+            dash.AddBinding("<Gamepad>/rightShoulder");
+            source.CustomButtons.Add(new CommandButton("Dash", dash));
             var visual = new GameObject("Visual");
             visual.transform.SetParent(player.transform, false);
             var controller = new RuntimeAnimatorController("Locomotion");
@@ -40,6 +47,7 @@ namespace Player
                 new GroundLocomotionProcessor(),
                 new JumpProcessor(),
                 new YawRotationProcessor(),
+                new DashProcessor(),
             });
 
             player.AddComponent<AnimatorDriver>();
@@ -52,7 +60,7 @@ namespace Player
             pitch.AddComponent<Camera>();
             var rigComponent = rig.AddComponent<FirstPersonCameraRig>();
             Set(rigComponent, "m_PitchTransform", pitch.transform);
-            Set(player.GetComponent<PlayerInputSource>(), "m_YawSource", rig.transform);
+            Set(source, "m_YawSource", rig.transform);
             CourtyardInteraction();
             CourtyardSky();
         }

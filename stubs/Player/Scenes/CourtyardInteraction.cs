@@ -1,9 +1,11 @@
-// The Courtyard's lever, off to the player's left: an Interactable with a Trigger Volume zone and an Input Prompt. Walking
-// into the zone shows "E Pull the lever"; pressing E runs its step groups with the stock steps (lock, move, look, switch
-// the lamp on for the run, take the key, a Unity Event, wait, release).
+// The Courtyard's lever, off to the player's left: an Interactable with a Trigger Volume zone and an Input Prompt sharing
+// one Interact action. Walking into the zone shows "E Pull the lever" (A on a gamepad); pressing it runs its step groups
+// with the stock steps (lock, move, look, switch the lamp on for the run, take the key, a Unity Event, wait, release).
+// Behind it, at z = -3.5 to -8.5, the shed: a door played by entering its Trigger Volume Group, with the animation steps.
 using System.Collections.Generic;
 using Unity.BuildingBlocks.Gameplay;
 using UnityEngine;
+using UnityEngine.Playables;
 
 namespace Player
 {
@@ -30,6 +32,8 @@ namespace Player
 
             var lever = new GameObject("Lever");
             lever.transform.position = new Vector3(-6f, 1.1f, 1.6f);
+            // The prompt comes first, so it hears the shared button before the lever takes the player.
+            var prompt = lever.AddComponent<InputPrompt>();
             var interactable = lever.AddComponent<Interactable>();
             var lampOn = Set(Set(new SetActiveStep(), "m_Targets", new Object[] { lamp }), "m_Mode", SetActiveMode.On);
             Set(lampOn, "m_RevertWhenRunEnds", true);
@@ -54,10 +58,65 @@ namespace Player
                 new StepGroup(new ReleaseControlStep()),
             });
 
-            var prompt = lever.AddComponent<InputPrompt>();
             Set(prompt, "m_Zone", volume);
             Set(prompt, "m_ShowWhileEnabled", interactable);
             Set(prompt, "m_Label", "Pull the lever");
+            // One Interact action (E, the gamepad's A) for the prompt and the lever, so the glyph shown is the button that pulls.
+            Set(interactable, "m_Button", prompt.Button);
+            CourtyardShed();
+        }
+
+        /// <summary>
+        /// The shed behind the lever: its zone is a Trigger Volume Group of the yard (priority 0) and the step before the
+        /// door (priority 1), which overlap. Entering the group switches the shed door's Interactable on, which plays it: the
+        /// door's Open parameter and its one-second timeline, then its two-second opening clip while the view rides the shed
+        /// camera with that camera's field of view.
+        /// </summary>
+        static void CourtyardShed()
+        {
+            var door = new GameObject("Shed Door");
+            door.transform.position = new Vector3(-6f, 0f, -9.5f);
+            var controller = new RuntimeAnimatorController("Shed Door");
+            controller.AddParameter("Open", AnimatorControllerParameterType.Bool);
+            var animator = door.AddComponent<Animator>();
+            animator.runtimeAnimatorController = controller;
+            var timeline = door.AddComponent<PlayableDirector>();
+            timeline.PlayOnAwake = false;
+            timeline.Duration = 1.0;
+            var view = new GameObject("Shed Camera");
+            view.transform.SetPositionAndRotation(new Vector3(-4f, 2.2f, -6f), Quaternion.Euler(15f, 210f, 0f));
+            var lens = view.AddComponent<Camera>();
+            lens.fieldOfView = 40f;
+            lens.enabled = false;
+
+            var interactable = door.AddComponent<Interactable>();
+            Set(interactable, "m_PlayOn", InteractablePlayOn.Enable);
+            var opening = new UnityEventStep();
+            opening.OnApplied.AddListener(_ => Debug.Log("Shed door timeline played; the door opens"));
+            var clip = new PlayAnimationStep { Animators = new[] { animator }, Clip = AnimationClip.Make("Shed_Door_Open", 2f), PointOfView = view };
+            Set(interactable, "m_Groups", new List<StepGroup>
+            {
+                new StepGroup(new SetAnimatorParameterStep { Animator = animator, Parameter = "Open" }, new PlayTimelineStep()),
+                new StepGroup(opening, clip),
+            });
+            interactable.enabled = false;
+
+            var zone = new GameObject("Shed Zone").AddComponent<TriggerVolumeGroup>();
+            zone.AddVolume(ShedVolume("Shed Yard", -5f, 0));
+            zone.AddVolume(ShedVolume("Shed Step", -7f, 1));
+            zone.ActiveWhileInside = new Object[] { interactable };
+            zone.OnEnteredAny.AddListener(c => Debug.Log(c.name + " entered the shed zone"));
+            zone.OnExitedAll.AddListener(c => Debug.Log(c.name + " left the shed zone"));
+        }
+
+        static TriggerVolume ShedVolume(string name, float z, int priority)
+        {
+            var box = Box(name, new Vector3(-6f, 1f, z), new Vector3(4f, 2f, 3f));
+            box.GetComponent<BoxCollider>().isTrigger = true;
+            var volume = box.AddComponent<TriggerVolume>();
+            volume.Priority = priority;
+            volume.TriggerEnter.AddListener(c => Debug.Log(name + " reports " + c.name));
+            return volume;
         }
     }
 }

@@ -68,7 +68,8 @@ namespace Player
             Station("reset_torch", new Vector3(6f, 0f, -6f), "Put the torch away", stow, lightOff);
         }
 
-        /// <summary>An Interactable played by the button inside its zone, with a press prompt, running the steps together.</summary>
+        /// <summary>An Interactable played by the button inside its zone, with a press prompt 1.1 m up sharing its Interact
+        /// action, running the steps together.</summary>
         static Interactable Station(string name, Vector3 position, string label, params InteractionStep[] steps)
         {
             var go = new GameObject(name);
@@ -76,14 +77,19 @@ namespace Player
             var zoneObject = Box(name + " Zone", new Vector3(0f, 1f, 0f), new Vector3(2f, 2f, 2f), go.transform);
             zoneObject.GetComponent<BoxCollider>().isTrigger = true;
             var zone = zoneObject.AddComponent<TriggerVolume>();
+            var prompt = go.AddComponent<InputPrompt>();
             var interactable = go.AddComponent<Interactable>();
             Set(interactable, "m_PlayOn", InteractablePlayOn.Interact);
             Set(interactable, "m_Zone", zone);
             Set(interactable, "m_Groups", new List<StepGroup> { new StepGroup(steps) });
-            var prompt = go.AddComponent<InputPrompt>();
             Set(prompt, "m_Zone", zone);
             Set(prompt, "m_ShowWhileEnabled", interactable);
             Set(prompt, "m_Label", label);
+            var anchor = new GameObject(name + " Prompt");
+            anchor.transform.SetParent(go.transform, false);
+            anchor.transform.localPosition = new Vector3(0f, 1.1f, 0f);
+            Set(prompt, "m_Anchor", anchor.transform);
+            Set(interactable, "m_Button", prompt.Button);
             return interactable;
         }
     }
