@@ -55,6 +55,7 @@ namespace Player
             Set(player.GetComponent<PlayerInputSource>(), "m_YawSource", rig.transform);
             CourtyardInteraction();
             CourtyardSky();
+            CourtyardComponents();
         }
     }
 }
