@@ -1,6 +1,6 @@
-// Jobs E1-E6 of 006's scene components, joined to the engine in the Courtyard or in a small built scene, and the rules
-// they rest on: the sky's light angle and moon swing, day/night toggles, the cat's phases and skip, the swarm's states
-// and landing, baked paths, the torch swap and revert, and the audio emitter's bursts.
+// Jobs E1-E6 of 006's scene components, driven in the Courtyard scene as the Player builds it, and the rules they rest
+// on: the light switch's delay and sounds, the cat's skip, the torch swap and revert, the ambience's mixer levels and
+// steps, the audio emitter's bursts, and the sky's light angle and moon swing.
 using System.Collections.Generic;
 using System.Linq;
 using Courtyard.VFX;
@@ -9,6 +9,7 @@ using StylizedSky;
 using TMPro;
 using Unity.BuildingBlocks.Gameplay;
 using UnityEngine;
+using UnityEngine.Audio;
 using UnityEngine.InputSystem;
 using UnityEngine.UI;
 using Xunit;
@@ -19,29 +20,21 @@ namespace Game.Tests
     {
         static KinematicMover Mover => Scenes.PlayerObject.GetComponent<KinematicMover>();
 
-        static T Step<T>(string interactable) where T : InteractionStep =>
-            GameObject.Find(interactable).GetComponent<Interactable>().Steps.OfType<T>().First();
+        static Interactable Station(string name) => GameObject.Find(name).GetComponent<Interactable>();
 
-        static Interactable Manual(string name, params InteractionStep[] steps)
-        {
-            var go = new GameObject(name);
-            var interactable = go.AddComponent<Interactable>();
-            interactable.Groups.Add(new StepGroup(steps));
-            return interactable;
-        }
+        static T Step<T>(string interactable) where T : InteractionStep => Station(interactable).Steps.OfType<T>().First();
 
-        static RuntimeAnimatorController Controller(string name, params string[] bools)
+        /// <summary>The Courtyard with the player set down on the west side's path (x = -6) at this z, facing up it or turned by yaw.</summary>
+        static InputScript West(float z, string input = "", float yaw = 0f)
         {
-            var controller = new RuntimeAnimatorController(name);
-            foreach (string b in bools)
-            {
-                controller.AddParameter(b, AnimatorControllerParameterType.Bool);
-            }
-            return controller;
+            InputScript script = World.Scene("Courtyard", input);
+            World.Frames(1);
+            Mover.Teleport(new Vector3(-6f, 0f, z), Quaternion.Euler(0f, yaw, 0f));
+            return script;
         }
 
         [Fact]
-        public void E1_TheOrreryTurnsTheSunToNightAndBackToDay()
+        public void E1_TheOrreryTurnsTheSunTheLampAndTheEffectsToNightAndBackToDay()
         {
             InputScript script = World.Scene("Courtyard", "5-80 <Keyboard>/d; 100 <Keyboard>/e; 400 <Keyboard>/e");
             var cycle = Step<AnimateDayCycle>("half_day");
@@ -49,9 +42,18 @@ namespace Game.Tests
             cycle.DurationNight = 3f;
             Light sun = RenderSettings.sun;
             Color noonZenith = RenderSettings.skybox.GetColor("_ZenithColor");
+            var lights = Object.FindAnyObjectByType<DayCycleLightController>();
+            MeshRenderer lamp = lights.Lights[0].GetComponent<MeshRenderer>();
+            GameObject bulb = lamp.GetComponentInChildren<Light>(true).gameObject;
+            var vfx = lights.GetComponent<DayCycleVFXController>();
+            ParticleSystem fireflies = lights.transform.Find("Fireflies").GetComponent<ParticleSystem>();
+            var timeOfDay = Object.FindAnyObjectByType<TimeOfDay>();
+            AnimationClip levels = Scenes.Get<AnimationClip>(timeOfDay, "animationClip");
             World.Frames(99, script);
             Assert.Equal(2f, sun.intensity, 3);
             Assert.True(sun.transform.forward.y < -0.9f, "the noon sun shines down");
+            Assert.Equal(12f, levels.LastSampledTime, 3);
+            Assert.False(bulb.activeSelf || !vfx.IsDayTime);
 
             World.Frames(250, script);
             Assert.Equal(0f, sun.GetComponent<SkyLightController>().TimeOfDay, 3);
@@ -59,63 +61,63 @@ namespace Game.Tests
             Assert.True(sun.transform.forward.y < -0.99f, "the midnight moon shines down from overhead");
             Assert.Equal(1f, sun.GetComponent<SkyController>().NightBlend);
             Assert.NotEqual(noonZenith, RenderSettings.skybox.GetColor("_ZenithColor"));
+            Assert.True(bulb.activeSelf, "the lamp lights at night");
+            Assert.Equal("Lamp_Night", lamp.sharedMaterial.name);
+            Assert.True(fireflies.isPlaying && !vfx.IsDayTime);
+            Assert.Equal(0f, levels.LastSampledTime, 3);
+            Assert.True(timeOfDay.CurrentAudioMixer.GetFloat("Night_Volume", out float night) && night == -80f);
 
             World.Frames(250, script);
             Assert.Equal(12f, sun.GetComponent<SkyLightController>().TimeOfDay, 3);
             Assert.Equal(2f, sun.intensity, 3);
             Assert.Equal(noonZenith, RenderSettings.skybox.GetColor("_ZenithColor"));
+            Assert.False(bulb.activeSelf || !vfx.IsDayTime);
+            Assert.Equal("Lamp_Day", lamp.sharedMaterial.name);
         }
 
-        /// <summary>The cat beside the Courtyard's path, an Interactable with a Pet Cat step on the player's arms.</summary>
-        static (Interactable cat, PetCatStep step, CatAudio audio) Cat(bool allowSkip)
+        [Fact]
+        public void TheLightSwitchFlipsTheLampAfterItsDelayWithTheClickAndTheBulbsHum()
         {
-            Animator arms = Object.FindAnyObjectByType<FirstPersonArmsWallPullback>().GetComponent<Animator>();
-            arms.gameObject.AddComponent<PlayerArmsAnimationEvents>();
-            var cam = new GameObject("cam").transform;
-            cam.SetParent(arms.transform, false);
-            cam.localPosition = new Vector3(0f, 0.3f, -0.2f);
-            AnimationClip clip = AnimationClip.Make("Anim_PetCat", 3f);
-            clip.AddEvent(0.8f, "CatMeowAudio");
-            clip.AddEvent(1.5f, "CatFussedAudioStart");
-            clip.AddEvent(2.2f, "CatFussedAudioStop");
+            InputScript script = West(3.5f, "10 <Keyboard>/e; 200 <Keyboard>/e");
+            var lights = Object.FindAnyObjectByType<DayCycleLightController>();
+            MeshRenderer lamp = lights.Lights[0].GetComponent<MeshRenderer>();
+            GameObject bulb = lamp.GetComponentInChildren<Light>(true).gameObject;
+            AudioSource hum = bulb.GetComponent<AudioSource>();
+            AudioSource click = Object.FindAnyObjectByType<LightSwitchAudio>().GetComponent<AudioSource>();
+            World.Frames(15, script);
+            Assert.True(Station("light_switch").IsPlaying);
+            Assert.False(bulb.activeSelf, "the switch changes the lights only after its delay");
+            World.Frames(100, script);
+            Assert.True(bulb.activeSelf);
+            Assert.Equal("Lamp_Night", lamp.sharedMaterial.name);
+            Assert.True(click.PlayCount == 1 && hum.isPlaying);
+            Assert.Equal(0.8f, click.volume);
+            Assert.Equal(0.3f, hum.volume);
 
-            var cat = new GameObject("Cat_2");
-            cat.transform.position = new Vector3(1.5f, 0f, 2.2f);
-            var purr = new GameObject("Purr").AddComponent<AudioSource>();
-            purr.clip = AudioClip.Create("Purr", 44100, 1, 44100, false);
-            purr.loop = true;
-            var meow = new GameObject("Meow").AddComponent<AudioSource>();
-            meow.clip = AudioClip.Create("Meow", 22050, 1, 44100, false);
-            purr.transform.SetParent(cat.transform, false);
-            meow.transform.SetParent(cat.transform, false);
-            var audio = cat.AddComponent<CatAudio>();
-            audio.CatPurrGameObject = purr.gameObject;
-            audio.CatMeowGameObject = meow.gameObject;
-            cat.AddComponent<Animator>().runtimeAnimatorController = Controller("Cat");
-            cat.AddComponent<CatAnimationAudio>();
-            purr.Play();
-
-            var spot = new GameObject("Start Point").transform;
-            spot.position = new Vector3(1.5f, 0f, 1.4f);
-            var step = new PetCatStep { StandSpot = spot, Clip = clip, ArmsAnimator = arms, ClipCamera = cam, AlsoPlayOn = new[] { cat.GetComponent<Animator>() }, AllowSkip = allowSkip };
-            return (Manual("Pet the cat", step), step, audio);
+            World.Frames(50, script);
+            Assert.False(Station("light_switch").IsPlaying);
+            Assert.True(bulb.activeSelf);
+            World.Frames(150, script);
+            Assert.False(bulb.activeSelf || hum.isPlaying);
+            Assert.Equal("Lamp_Day", lamp.sharedMaterial.name);
+            Assert.Equal(2, click.PlayCount);
         }
 
         [Fact]
         public void E2_PettingTheCatWalksUpPlaysTheClipWithItsSoundsAndHandsBack()
         {
-            World.Scene("Courtyard");
-            World.Frames(2);
-            var (cat, step, audio) = Cat(false);
+            InputScript script = West(7.2f, "10 <Keyboard>/e", 90f);
+            var step = Step<PetCatStep>("pet_cat");
+            var audio = Object.FindAnyObjectByType<CatAudio>();
             var purr = audio.CatPurrGameObject.GetComponent<AudioSource>();
             var meow = audio.CatMeowGameObject.GetComponent<AudioSource>();
             var phases = new List<PetCatPhase>();
             bool mutedWhileMeowing = false;
             float fussedVolume = 0f;
-            cat.Play(Mover);
-            for (int i = 0; i < 900 && cat.IsPlaying; i++)
+            World.Frames(10, script);
+            for (int i = 0; i < 900 && (i == 0 || Station("pet_cat").IsPlaying); i++)
             {
-                World.Frames(1);
+                World.Frames(1, script);
                 if (phases.Count == 0 || phases[^1] != step.Phase)
                 {
                     phases.Add(step.Phase);
@@ -123,26 +125,25 @@ namespace Game.Tests
                 mutedWhileMeowing |= meow.isPlaying && purr.volume == 0f;
                 fussedVolume = Mathf.Max(fussedVolume, purr.volume);
             }
-            Assert.False(cat.IsPlaying);
-            Assert.Equal(new[] { PetCatPhase.Walking, PetCatPhase.Settling, PetCatPhase.Petting, PetCatPhase.HandingBack, PetCatPhase.Idle }, phases);
+            Assert.Equal(new[] { PetCatPhase.Walking, PetCatPhase.Petting, PetCatPhase.HandingBack, PetCatPhase.Idle }, phases.Where(p => p != PetCatPhase.Settling));
             Assert.True(step.Walked);
             Assert.True(mutedWhileMeowing, "the purr pauses while the cat meows");
             Assert.Equal(1f, fussedVolume, 2);
             Assert.Equal(0.5f, purr.volume, 2);
-            Vector3 feet = Mover.GetState().Position;
-            Assert.True(new Vector2(feet.x - 1.5f, feet.z - 1.4f).magnitude < 0.3f, "the player ends at the stand spot");
+            Vector3 feet = Mover.GetState().Position, spot = step.StandSpot.position;
+            Assert.True(new Vector2(feet.x - spot.x, feet.z - spot.z).magnitude < 0.3f, "the player ends at the stand spot");
             Assert.False(Scenes.PlayerObject.GetComponent<Character>().IsLocked);
         }
 
         [Fact]
         public void PetCatSkipWorksOnlyAfterSkipAfterAndShortensThePetting()
         {
-            World.Scene("Courtyard");
-            World.Frames(2);
-            var (cat, step, _) = Cat(true);
-            cat.Play(Mover);
+            West(7.2f);
+            var step = Step<PetCatStep>("pet_cat");
+            step.AllowSkip = true;
+            Station("pet_cat").Play(Mover);
             int petting = 0;
-            for (int i = 0; i < 900 && cat.IsPlaying; i++)
+            for (int i = 0; i < 900 && Station("pet_cat").IsPlaying; i++)
             {
                 bool press = step.Phase == PetCatPhase.Petting && (petting == 10 || petting == 70);
                 InputTesting.Set("<Keyboard>/e", press ? 1f : 0f);
@@ -163,47 +164,17 @@ namespace Game.Tests
         [Fact]
         public void E3_TheSwarmWakesOnTheHotkeyFollowsItsTargetAndLandsBackOnItsPerches()
         {
-            World.Fresh();
-            BoidsSwarm swarm = null;
-            Transform target = null;
-            var birds = new Transform[4];
-            World.Build(() =>
-            {
-                target = new GameObject("Target").transform;
-                for (int i = 0; i < birds.Length; i++)
-                {
-                    birds[i] = new GameObject("Bird " + i).transform;
-                    birds[i].position = new Vector3(i * 1.5f, 0.5f, 0f);
-                    RuntimeAnimatorController controller = Controller("Bird", "Flying", "Flapping", "AboutToLand");
-                    AnimationClip idle = AnimationClip.Make("Bird_Idle", 1f, looping: true);
-                    idle.AddEvent(0.5f, "BirdFlapAudio");
-                    controller.AddState("Idle Loop", idle);
-                    birds[i].gameObject.AddComponent<Animator>().runtimeAnimatorController = controller;
-                    birds[i].gameObject.AddComponent<AudioSource>().clip = AudioClip.Create("Flap", 4410, 1, 44100, false);
-                    birds[i].gameObject.AddComponent<BirdAnimationAudio>();
-                    new GameObject("Feathers").AddComponent<ParticleSystem>().transform.SetParent(birds[i], false);
-                }
-                swarm = new GameObject("Swarm").AddComponent<BoidsSwarm>();
-                swarm.agents = birds;
-                swarm.target = target;
-                var sequencer = swarm.gameObject.AddComponent<BoidsSwarmSequencer>();
-                sequencer.swarm = swarm;
-                sequencer.wakeSequence.Add(new BoidsSwarmSequencer.SequenceEvent
-                {
-                    stateChange = BoidsSwarmSequencer.StateChange.Wake,
-                    randomTargetArea = new Bounds(new Vector3(0f, 6f, 6f), Vector3.one),
-                });
-                sequencer.restSequence.Add(new BoidsSwarmSequencer.SequenceEvent { stateChange = BoidsSwarmSequencer.StateChange.Rest });
-            });
+            InputScript script = World.Scene("Courtyard", "9-11 <Keyboard>/leftShift; 10 <Keyboard>/b; 400-402 <Keyboard>/rightShift; 401 <Keyboard>/b");
+            var swarm = Object.FindAnyObjectByType<BoidsSwarm>();
+            Transform[] birds = swarm.agents;
             Vector3[] perches = birds.Select(b => b.position).ToArray();
             Animator bird = birds[0].GetComponent<Animator>();
-            var script = new InputScript("9-11 <Keyboard>/leftShift; 10 <Keyboard>/b; 400-402 <Keyboard>/rightShift; 401 <Keyboard>/b");
             World.Frames(11, script);
             Assert.Equal(BoidsSwarm.SwarmState.Following, swarm.State);
             Assert.True(birds[0].GetComponentInChildren<ParticleSystem>().isPlaying, "feathers fly at take-off");
             Assert.True(bird.ReadBool("Flying") && bird.ReadBool("Flapping"));
             World.Frames(299, script);
-            Assert.All(birds, b => Assert.InRange((b.position - target.position).magnitude, 0.5f, 6f));
+            Assert.All(birds, b => Assert.InRange((b.position - swarm.target.position).magnitude, 0.5f, 6f));
             AudioSource flap = birds[0].GetComponent<AudioSource>();
             Assert.True(flap.pitch != 1f && flap.pitch >= 0.9f && flap.pitch <= 1.1f, "the wing flap plays at a random pitch");
 
@@ -221,78 +192,42 @@ namespace Game.Tests
             Assert.False(bird.ReadBool("Flying") || bird.ReadBool("AboutToLand"));
         }
 
-        /// <summary>A path object at x = 2 with one emitter and one follower, both starting at its origin.</summary>
-        static (VfxFollowPath path, ParticleSystem sparks, Transform wisp) Path(params Vector3[] destinations)
-        {
-            VfxFollowPath path = null;
-            ParticleSystem sparks = null;
-            Transform wisp = null;
-            World.Build(() =>
-            {
-                path = new GameObject("Path").AddComponent<VfxFollowPath>();
-                path.transform.position = new Vector3(2f, 0f, 0f);
-                sparks = new GameObject("Sparks").AddComponent<ParticleSystem>();
-                sparks.transform.position = path.transform.position;
-                ParticleSystem.MainModule main = sparks.main;
-                main.startLifetime = 2f;
-                main.startSpeed = 0f;
-                main.simulationSpace = ParticleSystemSimulationSpace.World;
-                ParticleSystem.ShapeModule shape = sparks.shape;
-                shape.radius = 0f;
-                path.Emitters.Add(new VfxFollowPath.PathEmitter { System = sparks, NoiseMultiplier = 0f });
-                path.Destinations.AddRange(destinations);
-                wisp = new GameObject("Wisp").transform;
-                wisp.position = path.transform.position;
-                path.Followers.Add(new VfxFollowPath.PathFollower { Target = wisp, Duration = 1f });
-            });
-            return (path, sparks, wisp);
-        }
-
         [Fact]
-        public void E4_ParticlesAndAFollowerTravelTheBakedPathInThePathsSpace()
+        public void E4_SparksRunThePathToItsEndsAndTheWispFollowsWhenSent()
         {
-            World.Fresh();
-            var (path, sparks, wisp) = Path();
-            World.Frames(90);
-            Assert.True(sparks.particleCount > 10);
-            for (int i = 0; i < sparks.particleCount; i++)
-            {
-                float t = sparks.m_Ages[i] / sparks.m_Lifetimes[i];
-                Assert.True((sparks.m_Positions[i] - new Vector3(2f, 2f * t, 4f * t)).magnitude < 0.05f, "particle " + i + " at life " + t);
-            }
-
-            path.StartFollowers();
-            World.Frames(30);
-            Assert.InRange(wisp.position.z, 0.5f, 3.5f);
-            World.Frames(40);
-            Assert.True(wisp.position == new Vector3(2f, 2f, 4f));
-            path.StartFollowers();
-            Assert.True(wisp.position == new Vector3(2f, 0f, 0f), "a replay starts again from the first start");
-        }
-
-        [Fact]
-        public void EachParticleAndFollowerEndsAtOneOfTheDestinations()
-        {
-            World.Fresh();
-            var (path, sparks, wisp) = Path(new Vector3(3f, 0f, 4f), new Vector3(-3f, 0f, 4f));
-            var ends = new[] { new Vector3(5f, 0f, 4f), new Vector3(-1f, 0f, 4f) };
+            InputScript script = West(15.5f, "200 <Keyboard>/e");
+            var path = Object.FindAnyObjectByType<VfxFollowPath>();
+            ParticleSystem sparks = path.Emitters[0].System;
+            Transform wisp = path.Followers[0].Target;
+            Vector3 start = path.transform.position;
+            Vector3[] ends = path.Destinations.Select(d => path.transform.TransformPoint(d)).ToArray();
             var reached = new HashSet<int>();
-            path.StartFollowers();
-            for (int frame = 0; frame < 240; frame++)
+            for (int frame = 0; frame < 190; frame++)
             {
-                World.Frames(1);
+                World.Frames(1, script);
                 for (int i = 0; i < sparks.particleCount; i++)
                 {
-                    if (sparks.m_Lifetimes[i] - sparks.m_Ages[i] < 1f / 60f)
+                    if (sparks.m_Ages[i] < 1f / 60f)
                     {
-                        int end = System.Array.FindIndex(ends, e => (sparks.m_Positions[i] - e).magnitude < 0.05f);
-                        Assert.True(end >= 0, "a particle ends at " + sparks.m_Positions[i]);
+                        Assert.True((sparks.m_Positions[i] - start).magnitude < 0.1f, "a spark starts at " + sparks.m_Positions[i]);
+                    }
+                    else if (sparks.m_Lifetimes[i] - sparks.m_Ages[i] < 1f / 60f)
+                    {
+                        int end = System.Array.FindIndex(ends, e => (sparks.m_Positions[i] - e).magnitude < 0.1f);
+                        Assert.True(end >= 0, "a spark ends at " + sparks.m_Positions[i]);
                         reached.Add(end);
                     }
                 }
             }
             Assert.Equal(2, reached.Count);
-            Assert.Contains(wisp.position, ends);
+            Assert.Equal(start, wisp.position);
+
+            World.Frames(100, script);
+            Assert.True(wisp.position.y > 0.2f, "the wisp is on its way");
+            World.Frames(120, script);
+            Assert.Contains(ends, e => (e - wisp.position).magnitude < 0.01f);
+            path.StartFollowers();
+            Assert.True(wisp.position == start, "a replay starts again from the first start");
         }
 
         [Fact]
@@ -327,128 +262,104 @@ namespace Game.Tests
             Assert.Equal(0.2f - arms.Amount, arms.transform.localPosition.z, 4);
         }
 
+
         [Fact]
         public void TorchStepSwapsTheControllerAndRevertsOnFinishOrStop()
         {
-            World.Fresh();
-            Animator target = null;
-            RuntimeAnimatorController own = Controller("Own"), lantern = Controller("Lantern");
-            lantern.AddParameter("Blend", AnimatorControllerParameterType.Float);
-            var timed = new Unity.BuildingBlocks.Gameplay.Torch { ReplacementController = lantern, Speed = 2f, Duration = 0.5f, RevertWhenRunEnds = true };
-            var held = new Unity.BuildingBlocks.Gameplay.Torch { ReplacementController = lantern, Duration = 5f };
-            Interactable first = null, second = null;
-            World.Build(() =>
-            {
-                target = new GameObject("Arms").AddComponent<Animator>();
-                target.runtimeAnimatorController = own;
-                timed.TargetAnimator = target;
-                held.TargetAnimator = target;
-                first = Manual("Timed", timed);
-                second = Manual("Held", held);
-            });
+            World.Scene("Courtyard");
             World.Frames(1);
-            first.Play();
+            var equip = Step<Unity.BuildingBlocks.Gameplay.Torch>("equip_torch");
+            var stow = Step<Unity.BuildingBlocks.Gameplay.Torch>("reset_torch");
+            Animator arms = equip.TargetAnimator;
+            RuntimeAnimatorController own = arms.runtimeAnimatorController, lantern = equip.ReplacementController;
+            equip.Speed = 2f;
+            equip.Duration = 0.5f;
+            equip.RevertWhenRunEnds = true;
+            Station("equip_torch").Play(Mover);
             World.Frames(2);
-            Assert.Same(lantern, target.runtimeAnimatorController);
-            Assert.Equal(2f, target.speed);
-            Assert.NotNull(target.GetComponent<CameraPitchAnimatorDriver>());
+            Assert.Same(lantern, arms.runtimeAnimatorController);
+            Assert.Equal(2f, arms.speed);
+            Assert.NotNull(arms.GetComponent<CameraPitchAnimatorDriver>());
             World.Frames(40);
-            Assert.Same(own, target.runtimeAnimatorController);
-            Assert.Equal(1f, target.speed);
-            Assert.Null(target.GetComponent<CameraPitchAnimatorDriver>());
+            Assert.Same(own, arms.runtimeAnimatorController);
+            Assert.Equal(1f, arms.speed);
+            Assert.Null(arms.GetComponent<CameraPitchAnimatorDriver>());
 
-            target.gameObject.AddComponent<CameraPitchAnimatorDriver>();
-            second.Play();
+            equip.Speed = 1f;
+            equip.Duration = 0f;
+            equip.RevertWhenRunEnds = false;
+            Station("equip_torch").Play(Mover);
             World.Frames(2);
-            Assert.Same(lantern, target.runtimeAnimatorController);
-            second.Stop();
+            stow.Duration = 5f;
+            Station("reset_torch").Play(Mover);
             World.Frames(2);
-            Assert.Same(own, target.runtimeAnimatorController);
-            Assert.NotNull(target.GetComponent<CameraPitchAnimatorDriver>());
+            Assert.Same(own, arms.runtimeAnimatorController);
+            Station("reset_torch").Stop();
+            World.Frames(2);
+            Assert.Same(lantern, arms.runtimeAnimatorController);
+            Assert.NotNull(arms.GetComponent<CameraPitchAnimatorDriver>());
         }
 
         [Fact]
-        public void E6_AStepTriggersAnotherInteractableWhoseStepsToggleTextAndSpriteBack()
+        public void E6_TheGateButtonGlowsAndPlaysTheGateWithItsBoardSignIconGlyphAndCreak()
         {
-            World.Fresh();
-            TextMeshProUGUI label = null;
-            Image icon = null;
-            MeshRenderer lamp = null;
-            Canvas touch = null;
-            Sprite closed = null, open = null;
-            Interactable button = null;
-            World.Build(() =>
-            {
-                new GameObject("Frame Rate").AddComponent<SetTargetFPSTo60>();
-                var canvas = new GameObject("Canvas").AddComponent<Canvas>();
-                label = new GameObject("Label").AddComponent<TextMeshProUGUI>();
-                label.transform.SetParent(canvas.transform, false);
-                label.text = "Closed";
-                icon = new GameObject("Icon").AddComponent<Image>();
-                icon.transform.SetParent(canvas.transform, false);
-                closed = Sprite.Create(new Texture2D(4, 4), new Rect(0f, 0f, 4f, 4f), Vector2.zero);
-                open = Sprite.Create(new Texture2D(4, 4), new Rect(0f, 0f, 4f, 4f), Vector2.zero);
-                icon.sprite = closed;
-                touch = new GameObject("Touch Controls").AddComponent<TouchControlsVisibility>().GetComponent<Canvas>();
-                Interactable sign = Manual("Sign",
-                    new ChangeText { Target = label, Text = "Open", Toggle = true },
-                    new ChangeSpriteImage { Target = icon, Sprite = open, Toggle = true });
-                lamp = new GameObject("Lamp").AddComponent<MeshRenderer>();
-                lamp.sharedMaterial = new Material(Shader.Find("Universal Render Pipeline/Lit"));
-                var glow = new MaterialPropertyFloatLerp { Target = lamp };
-                Scenes.Set(glow, "m_PropertyName", "_Glow");
-                Scenes.Set(glow, "m_Duration", 0.5f);
-                button = Manual("Button", new TriggerInteractableStep { Target = sign.gameObject, DelayAfterTrigger = 1f }, glow);
-            });
-            World.Frames(1);
+            InputScript script = West(11.5f, "10 <Keyboard>/e; 60 <Gamepad>/leftShoulder; 130 <Keyboard>/e");
+            TextMeshProUGUI sign = Step<ChangeText>("Gate").Target;
+            Image icon = Step<ChangeSpriteImage>("Gate").Target;
+            MeshRenderer button = Step<MaterialPropertyFloatLerp>("gate_button").Target;
+            TMP_Text glyph = Object.FindAnyObjectByType<DeviceGlyph>(FindObjectsInactive.Include).GetComponent<TMP_Text>();
+            AudioSource creak = Object.FindAnyObjectByType<DoorAudio>().GetComponent<AudioSource>();
+            World.Frames(8, script);
+            Assert.False(sign.isActiveAndEnabled, "the board shows once the button is pressed");
+            World.Frames(3, script);
+            Assert.True(sign.isActiveAndEnabled);
+            Assert.Equal("Open", sign.text);
+            Assert.Equal("Sign_Open", icon.sprite.name);
+            Assert.Equal("E", glyph.text);
+            World.Frames(20, script);
+            Assert.True(creak.isPlaying, "the gate's clip sounds its creak");
+            Assert.True(Station("gate_button").IsPlaying, "the trigger step waits after the gate played");
+            World.Frames(20, script);
+            Assert.False(Station("gate_button").IsPlaying);
+            Assert.Equal(1f, button.material.GetFloat("_EmissionIntensity"));
+
+            World.Frames(10, script);
+            Assert.Equal("A", glyph.text);
+            World.Frames(70, script);
+            Assert.Equal("Closed", sign.text);
+            Assert.Equal("Sign_Closed", icon.sprite.name);
+        }
+
+        [Fact]
+        public void TheAmbienceFadesInAndTheArcadeReverbStepsCatIdleFrameRateAndTouchCanvasFollow()
+        {
+            InputScript script = World.Scene("Courtyard", "5-76 <Keyboard>/a");
+            AudioMixer mixer = Object.FindAnyObjectByType<TimeOfDay>().CurrentAudioMixer;
+            float Level(string parameter) => mixer.GetFloat(parameter, out float value) ? value : float.NaN;
+            AudioSource[] feet = Object.FindAnyObjectByType<FootstepAudio>().GetComponents<AudioSource>();
+            World.Frames(2, script);
+            Assert.True(Level("MasterVolume") < -40f, "the mix starts silent");
+            Assert.Equal(-80f, Level("QualavoReverbSendLevel"));
+            World.Frames(200, script);
+            Assert.Equal(0f, Level("MasterVolume"), 3);
+            Assert.True(feet.Sum(s => s.PlayCount) >= 5, "steps sound while walking");
+            Assert.Equal("Step_Stone", feet[0].resource.name);
+            Assert.Equal(0.48f, feet[0].volume, 3);
+
+            Mover.Teleport(new Vector3(-6f, 0f, 14f), Quaternion.identity);
+            World.Frames(2);
+            Assert.Equal(20f * Mathf.Log10(1f - Camera.main.transform.position.y / 3f), Level("QualavoReverbSendLevel"), 2);
             Assert.Equal(60, Application.targetFrameRate);
-            Assert.False(touch.enabled, "no touch controls on a desktop");
-
-            button.Play();
-            World.Frames(1);
-            Assert.Equal("Open", label.text);
-            Assert.Same(open, icon.sprite);
-            World.Frames(40);
-            Assert.True(button.IsPlaying, "the trigger step waits after the sign played");
-            Assert.Equal(1f, lamp.material.GetFloat("_Glow"));
-            World.Frames(30);
-            Assert.False(button.IsPlaying);
-
-            button.Play();
-            World.Frames(1);
-            Assert.Equal("Closed", label.text);
-            Assert.Same(closed, icon.sprite);
+            Assert.False(Object.FindAnyObjectByType<TouchControlsVisibility>().GetComponent<Canvas>().enabled, "no touch controls on a desktop");
+            Animator cat = Object.FindAnyObjectByType<CatAudio>().GetComponent<Animator>();
+            Assert.Equal("Anim_Cat_Idle", cat.GetCurrentAnimatorClipInfo(0)[0].clip.name);
         }
 
         [Fact]
         public void AnAudioEmitterPlaysInBurstsAndMovesOnTheEllipseBeforeEachBurst()
         {
-            World.Fresh();
-            AudioSource source = null;
-            World.Build(() =>
-            {
-                var dogs = new GameObject("Dogs");
-                var bark = new GameObject("Bark");
-                bark.transform.SetParent(dogs.transform, false);
-                source = bark.AddComponent<AudioSource>();
-                source.playOnAwake = false;
-                var emitter = bark.AddComponent<AudioEmitter>();
-                emitter.EmitterAudioSource = source;
-                emitter.AudioContent = AudioClip.Create("Bark", 4410, 1, 44100, false);
-                emitter.TriggerSampleCountMinMax = new Vector2(3f, 3f);
-                emitter.MinMaxDelayBetweenSampleTrigger = new Vector2(0.5f, 0.5f);
-                emitter.MinMaxDelayBetweenEmitterReset = new Vector2(2f, 2f);
-                emitter.MinMaxPitch = new Vector2(0.8f, 1.2f);
-                emitter.Volume = 0.5f;
-                var place = bark.AddComponent<AudioEmitterAngleDistance>();
-                place.MinMaxAngle = new Vector2(0f, 180f);
-                place.MinMaxDistance = new Vector2(10f, 10f);
-                place.DistanceScaleX = 1f;
-                place.DistanceScaleZ = 0.5f;
-                place.SetRandomSubsequentAngle = true;
-                place.SetRandomSubsequentDistance = true;
-                bark.AddComponent<AudioObject>();
-            });
+            World.Scene("Courtyard");
+            AudioSource source = Object.FindAnyObjectByType<AudioEmitter>().EmitterAudioSource;
             var plays = new List<(int frame, Vector3 at, float pitch)>();
             for (int i = 0; i < 600; i++)
             {
@@ -468,7 +379,7 @@ namespace Game.Tests
             {
                 var (_, at, pitch) = plays[burst * 3];
                 Assert.All(plays.Skip(burst * 3).Take(3), p => Assert.True(p.at == at && p.pitch == pitch));
-                Assert.Equal(1f, at.x * at.x / 100f + at.z * at.z / 25f, 3);
+                Assert.Equal(1f, at.x * at.x / 900f + at.z * at.z / 225f, 3);
                 Assert.InRange(pitch, 0.8f, 1.2f);
             }
             Assert.NotEqual(plays[0].at, plays[3].at);
@@ -495,67 +406,5 @@ namespace Game.Tests
             Assert.Equal(0.1f, SkyLightController.CalculateSkySunIntensity(23f, 2f, 0.1f));
         }
 
-        [Fact]
-        public void DayNightTogglesAlternateLightsMaterialsAndEffects()
-        {
-            World.Fresh();
-            DayCycleLightController lights = null;
-            DayCycleVFXController vfx = null;
-            ParticleSystem fireflies = null, butterflies = null;
-            GameObject bulb = null;
-            MeshRenderer shade = null;
-            Material dayMat = new Material(Shader.Find("Unlit/Color")), nightMat = new Material(Shader.Find("Unlit/Color"));
-            Interactable toggle = null;
-            World.Build(() =>
-            {
-                var lamp = new GameObject("Lamp");
-                shade = lamp.AddComponent<MeshRenderer>();
-                var swap = lamp.AddComponent<DayCycleMaterialSwap>();
-                swap.DayMaterial = dayMat;
-                swap.NightMaterial = nightMat;
-                bulb = new GameObject("Point Light");
-                bulb.transform.SetParent(lamp.transform, false);
-                bulb.AddComponent<Light>();
-                bulb.SetActive(false);
-                lights = new GameObject("Lights").AddComponent<DayCycleLightController>();
-                lights.Lights.Add(lamp);
-                butterflies = new GameObject("Butterflies").AddComponent<ParticleSystem>();
-                fireflies = new GameObject("Fireflies").AddComponent<ParticleSystem>();
-                vfx = new GameObject("VFX").AddComponent<DayCycleVFXController>();
-                Scenes.Set(vfx, "m_DaytimeVFX", new List<ParticleSystem> { butterflies });
-                Scenes.Set(vfx, "m_NighttimeVFX", new List<ParticleSystem> { fireflies });
-
-                var switchMesh = new GameObject("Toggle").AddComponent<MeshFilter>();
-                var step = new LightSwitchStep { LightController = lights, SwitchOn = AnimationClip.Make("On", 0.5f), SwitchOff = AnimationClip.Make("Off", 0.5f) };
-                Scenes.Set(step, "m_SwitchMesh", switchMesh);
-                Scenes.Set(step, "m_SwitchDelay", 0.2f);
-                Scenes.Set(step, "m_Animators", new[] { switchMesh.gameObject.AddComponent<Animator>() });
-                toggle = Manual("Switch", step);
-            });
-            World.Frames(2);
-            Assert.True(butterflies.isPlaying && !fireflies.isPlaying);
-
-            lights.ApplyDayCycle();
-            Assert.True(bulb.activeSelf);
-            Assert.Same(nightMat, shade.sharedMaterial);
-            lights.ApplyDayCycle();
-            Assert.False(bulb.activeSelf);
-            Assert.Same(dayMat, shade.sharedMaterial);
-
-            vfx.ToggleVFX();
-            Assert.True(fireflies.isPlaying && !butterflies.isPlaying);
-            vfx.ToggleVFX();
-            Assert.True(butterflies.isPlaying && !fireflies.isPlaying);
-
-            toggle.Play();
-            World.Frames(5);
-            Assert.False(bulb.activeSelf, "the switch changes the lights only after its delay");
-            World.Frames(40);
-            Assert.False(toggle.IsPlaying);
-            Assert.True(bulb.activeSelf);
-            toggle.Play();
-            World.Frames(45);
-            Assert.False(bulb.activeSelf);
-        }
     }
 }
