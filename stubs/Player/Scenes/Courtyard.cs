@@ -63,6 +63,7 @@ namespace Player
             Set(source, "m_YawSource", rig.transform);
             CourtyardInteraction();
             CourtyardSky();
+            CourtyardComponents();
         }
     }
 }
