@@ -61,12 +61,17 @@ namespace Game.Tests
             Pick(suspect, topicId);
         }
 
+        /// <summary>Clicks the labelled button with the mouse, at the middle of where the layout put it.</summary>
         static void Click(string label)
         {
-            Object.FindObjectsByType<Button>(FindObjectsInactive.Exclude)
-                .First(b => b.transform.Find("Label")?.GetComponent<TMP_Text>().text.Contains(label) == true)
-                .onClick.Invoke();
-            World.Frames(2);
+            World.Frames(1);
+            var corners = new Vector3[4];
+            ((RectTransform)Object.FindObjectsByType<Button>(FindObjectsInactive.Exclude)
+                .First(b => b.transform.Find("Label")?.GetComponent<TMP_Text>().text.Contains(label) == true).transform)
+                .GetWorldCorners(corners);
+            Vector3 middle = (corners[0] + corners[2]) * 0.5f;
+            int f = Time.frameCount + 1;
+            World.Frames(4, new InputScript(System.FormattableString.Invariant($"{f} <Mouse>/position=({middle.x},{middle.y}); {f + 1} <Mouse>/leftButton")));
         }
 
         static void CallAt(string claimId, string key)
@@ -118,7 +123,11 @@ namespace Game.Tests
             string culprit = DetectiveCase.Culprit;
             Ask(culprit, "where");
             Press("escape");
-            CallAt(culprit, "2");
+            Sun.SetHour(DetectiveCase.CrimeHour, true);
+            Game.TestAlibi(Game.MarkFor(culprit));
+            Click("In shadow");
+            World.Frames(400);
+            Assert.True(Game.HasTest(culprit, out bool agrees) && !agrees);
             Press("enter");
             Game.FindClue("gnomon");
             Press("enter");

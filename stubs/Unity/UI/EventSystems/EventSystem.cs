@@ -1,6 +1,7 @@
 // Stand-in for UnityEngine.EventSystems.EventSystem (Unity UI events, with the Input System UI module's pointer
 // reading folded in): each Update the current EventSystem reads the mouse and touches from the Input System and
-// delivers pointer enter/exit/down/up/click, initialize-potential-drag and drag to the topmost raycast target.
+// delivers pointer enter/exit/down/up/click, initialize-potential-drag and drag to the topmost raycast target, after
+// the layout pass has placed the UI.
 using System;
 using System.Collections.Generic;
 using UnityEngine.InputSystem;
@@ -85,6 +86,7 @@ namespace UnityEngine.EventSystems
         // One pass over the pointers the Input System reports.
         internal void ProcessInput()
         {
+            LayoutPass.Run();
             Mouse mouse = Mouse.current;
             if (mouse != null)
             {
