@@ -153,7 +153,7 @@ namespace Game.Tests
         public void D5_TheLightLogArgumentLogsEveryMarkAtEveryHourAndQuits()
         {
             string player = typeof(Program).Assembly.Location;
-            var run = new ProcessStartInfo("dotnet", "\"" + player + "\" Detective --frames 1500 -- -detective-lightlog")
+            var run = new ProcessStartInfo("dotnet", "\"" + player + "\" Detective --frames 1700 -- -detective-lightlog")
             {
                 RedirectStandardOutput = true,
                 UseShellExecute = false,
@@ -164,6 +164,8 @@ namespace Game.Tests
             p.WaitForExit();
             Assert.Equal(25, output.Split('\n').Count(l => l.Contains("[LightCal]")));
             Assert.Contains("[LightCal] 3:00 PM bram lum=", output);
+            // Only at one o'clock do the beams leave Odile's easel in full sun.
+            Assert.EndsWith("ray=1.00", output.Split('\n').First(l => l.Contains("[LightCal] 1:00 PM odile")).Trim());
             Assert.Contains("application quit", output);
         }
 

@@ -595,6 +595,8 @@ namespace Game.Detective
             // runInBackground keeps frames coming while the window is unfocused, so the real-time
             // waits below still elapse.
             Application.runInBackground = true;
+            // The rendered pass moves the sun until the case is ready.
+            while (!m_CaseReady) yield return null;
             yield return new WaitForSecondsRealtime(2f);
             foreach (float h in DetectiveCase.CandidateHours)
             {
