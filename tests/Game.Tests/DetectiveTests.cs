@@ -61,12 +61,17 @@ namespace Game.Tests
             Pick(suspect, topicId);
         }
 
+        /// <summary>Clicks the labelled button with the mouse, at the middle of where the layout put it.</summary>
         static void Click(string label)
         {
-            Object.FindObjectsByType<Button>(FindObjectsInactive.Exclude)
-                .First(b => b.transform.Find("Label")?.GetComponent<TMP_Text>().text.Contains(label) == true)
-                .onClick.Invoke();
-            World.Frames(2);
+            World.Frames(1);
+            var corners = new Vector3[4];
+            ((RectTransform)Object.FindObjectsByType<Button>(FindObjectsInactive.Exclude)
+                .First(b => b.transform.Find("Label")?.GetComponent<TMP_Text>().text.Contains(label) == true).transform)
+                .GetWorldCorners(corners);
+            Vector3 middle = (corners[0] + corners[2]) * 0.5f;
+            int f = Time.frameCount + 1;
+            World.Frames(4, new InputScript(System.FormattableString.Invariant($"{f} <Mouse>/position=({middle.x},{middle.y}); {f + 1} <Mouse>/leftButton")));
         }
 
         static void CallAt(string claimId, string key)
@@ -118,7 +123,11 @@ namespace Game.Tests
             string culprit = DetectiveCase.Culprit;
             Ask(culprit, "where");
             Press("escape");
-            CallAt(culprit, "2");
+            Sun.SetHour(DetectiveCase.CrimeHour, true);
+            Game.TestAlibi(Game.MarkFor(culprit));
+            Click("In shadow");
+            World.Frames(400);
+            Assert.True(Game.HasTest(culprit, out bool agrees) && !agrees);
             Press("enter");
             Game.FindClue("gnomon");
             Press("enter");
@@ -144,7 +153,7 @@ namespace Game.Tests
         public void D5_TheLightLogArgumentLogsEveryMarkAtEveryHourAndQuits()
         {
             string player = typeof(Program).Assembly.Location;
-            var run = new ProcessStartInfo("dotnet", "\"" + player + "\" Detective --frames 1500 -- -detective-lightlog")
+            var run = new ProcessStartInfo("dotnet", "\"" + player + "\" Detective --frames 1700 -- -detective-lightlog")
             {
                 RedirectStandardOutput = true,
                 UseShellExecute = false,
@@ -155,6 +164,8 @@ namespace Game.Tests
             p.WaitForExit();
             Assert.Equal(25, output.Split('\n').Count(l => l.Contains("[LightCal]")));
             Assert.Contains("[LightCal] 3:00 PM bram lum=", output);
+            // Only at one o'clock do the beams leave Odile's easel in full sun.
+            Assert.EndsWith("ray=1.00", output.Split('\n').First(l => l.Contains("[LightCal] 1:00 PM odile")).Trim());
             Assert.Contains("application quit", output);
         }
 
