@@ -152,8 +152,9 @@ namespace Player
         }
 
         /// <summary>The texts the screen shows, the main camera (its field of view too), each active light wherever it hangs,
-        /// the parameters of each animator that has any, and each active root object (its rotation when turned).</summary>
-        public static void PrintScreen(int frame)
+        /// the parameters of each animator that has any, each active root object (its rotation when turned), and the children
+        /// of each root named by --tree (a name that repeats is counted).</summary>
+        public static void PrintScreen(int frame, List<string> trees)
         {
             Console.WriteLine("--- screen at frame " + frame + " ---");
             foreach (string text in UiScreen.VisibleTexts())
@@ -187,6 +188,15 @@ namespace Player
                     bool turned = go.GetComponent<Light>() != null || go.transform.rotation != Quaternion.identity;
                     Console.WriteLine("object " + go.name + " " + Format(go.transform.position)
                         + (turned ? " rotation " + Format(go.transform.eulerAngles) : ""));
+                }
+            }
+            foreach (string name in trees)
+            {
+                GameObject root = GameObject.Find(name);
+                if (root != null)
+                {
+                    Console.WriteLine("tree " + name + ": " + string.Join(", ", root.transform.Cast<Transform>().GroupBy(c => c.name)
+                        .Select(g => g.Count() > 1 ? g.Key + " x" + g.Count() : g.Key)));
                 }
             }
         }

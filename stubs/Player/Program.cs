@@ -18,7 +18,7 @@ namespace Player
             var options = Options.Parse(args);
             if (options == null)
             {
-                Console.Error.WriteLine("usage: Player <Scene> [--frames N] [--input SCRIPT] [--show F,F,...] [--set Type.field=value ...] [-- game args]");
+                Console.Error.WriteLine("usage: Player <Scene> [--frames N] [--input SCRIPT] [--show F,F,...] [--tree Root ...] [--set Type.field=value ...] [-- game args]");
                 Console.Error.WriteLine("scenes: " + string.Join(", ", Scenes.Names));
                 return 2;
             }
@@ -42,7 +42,7 @@ namespace Player
                 EngineLoop.Step();
                 if (options.Show.Contains(frame))
                 {
-                    Host.PrintScreen(frame);
+                    Host.PrintScreen(frame, options.Trees);
                 }
                 if (EngineLoop.s_QuitRequested)
                 {
@@ -52,7 +52,7 @@ namespace Player
             }
             if (!options.Show.Contains(Time.frameCount))
             {
-                Host.PrintScreen(Time.frameCount);
+                Host.PrintScreen(Time.frameCount, options.Trees);
             }
         }
     }
@@ -65,6 +65,7 @@ namespace Player
         public string Input = string.Empty;
         public HashSet<int> Show = new HashSet<int>();
         public List<string> Sets = new List<string>();
+        public List<string> Trees = new List<string>();
         public List<string> GameArgs = new List<string>();
 
         public static Options Parse(string[] args)
@@ -86,6 +87,9 @@ namespace Player
                         {
                             o.Show.Add(int.Parse(f.Trim(), CultureInfo.InvariantCulture));
                         }
+                        break;
+                    case "--tree":
+                        o.Trees.Add(args[++i]);
                         break;
                     case "--set":
                         o.Sets.Add(args[++i]);

@@ -241,6 +241,29 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void ACallerTakenFromTheDoorwayMidWalkGoesToTheCounterAtWalkingSpeed()
+        {
+            // Paco, queued during Mendoza's visit, is still walking in when the visit ends.
+            string input = "5 <Keyboard>/space; 90 <Keyboard>/enter; 330 <Keyboard>/space; 500 <Keyboard>/space; "
+                + "540 <Keyboard>/space; 580 <Keyboard>/space; 620 <Keyboard>/e; "
+                + string.Join("; ", Enumerable.Range(0, 30).Select(i => (1000 + 40 * i) + " <Keyboard>/space"));
+            InputScript script = World.Scene("DorbeBex", input, "CasaDirector.RunSeed=0");
+            Figurine paco = null;
+            for (int i = 0; i < 1600 && (paco == null || paco.LookTarget == null); i++)
+            {
+                World.Frames(1, script);
+                paco = GameObject.Find("Customer_Paco Barrios")?.GetComponent<Figurine>();
+            }
+            Vector3 taken = paco.transform.position;
+            Assert.True(Vector3.Distance(taken, new Vector3(0.75f, 0.02f, -7.9f)) > 0.1f, "taken before the wait spot");
+            Vector3[] path = ShopSet.Entry;
+            float seconds = (Vector3.Distance(taken, path[path.Length - 2]) + Vector3.Distance(path[path.Length - 2], path[path.Length - 1])) / 1.9f;
+            int start = Time.frameCount;
+            Until(() => Vector3.Distance(paco.transform.position, ShopSet.CustomerSpot) < 0.05f, 600);
+            Assert.InRange(Time.frameCount - start, 0, seconds * 60f + 10f);
+        }
+
+        [Fact]
         public void AHaggleCostsPatiencePerCallAProvenLieCutsThePriceAndAtZeroAnAcceptableOfferStands()
         {
             Start("CasaDirector.SkipIntro=true", "CasaDirector.AutoOpen=true");

@@ -170,7 +170,8 @@ namespace Game.Tests
             World.Frames(2);
 
             Assert.NotNull(GameObject.Find("DorbeBex_Grade"));
-            Assert.NotNull(GameObject.Find("DorbeBex_Street"));
+            string[] street = GameObject.Find("DorbeBex_Street").transform.Cast<Transform>().Select(t => t.name).ToArray();
+            Assert.Equal(new[] { 1, 5, 2 }, new[] { "BalconyModule_001", "ApartmentWindow (4)", "WallLamp_001" }.Select(n => street.Count(s => s == n)));
             Assert.False(GameObject.Find("SetDressing").transform.Find("WallSegment_Subdivision (16)").gameObject.activeSelf);
             Assert.NotNull(Object.FindAnyObjectByType<StreetLife>());
             Transform table = GameObject.Find("SideTable").transform;

@@ -915,9 +915,10 @@ namespace DorbeBex
             for (int i = 1; i <= 4; i++)
             {
                 if (i == 2) StartCoroutine(StreetDoor(true));
-                // Arrive may take the figurine, or destroy it, while it is still walking. The
-                // check after each leg stops this coroutine in either case.
-                yield return WalkTo(f.transform, i == 4 ? k_WaitSpot : path[i], 1.6f);
+                // Arrive may take the figurine, or destroy it, while it is still walking. The leg
+                // is stepped here frame by frame and stops in either case, and so does this coroutine.
+                var leg = WalkTo(f.transform, i == 4 ? k_WaitSpot : path[i], 1.6f);
+                while (f && m_Next == f && leg.MoveNext()) yield return leg.Current;
                 if (!f || m_Next != f) yield break;   // came for the counter before the door
             }
             StartCoroutine(StreetDoor(false));

@@ -2,9 +2,10 @@
 // and night watch itself), an EventSystem for the menus' buttons, the house's door Interactable (named *_door, which
 // ShopSet shuts off) and its entrance door leaves (Geo_EntranceDoor_*: the street pair that swings as callers pass, the
 // inner pair that ShopSet swings open), the SetDressing root whose pieces inside the shop room are hidden, the
-// zaguán end wall that Street hides and tiles along the facade, the QualavoProps with the atrium's side table, candles,
-// box and letter that HouseDressing carries into the shop, and the FirefliesToMark Interactable that NightWatch plays
-// when every curse is sealed. No art: the props are blank placeholders and the game's fallbacks run.
+// zaguán end wall that Street hides and tiles along the facade with the balcony, window and wall lamp it copies onto
+// it, the QualavoProps with the atrium's side table, candles, box and letter that HouseDressing carries into the shop,
+// and the FirefliesToMark Interactable that NightWatch plays when every curse is sealed. No art: the props are blank
+// placeholders and the game's fallbacks run.
 using System.Collections.Generic;
 using DorbeBex;
 using Unity.BuildingBlocks.Gameplay;
@@ -47,6 +48,15 @@ namespace Player
             endWall.transform.localScale = new Vector3(2.5f, 3.7f, 0.2f);
             endWall.AddComponent<MeshFilter>().sharedMesh = MeshKit.Cube;
             endWall.AddComponent<MeshRenderer>();
+
+            // The facade's fittings that Street copies in front of the tiled wall, blank: a balcony, a window and a
+            // wall lamp.
+            foreach (string fitting in new[] { "BalconyModule_001", "ApartmentWindow (4)", "WallLamp_001" })
+            {
+                var piece = new GameObject(fitting);
+                piece.transform.SetParent(dressing.transform, false);
+                piece.transform.position = endWall.transform.position;
+            }
 
             // The atrium's props, blank: the table has no renderer, so HouseDressing stands the others at its default
             // height.
