@@ -47,12 +47,12 @@ namespace Game.Tests
             GameObject bulb = lamp.GetComponentInChildren<Light>(true).gameObject;
             var vfx = lights.GetComponent<DayCycleVFXController>();
             ParticleSystem fireflies = lights.transform.Find("Fireflies").GetComponent<ParticleSystem>();
-            var timeOfDay = Object.FindAnyObjectByType<TimeOfDay>();
-            AnimationClip levels = Scenes.Get<AnimationClip>(timeOfDay, "animationClip");
+            AudioMixer mixer = Object.FindAnyObjectByType<TimeOfDay>().CurrentAudioMixer;
+            float Level(string parameter) => mixer.GetFloat(parameter, out float value) ? value : float.NaN;
             World.Frames(99, script);
             Assert.Equal(2f, sun.intensity, 3);
             Assert.True(sun.transform.forward.y < -0.9f, "the noon sun shines down");
-            Assert.Equal(12f, levels.LastSampledTime, 3);
+            Assert.True(Level("Day_Volume") == 0f && Level("Night_Volume") == -80f, "the noon mix is the day's");
             Assert.False(bulb.activeSelf || !vfx.IsDayTime);
 
             World.Frames(250, script);
@@ -64,8 +64,7 @@ namespace Game.Tests
             Assert.True(bulb.activeSelf, "the lamp lights at night");
             Assert.Equal("Lamp_Night", lamp.sharedMaterial.name);
             Assert.True(fireflies.isPlaying && !vfx.IsDayTime);
-            Assert.Equal(0f, levels.LastSampledTime, 3);
-            Assert.True(timeOfDay.CurrentAudioMixer.GetFloat("Night_Volume", out float night) && night == -80f);
+            Assert.True(Level("Night_Volume") == 0f && Level("Day_Volume") == -80f, "the midnight mix is the night's");
 
             World.Frames(250, script);
             Assert.Equal(12f, sun.GetComponent<SkyLightController>().TimeOfDay, 3);

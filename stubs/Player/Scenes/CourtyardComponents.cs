@@ -4,7 +4,7 @@
 // which opens and shows its notice board; the spark_path station sends the wisp up its path of sparks. Beside the path
 // perch the birds (Shift+B wakes the swarm, and brings it back); the Ambience fades the mix in, sets the time-of-day
 // levels, has dogs barking round it and reverb in its arcade; the touch controls stay hidden on a desktop; the player's
-// steps sound on the stone floor. No art: clips pose nothing, sprites are blank.
+// steps sound on the stone floor. No art: clips pose nothing but the ambience's level curves, sprites are blank.
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
@@ -258,9 +258,15 @@ namespace Player
             stream.playOnAwake = true;
             Set(Set(ambience.AddComponent<MasterVolumeFade>(), "audioMixer", mixer), "streamedAmbience", stream);
             var time = ambience.AddComponent<TimeOfDay>();
-            Set(Set(time, "animationClip", AnimationClip.Make("Anim_Ambience_Day", 24f)), "SkylightController", Object.FindAnyObjectByType<SkyLightController>());
+            // The levels over the clip's 24 s, one key every six hours from midnight: Night at midnight, Dusk at dawn and
+            // dusk, Day at noon.
+            AnimationClip levels = AnimationClip.Make("Anim_Ambience_Day", 24f);
+            foreach ((string field, float[] keys) in new[] { ("Night", new[] { 1f, 0f, 0f, 0f, 1f }), ("Dusk", new[] { 0f, 1f, 0f, 1f, 0f }), ("Day", new[] { 0f, 0f, 1f, 0f, 0f }) })
+            {
+                levels.SetCurve(string.Empty, typeof(TimeOfDay), field, new AnimationCurve(keys.Select((v, i) => new Keyframe(i * 6f, v)).ToArray()));
+            }
+            Set(Set(time, "animationClip", levels), "SkylightController", Object.FindAnyObjectByType<SkyLightController>());
             time.CurrentAudioMixer = mixer;
-            time.Day = 1f;
             time.DayVolumeScaler = 1f;
             time.NightVolumeScaler = 1f;
             time.DawnDuskVolumeScaler = 1f;

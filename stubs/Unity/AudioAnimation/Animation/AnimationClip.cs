@@ -1,5 +1,7 @@
-// Stand-in for UnityEngine.AnimationClip (Unity engine animation): a length and a loop flag; SampleAnimation poses nothing and is remembered.
+// Stand-in for UnityEngine.AnimationClip (Unity engine animation): a length and a loop flag; SampleAnimation writes the
+// float curves given with SetCurve to the named fields or properties of the sampled object's components, and poses nothing else.
 using System.Collections.Generic;
+using System.Reflection;
 
 namespace UnityEngine
 {
@@ -14,12 +16,6 @@ namespace UnityEngine
 
         // Whether the clip loops (its Loop Time setting); read by AnimatorStateInfo.loop.
         internal bool Looping { get; set; }
-
-        internal GameObject LastSampledObject { get; private set; }
-
-        internal float LastSampledTime { get; private set; }
-
-        internal int SampleCount { get; private set; }
 
         // Builds a clip for scenes and tests.
         internal static AnimationClip Make(string name, float length, bool looping = false)
@@ -75,12 +71,50 @@ namespace UnityEngine
             }
         }
 
-        // Poses nothing; remembers what was sampled and when.
+        // Float curves: the path of the object under the sampled one (empty: itself), the component type and its field or property.
+        [System.NonSerialized] List<(string path, System.Type type, string property, AnimationCurve curve)> m_Curves;
+
+        // Adds the curve, replacing one bound to the same path, type and name; a null curve removes it.
+        public void SetCurve(string relativePath, System.Type type, string propertyName, AnimationCurve curve)
+        {
+            if (m_Curves == null)
+            {
+                m_Curves = new List<(string, System.Type, string, AnimationCurve)>();
+            }
+            m_Curves.RemoveAll(c => c.path == relativePath && c.type == type && c.property == propertyName);
+            if (curve != null)
+            {
+                m_Curves.Add((relativePath, type, propertyName, curve));
+            }
+        }
+
+        // Writes each curve's value at that time to its field or property on the object at its path under go.
         public void SampleAnimation(GameObject go, float time)
         {
-            LastSampledObject = go;
-            LastSampledTime = time;
-            SampleCount++;
+            if (m_Curves == null)
+            {
+                return;
+            }
+            foreach ((string path, System.Type type, string property, AnimationCurve curve) in m_Curves)
+            {
+                Transform at = string.IsNullOrEmpty(path) ? go.transform : go.transform.Find(path);
+                Component target = at != null ? at.gameObject.GetComponent(type) : null;
+                if (target == null)
+                {
+                    continue;
+                }
+                const BindingFlags k_Members = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
+                float value = curve.Evaluate(time);
+                FieldInfo field = target.GetType().GetField(property, k_Members);
+                if (field != null)
+                {
+                    field.SetValue(target, value);
+                }
+                else
+                {
+                    target.GetType().GetProperty(property, k_Members)?.SetValue(target, value);
+                }
+            }
         }
     }
 }
