@@ -120,7 +120,7 @@ namespace Game.Tests
         [Fact]
         public void G12_ThePromptShowsTheDotNearbyAndItsGlyphPullsTheLeverInTheZone()
         {
-            InputScript script = World.Scene("Courtyard", k_Pull.Replace("90 <Keyboard>/e", "80 <Gamepad>/buttonNorth; 90 <Gamepad>/buttonSouth"));
+            InputScript script = World.Scene("Courtyard", k_Pull.Replace("90 <Keyboard>/e", "80 <Gamepad>/buttonNorth; 84 <Gamepad>/buttonSouth; 90 <Gamepad>/buttonWest"));
             World.Frames(1, script);
             Assert.Equal(InputPromptState.Hidden, Prompt.State);
             World.Frames(39, script);
@@ -130,7 +130,8 @@ namespace Game.Tests
             Assert.Equal(InputPromptState.Full, Prompt.State);
             Assert.Equal(new[] { "E", "Pull the lever" }, UiScreen.VisibleTexts());
             World.Frames(10, script);
-            Assert.Equal(new[] { "A", "Pull the lever" }, UiScreen.VisibleTexts());
+            Assert.Equal(new[] { "X", "Pull the lever" }, UiScreen.VisibleTexts());
+            Assert.False(Lever.IsPlaying, "A jumps and leaves the lever be");
             World.Frames(5, script);
             Assert.True(Lever.IsPlaying);
         }
@@ -157,7 +158,7 @@ namespace Game.Tests
         [Fact]
         public void APressOnlyCountsWhileTheFullPromptShows()
         {
-            InputScript script = World.Scene("Courtyard", "30 <Gamepad>/buttonSouth; 80 <Gamepad>/buttonSouth; 100 <Gamepad>/buttonSouth; " + k_Pull);
+            InputScript script = World.Scene("Courtyard", "30 <Gamepad>/buttonWest; 80 <Gamepad>/buttonWest; 100 <Gamepad>/buttonWest; " + k_Pull);
             int pressed = 0;
             Prompt.Pressed += _ => pressed++;
             World.Frames(79, script);

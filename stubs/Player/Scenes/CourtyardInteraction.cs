@@ -1,5 +1,5 @@
 // The Courtyard's lever, off to the player's left: an Interactable with a Trigger Volume zone and an Input Prompt sharing
-// one Interact action. Walking into the zone shows "E Pull the lever" (A on a gamepad); pressing it runs its step groups
+// one Interact action. Walking into the zone shows "E Pull the lever" (X on a gamepad); pressing it runs its step groups
 // with the stock steps (lock, move, look, switch the lamp on for the run, take the key, a Unity Event, wait, release).
 // Behind it, at z = -3.5 to -8.5, the shed: a door played by entering its Trigger Volume Group, with the animation steps.
 using System.Collections.Generic;
@@ -11,8 +11,13 @@ namespace Player
 {
     public static partial class Scenes
     {
+        /// <summary>The look of the Courtyard's prompts, whose gamepad glyph is X, the Interact button.</summary>
+        static InputPromptStyle s_PromptStyle;
+
         public static void CourtyardInteraction()
         {
+            s_PromptStyle = ScriptableObject.CreateInstance<InputPromptStyle>();
+            s_PromptStyle.Gamepad.GlyphText = "X";
             var zone = new GameObject("Lever Zone");
             zone.transform.position = new Vector3(-6f, 0f, 0f);
             var volume = zone.AddComponent<TriggerVolume>();
@@ -61,8 +66,9 @@ namespace Player
             Set(prompt, "m_Zone", volume);
             Set(prompt, "m_ShowWhileEnabled", interactable);
             Set(prompt, "m_Label", "Pull the lever");
-            // One Interact action (E, the gamepad's A) for the prompt and the lever, so the glyph shown is the button that pulls.
-            Set(interactable, "m_Button", prompt.Button);
+            // One Interact action (E, the gamepad's X) for the prompt and the lever, so the glyph shown is the button that pulls.
+            Set(prompt, "m_Button", interactable.Button);
+            Set(prompt, "m_Style", s_PromptStyle);
             CourtyardShed();
         }
 

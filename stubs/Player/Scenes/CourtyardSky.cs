@@ -89,7 +89,8 @@ namespace Player
             anchor.transform.SetParent(go.transform, false);
             anchor.transform.localPosition = new Vector3(0f, 1.1f, 0f);
             Set(prompt, "m_Anchor", anchor.transform);
-            Set(interactable, "m_Button", prompt.Button);
+            Set(prompt, "m_Button", interactable.Button);
+            Set(prompt, "m_Style", s_PromptStyle);
             return interactable;
         }
     }
