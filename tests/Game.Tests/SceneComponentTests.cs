@@ -323,7 +323,7 @@ namespace Game.Tests
             Assert.Equal(1f, button.material.GetFloat("_EmissionIntensity"));
 
             World.Frames(10, script);
-            Assert.Equal("A", glyph.text);
+            Assert.Equal("X", glyph.text);
             World.Frames(70, script);
             Assert.Equal("Closed", sign.text);
             Assert.Equal("Sign_Closed", icon.sprite.name);

@@ -212,7 +212,7 @@ namespace Player
             var glyph = new GameObject("Glyph");
             glyph.transform.SetParent(board.transform, false);
             var glyphText = glyph.AddComponent<TextMeshProUGUI>();
-            Set(Set(glyph.AddComponent<DeviceGlyph>(), "_glyphText", glyphText), "_style", ScriptableObject.CreateInstance<InputPromptStyle>());
+            Set(Set(glyph.AddComponent<DeviceGlyph>(), "_glyphText", glyphText), "_style", s_PromptStyle);
             board.SetActive(false);
 
             Sound(gate, "Gate_Creak", 1f);

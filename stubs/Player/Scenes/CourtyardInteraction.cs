@@ -11,7 +11,7 @@ namespace Player
 {
     public static partial class Scenes
     {
-        /// <summary>The look of the Courtyard's prompts, whose gamepad glyph is X, the Interact button.</summary>
+        /// <summary>The look of the Courtyard's prompts and the gate board's glyph, whose gamepad glyph is X, the Interact button.</summary>
         static InputPromptStyle s_PromptStyle;
 
         public static void CourtyardInteraction()
