@@ -26,7 +26,7 @@ namespace Unity.BuildingBlocks.Gameplay
         Transform m_NewParent;
         [SerializeField]
         [Tooltip("Snap To Parent puts it exactly on the parent, position and rotation, so a socket you place is the pose. Keep World Pose leaves it where it is and only changes what it moves with.")]
-        ParentToPlacement m_Placement;
+        ParentToPlacement m_Placement = ParentToPlacement.KeepWorldPose;
         [SerializeField]
         [Tooltip("Nudge from the parent when snapping, along the parent's own axes. Moves the torch into the palm without moving the socket.")]
         Vector3 m_LocalOffset;

@@ -44,6 +44,7 @@ namespace Player
             Set(lampOn, "m_RevertWhenRunEnds", true);
             var hand = PlayerObject.GetComponentInChildren<Camera>().transform;
             var takeKey = Set(Set(new ParentToStep(), "m_Target", key.transform), "m_NewParent", hand);
+            Set(takeKey, "m_Placement", ParentToPlacement.SnapToParent);
             Set(takeKey, "m_LocalOffset", new Vector3(0.25f, -0.2f, 0.4f));
             var pulled = new UnityEventStep();
             pulled.OnApplied.AddListener(who => Debug.Log("Lever pulled by " + (who != null ? who.name : "nobody")));
