@@ -413,7 +413,7 @@ namespace Unity.BuildingBlocks.Gameplay
             return false;
         }
 
-        // Passes a collider that left this volume to the highest priority volume still holding it unreported.
+        // Passes a collider that left this volume to the highest priority volumes still holding it unreported.
         private void HandOver(Collider collider)
         {
             TriggerVolume best = null;
@@ -431,8 +431,18 @@ namespace Unity.BuildingBlocks.Gameplay
 
             // If a still higher volume already reports the collider, the pick is shadowed and
             // nothing changes.
-            if (best != null && !best.IsShadowedFor(collider))
-                best.Report(collider);
+            if (best == null || best.IsShadowedFor(collider))
+                return;
+
+            // Every volume tied with the pick reports the collider as well.
+            int priority = best.m_Priority;
+            for (int i = 0; i < s_Live.Count; i++)
+            {
+                var volume = s_Live[i];
+                if (volume != null && volume != this && volume.m_Priority == priority &&
+                    volume.m_Inside.Contains(collider) && !volume.m_Reported.Contains(collider))
+                    volume.Report(collider);
+            }
         }
 
         private void Report(Collider collider)

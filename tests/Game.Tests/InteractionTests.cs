@@ -62,6 +62,26 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void EqualPriorityVolumesBothTakeThePlayerBackFromAHigherOne()
+        {
+            World.Scene("Courtyard");
+            TriggerVolume yard = Object.FindAnyObjectByType<TriggerVolumeGroup>().Volumes[0], twin = null;
+            World.Build(() =>
+            {
+                twin = new GameObject("Shed Twin").AddComponent<TriggerVolume>();
+                twin.transform.position = yard.transform.position;
+                var box = twin.GetComponent<BoxCollider>();
+                box.size = new Vector3(4f, 2f, 3f);
+                box.isTrigger = true;
+            });
+            World.Frames(1);
+            StandAt(-6f);
+            Assert.False(yard.Contains(PlayerCollider) || twin.Contains(PlayerCollider));
+            StandAt(-4f);
+            Assert.True(yard.Contains(PlayerCollider) && twin.Contains(PlayerCollider));
+        }
+
+        [Fact]
         public void G9_PressingEInTheZoneRunsTheLeverGroupsToTheEnd()
         {
             InputScript script = World.Scene("Courtyard", "5 <Keyboard>/e; " + k_Pull);
