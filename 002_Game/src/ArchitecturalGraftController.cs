@@ -145,6 +145,11 @@ namespace Game
         /// with a moved one.
         /// </summary>
         private bool m_CapturedStarterPose;
+        /// <summary>
+        /// Makes the additional scene panel capture happen once, so later calls keep their original
+        /// state for ResetGrafts.
+        /// </summary>
+        private bool m_CapturedAdditionalPanels;
 
         private InputAction m_ToggleModeAction;
         private InputAction m_PlaceAction;
@@ -306,8 +311,8 @@ namespace Game
         /// <summary>
         /// Each part is guarded against repeat work, since PlaceAt calls this every time: palettes
         /// are built only when missing, the starter is set up once, and the pool and preview only
-        /// while the pool is empty. The additional scene panels have no guard and go through
-        /// capture, bind and restore on every call.
+        /// while the pool is empty. The additional scene panels go through capture, bind and
+        /// restore once.
         /// </summary>
         public void InitializePalettesAndPool()
         {
@@ -333,8 +338,9 @@ namespace Game
             }
 
             // Bind and capture pre-placed additional scene panels
-            if (m_AdditionalScenePanels != null)
+            if (m_AdditionalScenePanels != null && !m_CapturedAdditionalPanels)
             {
+                m_CapturedAdditionalPanels = true;
                 for (int i = 0; i < m_AdditionalScenePanels.Length; i++)
                 {
                     if (m_AdditionalScenePanels[i] != null)
