@@ -1,7 +1,8 @@
 /*
  * Synthesises every sound once in Awake as a mono 44.1 kHz AudioClip and plays cues as one-shots
- * through a single non-spatial AudioSource. Each static generator fills a float array sample by
- * sample, summing decaying sines and one-pole-filtered noise. It then passes the array to Make,
+ * through a non-spatial AudioSource, footsteps through a second one. Each static generator fills
+ * a float array sample by sample, summing decaying sines and one-pole-filtered noise. It then
+ * passes the array to Make,
  * which fades the ends of cues, or to Loop, which leaves music ends untouched. One seeded
  * System.Random is passed through the noise generators in turn, so they come out the same each run
  * only while the order of calls in Awake stays the same. Step's choice of variant and pitch uses
@@ -25,6 +26,7 @@ namespace Game.Detective
         const int Rate = 44100;
 
         AudioSource m_Source;
+        AudioSource m_StepSource;
         AudioClip m_Click, m_Page, m_Chime, m_Sting, m_Tick, m_Solved, m_Failed;
         AudioClip m_Blip;
         AudioClip m_Bell, m_Whoosh, m_Gasp;
@@ -44,6 +46,10 @@ namespace Game.Detective
             m_Source.spatialBlend = 0f;
             // One-shots still play while AudioListener.pause is set.
             m_Source.ignoreListenerPause = true;
+            m_StepSource = gameObject.AddComponent<AudioSource>();
+            m_StepSource.playOnAwake = false;
+            m_StepSource.spatialBlend = 0f;
+            m_StepSource.ignoreListenerPause = true;
 
             // Every noise generator draws from this generator in order, so inserting or reordering
             // a call changes every noise clip built after it.
@@ -80,11 +86,10 @@ namespace Game.Detective
         public void Step(float volume)
         {
             var clip = m_Steps[Random.Range(0, m_Steps.Length)];
-            // The pitch is picked uniformly between 0.9 and 1.1, then set back to 1 for the other
-            // cues.
-            m_Source.pitch = Random.Range(0.9f, 1.1f);
-            m_Source.PlayOneShot(clip, volume);
-            m_Source.pitch = 1f;
+            // The pitch is picked uniformly between 0.9 and 1.1 on a source used only for
+            // footsteps, so the other cues stay at pitch 1.
+            m_StepSource.pitch = Random.Range(0.9f, 1.1f);
+            m_StepSource.PlayOneShot(clip, volume);
         }
 
         // A small bell: inharmonic partials over a quiet fundamental,
