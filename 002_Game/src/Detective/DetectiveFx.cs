@@ -129,10 +129,12 @@ namespace Game.Detective
             m.vertices = new[]
             {
                 new Vector3(-0.5f, 0, 0), new Vector3(0.5f, 0, 0), new Vector3(0.5f, 0, 1), new Vector3(-0.5f, 0, 1),
+                new Vector3(0, -0.5f, 0), new Vector3(0, 0.5f, 0), new Vector3(0, 0.5f, 1), new Vector3(0, -0.5f, 1),
+                new Vector3(-0.5f, 0, 0), new Vector3(0.5f, 0, 0), new Vector3(0.5f, 0, 1), new Vector3(-0.5f, 0, 1),
                 new Vector3(0, -0.5f, 0), new Vector3(0, 0.5f, 0), new Vector3(0, 0.5f, 1), new Vector3(0, -0.5f, 1)
             };
             // Each quad is listed in both windings so it shows from either side.
-            m.triangles = new[] { 0, 2, 1, 0, 3, 2, 0, 1, 2, 0, 2, 3, 4, 6, 5, 4, 7, 6, 4, 5, 6, 4, 6, 7 };
+            m.triangles = new[] { 0, 2, 1, 0, 3, 2, 8, 9, 10, 8, 10, 11, 4, 6, 5, 4, 7, 6, 12, 13, 14, 12, 14, 15 };
             m.RecalculateNormals();
             m.RecalculateBounds();
             s_RodMesh = m;
