@@ -162,7 +162,7 @@ namespace Game
         private void Awake()
         {
             EnsureComponents();
-            m_BaseMountRotation = Quaternion.Euler(0f, transform.eulerAngles.y, 0f);
+            m_BaseMountRotation = Quaternion.Euler(0f, transform.eulerAngles.y - m_YawOffsetDegrees, 0f);
             CaptureInitialState();
         }
 
@@ -176,7 +176,7 @@ namespace Game
                 return;
 
             m_InitialWorldPosition = transform.position;
-            m_InitialBaseMountRotation = Quaternion.Euler(0f, transform.eulerAngles.y, 0f);
+            m_InitialBaseMountRotation = Quaternion.Euler(0f, transform.eulerAngles.y - m_YawOffsetDegrees, 0f);
             m_InitialPigmentIndex = m_PigmentIndex;
             m_InitialYawOffset = m_YawOffsetDegrees;
             m_InitialTiltDegrees = m_TiltDegrees;
