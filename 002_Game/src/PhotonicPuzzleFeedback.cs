@@ -318,17 +318,17 @@ namespace Game
         private void HandleThirdSolidified()
         {
             // Falls back to the first bridge's source when the third has none of its own.
-            Play(m_ThirdBridgeAudio ?? m_BridgeAudio, m_SolidifyClip, 1.25f, m_Volume);
+            Play(m_ThirdBridgeAudio != null ? m_ThirdBridgeAudio : m_BridgeAudio, m_SolidifyClip, 1.25f, m_Volume);
         }
 
         private void HandleThirdWarning()
         {
-            Play(m_ThirdBridgeAudio ?? m_BridgeAudio, m_ColorClip, 1.44f, m_Volume * 0.45f);
+            Play(m_ThirdBridgeAudio != null ? m_ThirdBridgeAudio : m_BridgeAudio, m_ColorClip, 1.44f, m_Volume * 0.45f);
         }
 
         private void HandleThirdDissolved()
         {
-            Play(m_ThirdBridgeAudio ?? m_BridgeAudio, m_DissolveClip, 1.02f, m_Volume);
+            Play(m_ThirdBridgeAudio != null ? m_ThirdBridgeAudio : m_BridgeAudio, m_DissolveClip, 1.02f, m_Volume);
         }
 
         private void HandleGraftPlaced()
@@ -351,17 +351,17 @@ namespace Game
         private void HandleFourthUnlocked()
         {
             // The gate borrows the goal source, or the first bridge's source when that is unset.
-            Play(m_GoalAudio ?? m_BridgeAudio, m_SolidifyClip, 1.33f, m_Volume);
+            Play(m_GoalAudio != null ? m_GoalAudio : m_BridgeAudio, m_SolidifyClip, 1.33f, m_Volume);
         }
 
         private void HandleFourthWarning()
         {
-            Play(m_GoalAudio ?? m_BridgeAudio, m_ColorClip, 1.48f, m_Volume * 0.45f);
+            Play(m_GoalAudio != null ? m_GoalAudio : m_BridgeAudio, m_ColorClip, 1.48f, m_Volume * 0.45f);
         }
 
         private void HandleFourthLocked()
         {
-            Play(m_GoalAudio ?? m_BridgeAudio, m_DissolveClip, 1.05f, m_Volume);
+            Play(m_GoalAudio != null ? m_GoalAudio : m_BridgeAudio, m_DissolveClip, 1.05f, m_Volume);
         }
 
         private void HandleTorchToggled(bool on)
@@ -378,7 +378,7 @@ namespace Game
             // 1.12, and count 3 gives 1.12 + 0.14 * 2 = 1.40. Count 4 or more clamps to 3, giving
             // 1.54, and a count of 0 also gives 1.12.
             float pitch = 1.12f + 0.14f * Mathf.Clamp(count - 1, 0, 3);
-            Play(m_GoalAudio ?? m_BridgeAudio, m_CompleteClip ?? m_SolidifyClip, pitch, m_Volume);
+            Play(m_GoalAudio != null ? m_GoalAudio : m_BridgeAudio, m_CompleteClip != null ? m_CompleteClip : m_SolidifyClip, pitch, m_Volume);
         }
 
         private void HandleCompleted()
