@@ -45,6 +45,7 @@ namespace Game
         /// </summary>
         private bool m_IsTorchOn;
         private InputAction m_ToggleAction;
+        private bool m_FollowReleased;
 
         public bool IsTorchOn => m_IsTorchOn;
         public Light SpotLight => m_SpotLight;
@@ -85,10 +86,10 @@ namespace Game
 
         private void LateUpdate()
         {
-            if (m_FollowCamera == null)
+            if (m_FollowCamera == null && !m_FollowReleased)
             {
-                // Resolved again each frame until found, so a main camera that appears later is
-                // still followed.
+                // Resolved again each frame until found, unless AimAtWorldPoint released the follow,
+                // so a main camera that appears later is still followed.
                 m_FollowCamera = Camera.main;
             }
 
@@ -137,6 +138,7 @@ namespace Game
         {
             EnsureSpotLight();
             m_FollowCamera = null;
+            m_FollowReleased = true;
             if (m_SpotLight != null)
             {
                 m_SpotLight.transform.position = origin;
