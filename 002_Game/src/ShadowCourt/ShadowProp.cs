@@ -49,6 +49,9 @@ namespace Game.ShadowCourt
             // The flag makes the bounds start from the first renderer rather than the pivot. With
             // no renderers, the bounds stay zero-sized at the pivot and the box falls back to the
             // 0.25 minimum.
+            // Measure with the prop unrotated so the bounds line up with its own axes.
+            var rot = transform.rotation;
+            transform.rotation = Quaternion.identity;
             bool first = false;
             foreach (var r in GetComponentsInChildren<Renderer>())
                 if (!first) { b = r.bounds; first = true; } else b.Encapsulate(r.bounds);
@@ -61,9 +64,10 @@ namespace Game.ShadowCourt
             // by zero.
             m_Box.center = transform.InverseTransformPoint(b.center);
             m_Box.size = new Vector3(
-                Mathf.Max(0.25f, b.size.x / Mathf.Max(0.001f, s.x)),
-                Mathf.Max(0.25f, b.size.y / Mathf.Max(0.001f, s.y)),
-                Mathf.Max(0.25f, b.size.z / Mathf.Max(0.001f, s.z)));
+                Mathf.Max(0.25f, b.size.x / Mathf.Max(0.001f, Mathf.Abs(s.x))),
+                Mathf.Max(0.25f, b.size.y / Mathf.Max(0.001f, Mathf.Abs(s.y))),
+                Mathf.Max(0.25f, b.size.z / Mathf.Max(0.001f, Mathf.Abs(s.z))));
+            transform.rotation = rot;
         }
 
         /// <summary>
