@@ -261,10 +261,11 @@ namespace Game
             // s and 60 fps, that is about 15 consecutive matching frames.
             m_HoldElapsed = signalMatching ? (m_HoldElapsed + Time.deltaTime) : 0.0f;
 
-            // The hold applies only while progress is exactly 0. Once progress is above 0, a match
-            // re-energizes the geometry at once.
+            // The hold applies only while progress is at rest (0, or 1 when inverted). Once
+            // progress has left rest, a match re-energizes the geometry at once.
             bool activeEligible = signalMatching
-                                  && (m_HoldElapsed >= m_ActivateHoldSeconds || m_Progress > 0.0f);
+                                  && (m_HoldElapsed >= m_ActivateHoldSeconds
+                                      || (m_InvertSolidity ? m_Progress < 1.0f : m_Progress > 0.0f));
 
             if (activeEligible)
             {
