@@ -487,11 +487,12 @@ namespace Unity.BuildingBlocks.Gameplay
       BeginBlend(blendSeconds);
 
       m_Anchor = anchor;
-      // Copying the field of view needs a Camera on the anchor and one on the rig; otherwise it is
-      // skipped for the whole ride and release.
+      // Copying the field of view needs a Camera on the anchor and one on the rig; otherwise this
+      // anchor's value is skipped, though one copied earlier in the ride is still restored on release.
       m_AnchorCamera = copyFieldOfView ? anchor.GetComponent<Camera>() : null;
       m_AnchorCorrection = correction;
-      m_CopyFieldOfView = m_AnchorCamera != null && m_Camera != null;
+      m_CopyFieldOfView = (m_AnchorCamera != null && m_Camera != null)
+        || (m_RideState != RideState.None && m_CopyFieldOfView);
       m_RideState = RideState.Riding;
     }
 
