@@ -445,14 +445,14 @@ public class AnimateDayCycle : InteractionStep, ISerializationCallbackReceiver
     {
         if (DayCycleControl == null) return;
 
-        var skyController = DayCycleControl.GetComponent<SkyLightController>() ?? DayCycleControl.GetComponentInChildren<SkyLightController>() ?? DayCycleControl.GetComponentInParent<SkyLightController>();
+        var skyController = FindNearComponent<SkyLightController>(DayCycleControl);
         if (skyController != null)
         {
             skyController.TimeOfDay = value;
             return;
         }
 
-        var timeOfDay = DayCycleControl.GetComponent<TimeOfDay>() ?? DayCycleControl.GetComponentInChildren<TimeOfDay>() ?? DayCycleControl.GetComponentInParent<TimeOfDay>();
+        var timeOfDay = FindNearComponent<TimeOfDay>(DayCycleControl);
         if (timeOfDay != null)
         {
             timeOfDay.TimeOfDay24Hr = value;
@@ -460,6 +460,17 @@ public class AnimateDayCycle : InteractionStep, ISerializationCallbackReceiver
         }
 
         DayCycleControl.SendMessage("set_TimeOfDay", value, SendMessageOptions.DontRequireReceiver);
+    }
+
+    /// <summary>
+    /// Returns the first T found on root, then its children, then its parents, or null.
+    /// </summary>
+    static T FindNearComponent<T>(Transform root) where T : Component
+    {
+        T found = root.GetComponent<T>();
+        if (found == null) found = root.GetComponentInChildren<T>();
+        if (found == null) found = root.GetComponentInParent<T>();
+        return found;
     }
 
     /// <summary>
@@ -475,7 +486,7 @@ public class AnimateDayCycle : InteractionStep, ISerializationCallbackReceiver
         // No LightsControl means no elements and no controller.
         if (LightsControl == null) return new List<GameObject>();
 
-        controller = LightsControl.GetComponent<DayCycleLightController>() ?? LightsControl.GetComponentInChildren<DayCycleLightController>() ?? LightsControl.GetComponentInParent<DayCycleLightController>();
+        controller = FindNearComponent<DayCycleLightController>(LightsControl);
 
         var elementsList = new List<GameObject>();
         if (controller != null)
