@@ -86,6 +86,9 @@ public class BoidsSwarmSequencer : MonoBehaviour
     /// </summary>
     Coroutine _running;
 
+    /// <summary>Set by RunSequence when it reaches its end.</summary>
+    bool _sequenceDone;
+
     public bool IsPlaying => _running != null;
 
     void Update()
@@ -142,7 +145,9 @@ public class BoidsSwarmSequencer : MonoBehaviour
 
         // Stopping first keeps two sequences from writing to the swarm's target at the same time.
         StopSequence();
-        _running = StartCoroutine(RunSequence(sequence, lastMode));
+        _sequenceDone = false;
+        Coroutine handle = StartCoroutine(RunSequence(sequence, lastMode));
+        if (!_sequenceDone) _running = handle;
     }
 
     /// <summary>
@@ -208,6 +213,7 @@ public class BoidsSwarmSequencer : MonoBehaviour
 
         // Reached only when the list runs out or the last event ends early; an indefinite last
         // event never gets here.
+        _sequenceDone = true;
         _running = null;
     }
 
