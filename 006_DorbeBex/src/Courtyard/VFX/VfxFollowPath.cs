@@ -572,6 +572,7 @@ namespace Courtyard.VFX
 
         void Update()
         {
+            if (m_Dirty) Rebuild();
             if (Application.isPlaying) UpdateFollowers();
         }
 
