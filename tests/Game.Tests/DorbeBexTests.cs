@@ -177,6 +177,15 @@ namespace Game.Tests
                 Press("p");
                 Assert.Equal(1f, Time.timeScale);
 
+                Start();
+                World.Frames(3);
+                Press("p");
+                World.Frames(200);
+                Assert.DoesNotContain("OPEN THE SHOP", Screen());
+                Press("p");
+                Until(() => Screen().Contains("OPEN THE SHOP"), 200);
+                Assert.Equal(1f, Time.timeScale);
+
                 MainMenu.Relaxed = false;
                 Title();
                 Assert.True(MainMenu.Relaxed);

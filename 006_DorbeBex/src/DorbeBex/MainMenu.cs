@@ -487,6 +487,8 @@ namespace DorbeBex
             // The splash must finish before InTitle is set, so pausing stays possible while the
             // splash plays.
             yield return PlaySplash();
+            // A pause taken during the splash holds the title back until the player resumes.
+            while (Paused) yield return null;
 
             InTitle = true;
             m_Begin = false;
