@@ -281,11 +281,14 @@ namespace DorbeBex
         {
             var from = m_UseA ? m_A : m_B;
             var to = m_UseA ? m_B : m_A;
-            // When the clip requested is the one already playing, only the target is stored and no
-            // crossfade runs.
+            // When the clip requested is the one already playing, the target is stored and applied,
+            // the other source is stopped, and no crossfade runs.
             if (clip && from.clip == clip && from.isPlaying)
             {
                 m_Target = volume;
+                to.Stop();
+                to.volume = 0;
+                from.volume = volume * MusicVolume;
                 yield break;
             }
             m_UseA = !m_UseA;
@@ -295,17 +298,19 @@ namespace DorbeBex
             // Unscaled time keeps fades running while timeScale is 0. With fade 1.5, volume 0.6
             // and MusicVolume 0.7, the new source is at 0.21 halfway and ends at 0.42. A fade of 0
             // skips the loop and swaps at once.
-            float v0 = from.volume;
+            float v0 = from.volume, w0 = to.volume;
             for (float t = 0; t < fade; t += Time.unscaledDeltaTime)
             {
                 float k = t / fade;
                 from.volume = v0 * (1 - k);
                 if (clip) to.volume = volume * MusicVolume * k;
+                else to.volume = w0 * (1 - k);
                 yield return null;
             }
             from.Stop();
             from.volume = 0;
             if (clip) to.volume = volume * MusicVolume;
+            else { to.Stop(); to.volume = 0; }
         }
     }
 
