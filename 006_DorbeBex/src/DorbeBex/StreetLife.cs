@@ -33,7 +33,9 @@ namespace DorbeBex
             StartCoroutine(Guitar());
             // Fixed seed, so the hoof pattern repeats across runs.
             var rng = new System.Random(5);
-            var src = gameObject.AddComponent<AudioSource>();
+            var hooves = new GameObject("Hooves");
+            hooves.transform.SetParent(transform, false);
+            var src = hooves.AddComponent<AudioSource>();
             src.spatialBlend = 1f;
             src.minDistance = 2f; src.maxDistance = 30f;
             src.rolloffMode = AudioRolloffMode.Linear;
@@ -51,7 +53,7 @@ namespace DorbeBex
                         // Volume peaks mid-pass, going from 0.35 at the ends to 0.65. steps is
                         // between 10 and 17, so steps-1 is never zero.
                         float a = i / (float)(steps - 1);
-                        transform.position = new Vector3(Mathf.Lerp(-9f, 9f, side > 0 ? a : 1 - a), 1f, -13.5f);
+                        src.transform.position = new Vector3(Mathf.Lerp(-9f, 9f, side > 0 ? a : 1 - a), 1f, -13.5f);
                         var c = Take("hoofstone", rng);
                         if (c) src.PlayOneShot(c, 0.35f + 0.3f * Mathf.Sin(a * Mathf.PI));
                         yield return new WaitForSeconds(0.28f + (float)rng.NextDouble() * 0.06f);
