@@ -1,6 +1,6 @@
 /*
  * Chooses between a high and a low quality level once at startup: SelectOnStartup loads the
- * settings asset, maps the running player platform to a PlatformTierConfig, takes a HardwareInfo
+ * settings asset, maps the running platform to a PlatformTierConfig, takes a HardwareInfo
  * snapshot and passes both to Decide. Decide checks a command-line override first, then walks the
  * platform's ordered QualityTierRule list, where the first match yields High, Low or Benchmark. It
  * runs the cached GPU benchmark only when the outcome asks for it or a development build wants the
@@ -88,7 +88,7 @@ namespace QualityTiers
                 return;
             }
 
-            // Only the five player platforms mapped in TryGetPlatform continue; any other platform
+            // Only the platforms mapped in TryGetPlatform continue; any other platform
             // returns silently and keeps the level from Quality Settings.
             if (!TryGetPlatform(out TierPlatform platform))
             {
@@ -305,12 +305,15 @@ namespace QualityTiers
                     platform = TierPlatform.iOS;
                     return true;
                 case RuntimePlatform.WindowsPlayer:
+                case RuntimePlatform.WindowsEditor:
                     platform = TierPlatform.Windows;
                     return true;
                 case RuntimePlatform.OSXPlayer:
+                case RuntimePlatform.OSXEditor:
                     platform = TierPlatform.macOS;
                     return true;
                 case RuntimePlatform.LinuxPlayer:
+                case RuntimePlatform.LinuxEditor:
                     platform = TierPlatform.Linux;
                     return true;
                 default:
