@@ -161,7 +161,8 @@ namespace StylizedSky
                 // does no material work.
                 if (t == _timeOfDay) return;
                 _timeOfDay = t;
-                Apply();
+                if (isActiveAndEnabled)
+                    Apply();
             }
         }
 
@@ -174,7 +175,8 @@ namespace StylizedSky
                 float v = Mathf.Clamp01(value);
                 if (v == _nightBlend) return;
                 _nightBlend = v;
-                Apply();
+                if (isActiveAndEnabled)
+                    Apply();
             }
         }
 
@@ -262,6 +264,7 @@ namespace StylizedSky
             if (_instanceMaterial != null && _instanceSource == _skyMaterial)
                 return _instanceMaterial;
 
+            bool wasSkybox = _instanceMaterial != null && RenderSettings.skybox == _instanceMaterial;
             ReleaseInstance();
 
             _instanceSource = _skyMaterial;
@@ -273,9 +276,10 @@ namespace StylizedSky
                 hideFlags = HideFlags.DontSave,
             };
 
-            // The scene skybox is taken over only if it shows this asset or nothing. Any other
-            // skybox is left in place, and the copy is then updated but not displayed.
-            if (RenderSettings.skybox == _skyMaterial || RenderSettings.skybox == null)
+            // The scene skybox is taken over only if it shows this asset, the copy just released,
+            // or nothing. Any other skybox is left in place, and the copy is then updated but not
+            // displayed.
+            if (wasSkybox || RenderSettings.skybox == _skyMaterial || RenderSettings.skybox == null)
                 RenderSettings.skybox = _instanceMaterial;
 
             return _instanceMaterial;
