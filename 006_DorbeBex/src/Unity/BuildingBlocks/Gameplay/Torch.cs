@@ -147,15 +147,22 @@ namespace Unity.BuildingBlocks.Gameplay
                 driver.enabled = true;
             }
 
-            // A second Run before Revert overwrites this snapshot, and the controller recorded is
-            // then the replacement already in place.
-            m_Snapshot = new TargetSnapshot
+            // A second Run on the same Animator before Revert keeps the first snapshot, so the
+            // controller recorded stays the one in place before the first swap.
+            if (m_HasSnapshot && m_Snapshot.Animator == target)
             {
-                Animator = target,
-                Controller = target.runtimeAnimatorController,
-                Speed = target.speed,
-                AddedDriver = addedDriver,
-            };
+                m_Snapshot.AddedDriver |= addedDriver;
+            }
+            else
+            {
+                m_Snapshot = new TargetSnapshot
+                {
+                    Animator = target,
+                    Controller = target.runtimeAnimatorController,
+                    Speed = target.speed,
+                    AddedDriver = addedDriver,
+                };
+            }
             m_HasSnapshot = true;
 
             // Bake the controller's default values into the currently active state before the
