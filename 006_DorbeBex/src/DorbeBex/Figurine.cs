@@ -464,7 +464,8 @@ namespace DorbeBex
             // Bones are searched under the armature node named root, or under the whole body if
             // that node is absent.
             var skel = FindDeep(m_Body, "root") ?? m_Body;
-            m_Anim = body.GetComponent<Animator>() ?? body.AddComponent<Animator>();
+            m_Anim = body.GetComponent<Animator>();
+            if (m_Anim == null) m_Anim = body.AddComponent<Animator>();
             m_Anim.runtimeAnimatorController = kit.Controller;
             m_Anim.avatar = k.Female ? kit.FemaleAvatar : kit.MaleAvatar;
             // Root motion is off, so the figure stays where its owner puts it; AlwaysAnimate keeps
