@@ -1,5 +1,5 @@
 /*
- * Declares a public sealed class that has no members or state.
+ * Declares the partial KinematicMover; its members and state are in KinematicMover.Simulation.cs.
  */
 using UnityEngine;
 

@@ -1,5 +1,5 @@
 /*
- * Declares a public sealed class that has no members or state.
+ * Declares the partial MoveInterpolator; its members and state are in MoveInterpolator.Blending.cs.
  */
 using UnityEngine;
 
