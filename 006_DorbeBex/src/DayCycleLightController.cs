@@ -20,8 +20,8 @@ public class DayCycleLightController : MonoBehaviour
     [Header("Day Cycle Configuration")]
     [SerializeField] private List<GameObject> lights = new List<GameObject>();
     /// <summary>
-    /// Public and serialized. It is read before ApplyDayCycle flips it, so it names the state the
-    /// next call will apply.
+    /// Public and serialized. True while the objects show their day state; ApplyDayCycle switches
+    /// them to the other state and then flips it.
     /// </summary>
     public  bool                              _isDayTime = true;
 
@@ -64,14 +64,13 @@ public class DayCycleLightController : MonoBehaviour
         }
     }
 
-    public void TurnOnOff(bool isDayTime)
+    public void TurnOnOff(bool isNight)
     {
         if (lights == null) return;
         foreach (var go in lights)
         {
-            // The argument is forwarded unchanged as isNight: true activates the lights and
-            // applies night materials.
-            SetElement(go, isDayTime);
+            // True activates the lights and applies night materials.
+            SetElement(go, isNight);
         }
     }
 }
