@@ -424,7 +424,7 @@ namespace Unity.BuildingBlocks.Gameplay
                     continue;
                 if (!volume.m_Inside.Contains(collider) || volume.m_Reported.Contains(collider))
                     continue;
-                // Ties keep the first volume found in s_Live.
+                // Ties keep the first volume found in s_Live; the volumes tied with it report below.
                 if (best == null || volume.m_Priority > best.m_Priority)
                     best = volume;
             }
