@@ -173,6 +173,9 @@ namespace Game.Tests
             string[] street = GameObject.Find("DorbeBex_Street").transform.Cast<Transform>().Select(t => t.name).ToArray();
             Assert.Equal(new[] { 1, 5, 2 }, new[] { "BalconyModule_001", "ApartmentWindow (4)", "WallLamp_001" }.Select(n => street.Count(s => s == n)));
             Assert.False(GameObject.Find("SetDressing").transform.Find("WallSegment_Subdivision (16)").gameObject.activeSelf);
+            // The hidden end wall's tiles stand on the facade line, not 18 units behind it.
+            Assert.All(GameObject.Find("DorbeBex_Street").transform.Cast<Transform>().Where(t => t.name == "WallSegment_Subdivision (16)"),
+                t => Assert.Equal(Street.FacadeZ, t.GetComponent<Renderer>().bounds.center.z, 3));
             Assert.NotNull(Object.FindAnyObjectByType<StreetLife>());
             Transform table = GameObject.Find("SideTable").transform;
             Assert.True(table.position.z > -5.3f && table.position.z < ShopSet.CustomerSpot.z);

@@ -26,6 +26,8 @@ namespace DorbeBex
             // Without the source wall nothing is built and no root is created.
             if (!wall) { Debug.LogWarning("[Street] zaguán end wall not found; street skipped"); return; }
             Transform root = new GameObject("DorbeBex_Street").transform;
+            // The wall's bounds are read while it is active, as an inactive renderer's are empty.
+            var wbounds = wall.GetComponent<Renderer>().bounds;
             // The wall is hidden only after it is found; Clone briefly re-activates it so the
             // copies come out active.
             wall.SetActive(false);
@@ -46,7 +48,6 @@ namespace DorbeBex
             var srcPos = wall.transform.position;
             float srcYaw = wall.transform.eulerAngles.y;
             float lineZ = FacadeZ;
-            var wbounds = wall.GetComponent<Renderer>().bounds;
             // Offset that puts each tile's renderer-bounds centre on FacadeZ; if the bounds centre
             // were at z -18.0, wdz is -0.4 and every tile sits 0.4 nearer the back than the
             // source.

@@ -133,8 +133,8 @@ namespace UnityEngine
             m_PropertyBlock.CopyFrom(properties);
         }
 
-        // World-space box around what this renderer would draw.
-        public Bounds bounds => ComputeWorldBounds();
+        // World-space box around what this renderer would draw; empty at the origin while its object is inactive.
+        public Bounds bounds => gameObject != null && gameObject.activeInHierarchy ? ComputeWorldBounds() : new Bounds();
 
         internal virtual Bounds ComputeWorldBounds()
         {
